@@ -1,0 +1,16 @@
+using System.Runtime.InteropServices;
+
+namespace HwMgr.Addresses
+{
+    /// <summary>
+    /// A 16-bit command and a 32-bit data word; setting dataVal keeps only the low 32 bits.
+    /// </summary>
+    public struct LongPack : IPackInterface
+    {
+        public ushort m_CmdVal;
+        public uint m_DataVal;
+        public ushort cmdVal { get { return m_CmdVal; } set { m_CmdVal = value; } }
+        public ulong dataVal { get { return (ulong)m_DataVal; } set { m_DataVal = (uint)value; } }
+        public static int Size { get { return Marshal.SizeOf(typeof(LongPack)); } }
+    }
+}

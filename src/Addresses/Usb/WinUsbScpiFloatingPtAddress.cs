@@ -1,0 +1,39 @@
+using HwMgr.Devices;
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+
+namespace HwMgr.Addresses.Usb
+{
+    [XmlType("WinUsbScpiFloatingPt")]
+    public class WinUsbScpiFloatingPtAddress : WinUsbScpiAddress
+    {
+        public WinUsbScpiFloatingPtAddress(HardwareDevice devIn, EventWaitHandle abortHandle)
+            : base(devIn, abortHandle)
+        {
+            m_UsesFloatingPointNumbers = true;
+        }
+
+        protected override void vread(out float rtrn)
+        {
+            // Parse uses the current culture, so the decimal separator in the reply must match it.
+            rtrn = Single.Parse(GetReturnString());
+        }
+
+        protected override void vread(out double rtrn)
+        {
+            rtrn = Double.Parse(GetReturnString());
+        }
+
+        private string GetReturnString()
+        {
+            StringBuilder sb = GetTxBufferBase();
+            sb.Append("?");
+            string rxBuf;
+            int bytesReceived;
+            SendAndReceiveScpi(sb, out rxBuf, out bytesReceived);
+            return rxBuf;
+        }
+    }
+}
