@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Threading;
 using System.ComponentModel;
 using System.Diagnostics;
-using Agilent.Physics;
 using HwMgr.AddressHandles;
 using HwMgr.Devices;
 using HwMgr.Addresses;

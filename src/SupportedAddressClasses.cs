@@ -123,10 +123,10 @@ namespace HwMgr
                 {
                     // Inherited attributes count, so a subclass registers under its base class's
                     // tags unless it declares its own.
-                    XmlType[] tmpTagAttrs = (XmlType[])type.GetCustomAttributes(typeof(XmlType), true);
+                    XmlTypeAttribute[] tmpTagAttrs = (XmlTypeAttribute[])type.GetCustomAttributes(typeof(XmlTypeAttribute), true);
                     DeviceType[] tmpDevAttrs = (DeviceType[])type.GetCustomAttributes(typeof(DeviceType), true);
 
-                    foreach (XmlType xmlAttr in tmpTagAttrs)               
+                    foreach (XmlTypeAttribute xmlAttr in tmpTagAttrs)               
                     {
                         string tmpDevTag = null;
                         // Only the first DeviceType attribute is used. A type without one

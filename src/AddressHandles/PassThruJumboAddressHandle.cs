@@ -6,7 +6,6 @@
 // *****************************************************************************
 using System;
 using System.Collections.Generic;
-using Agilent.Physics.Logging;
 using HwMgr.Addresses;
 using System.Runtime.InteropServices;
 

@@ -1,6 +1,5 @@
 using HwMgr.Addresses.Pci;
 using HwMgr.Devices;
-using HwMgr.Properties;
 using System;
 using System.Collections.Generic;
 using HwMgr.Latches;

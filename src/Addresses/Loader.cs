@@ -6,11 +6,11 @@ namespace HwMgr.Addresses
     /// Maps a class to one or more XML tags; the attribute is not inherited by subclasses.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
-    class XmlType : Attribute
+    class XmlTypeAttribute : Attribute
     {
         private String m_XmlTag;
 
-        public XmlType(String xmlTagIn)
+        public XmlTypeAttribute(String xmlTagIn)
         {
             m_XmlTag = xmlTagIn;
         }
@@ -31,6 +31,10 @@ namespace HwMgr.Addresses
         public XmlProperty(String xmlTagIn)
         {
             m_XmlTag = xmlTagIn;
+        }
+
+        public XmlProperty(String xmlTagIn, bool required) : this(xmlTagIn)
+        {
         }
 
         public String XmlTag

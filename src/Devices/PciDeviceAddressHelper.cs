@@ -247,11 +247,17 @@ namespace HwMgr.Devices
 
         #region "Constructors"
         /// <summary>
-        /// Every delegate stays null when ntdll or that export cannot be found, and the lookups
-        /// later call them without checking.
+        /// Every delegate stays null when ntdll or that export cannot be found; without the module
+        /// the lookups find nothing, with it they call the delegates without checking.
         /// </summary>
         public PciDeviceAddressHelper()
         {
+            // Off Windows there is no ntdll: the module stays unloaded and the lookups find
+            // nothing.
+            if (!OperatingSystem.IsWindows())
+            {
+                return;
+            }
             m_Module = LoadLibrary("ntdll.dll");
             if (m_Module != IntPtr.Zero)
             {
@@ -334,6 +340,10 @@ namespace HwMgr.Devices
         /// </summary>
         public PciDeviceAddressInfo LookupBySymbolicLink( string linkName, UInt32 instance )
         {
+            if (m_Module == IntPtr.Zero)
+            {
+                return null;
+            }
             StringBuilder sb = null;
             UNICODE_STRING us = new UNICODE_STRING();
             PciDeviceAddressInfo addrInfo = null;
@@ -407,6 +417,10 @@ namespace HwMgr.Devices
         /// </summary>
         public PciDeviceAddressInfo LookupByGuid( Guid deviceGuid, UInt32 instance )
         {
+            if (m_Module == IntPtr.Zero)
+            {
+                return null;
+            }
             PciDeviceAddressInfo addrInfo = null;
             HardwareDevice.SP_DEVINFO_DATA deviceInfoData = new HardwareDevice.SP_DEVINFO_DATA();
             HardwareDevice.SP_DEVICE_INTERFACE_DATA deviceInterfaceData = new HardwareDevice.SP_DEVICE_INTERFACE_DATA();

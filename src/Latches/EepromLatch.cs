@@ -1,14 +1,8 @@
 using System;
-using Agilent.Physics.Logging;
 using HwMgr.AddressHandles;
-using HwMgr.AddressFactory;
-using HwMgr.CachedAddresses;
 using HwMgr.Addresses.Eeprom;
-using HwMgr.Addresses.GpIo;
 using HwMgr.Latches;
-using HwMgr.Exceptions;
 using HwMgr.Addresses;
-using HwMgr.Exceptions.EepromAddress;
 
 
 namespace HwMgr.Latches

@@ -6,8 +6,6 @@
 //-----------------------------------------------------------------------------
 using System;
 
-using Agilent.Physics.Logging;
-using HwMgr.AddressHandles;
 using HwMgr.Addresses;
 using HwMgr.Addresses.Eeprom;
 
@@ -37,7 +35,7 @@ namespace HwMgr.Latches
       {
          // Reads go to the shadow only when the address status is not the default and the shadow
          // can be bound; otherwise they read the EEPROM.
-         if (GetAddressStatus(startOffset) != default(AddressHandle.Statuses) && BindShadow())
+         if (GetAddressStatus(startOffset) != default(EepromAddress.Status) && BindShadow())
          {
             m_ShadowedLatch.Get(byteCount, trgtPtr, startOffset);
          }

@@ -7,7 +7,6 @@
 //-----------------------------------------------------------------------------
 using System;
 
-using Agilent.Physics.Logging;
 using HwMgr.AddressHandles;
 using HwMgr.Addresses;
 using HwMgr.Addresses.Eeprom;

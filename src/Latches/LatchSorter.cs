@@ -6,7 +6,6 @@
 // 
 //-----------------------------------------------------------------------------
 using System.Collections;
-using Agilent.Physics.Logging;
 using System.Collections.Generic;
 
 namespace HwMgr.Latches

@@ -11,7 +11,6 @@ using System.Xml.Linq;
 
 using HwMgr.Addresses.Pci;
 
-using Agilent.Physics.Logging;
 
 namespace HwMgr.TypeConverters
 {

@@ -5,7 +5,6 @@ namespace HwMgr.Addresses.Eeprom
   using Agilent.Physics.Timing;
     using HwMgr.Addresses.Serial;
   using HwMgr.Devices;
-  using HwMgr.Addresses.Serial.Register;
   /// <summary>
   /// Provides an interface via a behavior class dedicated to specific eeprom part on the RSA link test box.
   ///    This part type is a slug programmed eeprom on the main shield which will in turn program a AT45BD64

@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
 using HwMgr.Devices;
-using Agilent.Physics.Timing;
 using HwMgr.Addresses.Serial;
+using HwMgr.IoControlCodes;
 
 namespace HwMgr.Addresses.Eeprom
 {
@@ -115,7 +115,7 @@ namespace HwMgr.Addresses.Eeprom
         {
             switch (function)
             {
-                case ADControlFunction.SetDslLoadingDelay:
+                case DeviceProgramControl.TimeToClocks:
                     #region This function has integer input and output of DHIM 'read/write' operation counts.
                     {
                         // The data is a boxed double delay in seconds, converted to an SBUS delay
@@ -125,7 +125,7 @@ namespace HwMgr.Addresses.Eeprom
                 #endregion
 
                 #region These functions take a byte[] (in or out)
-                case ADControlFunction.TransmitTMSdata:
+                case DeviceProgramControl.TransmitTmsData:
                     {
                         var buffer = (byte[])data;
                         // The first byte of the array is the TMS byte count; the TMS data starts
@@ -134,14 +134,14 @@ namespace HwMgr.Addresses.Eeprom
                         return TransmitTMSdata(byteCount, buffer, 1);
                     }
 
-                case ADControlFunction.TransmitTMSdataWait:
+                case DeviceProgramControl.TransmitTmsDataWait:
                     {
                         var buffer = (byte[])data;
                         int byteCount = buffer[0];
                         return TransmitTMSdata(byteCount, buffer, 1, true);
                     }
 
-                case ADControlFunction.CalculateTransmitTMSdataBytes:
+                case DeviceProgramControl.CalculateTmsBytes:
                     {
                         // The data must be a boxed int; any other boxed type makes the unboxing
                         // cast throw.
@@ -149,19 +149,19 @@ namespace HwMgr.Addresses.Eeprom
                         return calculateTmsBytes(byteCount);
                     }
 
-                case ADControlFunction.CalculateTransmitTDIdataBytes:
+                case DeviceProgramControl.CalculateTdiBytes:
                     {
                         int byteCount = (int)data;
                         return calculateTdiBytes(byteCount);
                     }
 
-                case ADControlFunction.CalculateTransmitIoBytes:
+                case DeviceProgramControl.CalculateIoBytes:
                     {
                         int byteCount = (int)data;
                         return calculateIoBytes(byteCount);
                     }
 
-                case ADControlFunction.StartTransmitBuffer:
+                case DeviceProgramControl.AllocateIoBuffer:
                     {
                         int byteCount = (int)data;
                         // Zero or negative counts leave any existing buffer in place and just echo
@@ -173,26 +173,26 @@ namespace HwMgr.Addresses.Eeprom
                         return byteCount;
                     }
 
-                case ADControlFunction.BufferTransmitTMSdata:
+                case DeviceProgramControl.BufferTmsData:
                     {
                         var buffer = (byte[])data;
                         int byteCount = buffer[0];
                         return BufferTMSdata(byteCount, buffer, 1);
                     }
 
-                case ADControlFunction.BufferTransmitTDIdata:
+                case DeviceProgramControl.BufferTdiData:
                     {
                         var buffer = (byte[])data;
                         return BufferTDIdata(buffer);
                     }
 
-                case ADControlFunction.BufferTransmitIo:
+                case DeviceProgramControl.BufferWriteData:
                     {
                         var buffer = (byte[])data;
                         return BufferWriteData(buffer);
                     }
 
-                case ADControlFunction.SendTransmitBuffer:
+                case DeviceProgramControl.WriteBuffer:
                     {
                         // Without a prior StartTransmitBuffer nothing is sent, but the byte count
                         // is still returned.
@@ -217,7 +217,7 @@ namespace HwMgr.Addresses.Eeprom
                         return m_IoBufferNumBytes;
                     }
 
-                case ADControlFunction.EndTransmitBuffer:
+                case DeviceProgramControl.FreeBuffer:
                     {
                         if (null != m_IoBuffer)
                         {

@@ -1,5 +1,6 @@
 using System;
 using HwMgr.Addresses.Serial;
+using HwMgr.IoControlCodes;
 using HwMgr.Devices;
 
 namespace HwMgr.Addresses.Eeprom
@@ -49,12 +50,12 @@ namespace HwMgr.Addresses.Eeprom
         {
             switch (function)
             {
-                case ADControlFunction.SetDslLoadingDelay:
+                case DeviceProgramControl.TimeToClocks:
                     {
                         return (int)SerialAddress.SBusDelayCount((double)data, DevSpeed);
                     }
 
-                case ADControlFunction.TransmitTMSdata:
+                case DeviceProgramControl.TransmitTmsData:
                     {
                         var buffer = (byte[])data;
                         // The simulation sends nothing and returns the TMS byte count from the
@@ -62,24 +63,24 @@ namespace HwMgr.Addresses.Eeprom
                         return (buffer[0]);
                     }
 
-                case ADControlFunction.CalculateTransmitTMSdataBytes:
+                case DeviceProgramControl.CalculateTmsBytes:
                     {
                         // The size calculators are shared with the hardware class so that both
                         // report the same sizes.
                         return CypressPSoC_ConfigEepromAddress.calculateTmsBytes((int)data);
                     }
 
-                case ADControlFunction.CalculateTransmitTDIdataBytes:
+                case DeviceProgramControl.CalculateTdiBytes:
                     {
                         return CypressPSoC_ConfigEepromAddress.calculateTdiBytes((int)data);
                     }
 
-                case ADControlFunction.CalculateTransmitIoBytes:
+                case DeviceProgramControl.CalculateIoBytes:
                     {
                         return CypressPSoC_ConfigEepromAddress.calculateIoBytes((int)data);
                     }
 
-                case ADControlFunction.StartTransmitBuffer:
+                case DeviceProgramControl.AllocateIoBuffer:
                     {
                         int byteCount = (int)data;
                         // This starts from header plus two packs, the same fixed part
@@ -88,7 +89,7 @@ namespace HwMgr.Addresses.Eeprom
                         return byteCount;
                     }
 
-                case ADControlFunction.BufferTransmitTMSdata:
+                case DeviceProgramControl.BufferTmsData:
                     {
                         var buffer = (byte[])data;
                         int byteCount = buffer[0];
@@ -99,7 +100,7 @@ namespace HwMgr.Addresses.Eeprom
                         return (byteCount);
                     }
 
-                case ADControlFunction.BufferTransmitTDIdata:
+                case DeviceProgramControl.BufferTdiData:
                     {
                         var buffer = (byte[])data;
                         int byteCount = BitConverter.ToInt32(buffer, 0);
@@ -110,7 +111,7 @@ namespace HwMgr.Addresses.Eeprom
                         return (BitConverter.ToInt32(buffer, 0));
                     }
 
-                case ADControlFunction.BufferTransmitIo:
+                case DeviceProgramControl.BufferWriteData:
                     {
                         var buffer = (byte[])data;
                         int byteCount = BitConverter.ToInt32(buffer, 0);
@@ -119,13 +120,13 @@ namespace HwMgr.Addresses.Eeprom
                         return (BitConverter.ToInt32(buffer, 0));
                     }
 
-                case ADControlFunction.SendTransmitBuffer:
+                case DeviceProgramControl.WriteBuffer:
                     {
                         // The accumulated size is returned without anything being sent.
                         return m_BufferByteCount;
                     }
 
-                case ADControlFunction.EndTransmitBuffer:
+                case DeviceProgramControl.FreeBuffer:
                     {
                         // This clears the accumulated size so the next StartTransmitBuffer starts
                         // fresh.

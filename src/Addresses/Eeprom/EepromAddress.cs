@@ -104,6 +104,7 @@ namespace HwMgr.Addresses.Eeprom {
         public const int SERIAL_NUMBER_LEN = 12;
         public const int NAME_LEN = 26;
         public const int HARDWARE_ID_SHIFT = 5;
+        public const ushort REV_UNDEFINED = 0xFFFF;
         /// <summary>
         /// The low 5 bits of the 16-bit id word hold the board revision, the upper 11 bits the
         /// hardware id.

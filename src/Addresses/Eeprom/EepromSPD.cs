@@ -35,6 +35,8 @@ namespace HwMgr.Addresses.Eeprom
 
         public override uint ReadCmd           { get { return EepromSPD.readOpCd; } }
 
+        public override uint ReadPageCmd       { get { throw new System.NotSupportedException(); } }
+
         public override uint WriteStatusCmd    { get { return EepromSPD.writeStat; } }
     
         public override uint ReadStatusCmd     { get { return EepromSPD.readStat; } }

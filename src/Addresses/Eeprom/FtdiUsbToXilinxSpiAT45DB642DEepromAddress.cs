@@ -2,8 +2,6 @@ using Agilent.Physics.Timing;
 using HwMgr.Addresses.Serial;
 using HwMgr.Addresses.Usb;
 using HwMgr.Devices;
-using HwMgr.DevicesShared;
-using HwMgr.Message;
 using System;
 using System.Threading;
 

@@ -1,4 +1,3 @@
-using HwMgr.DevicesShared;
 using System.Threading;
 
 namespace HwMgr.Addresses.Eeprom

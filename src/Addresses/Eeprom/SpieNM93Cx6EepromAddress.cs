@@ -1,7 +1,5 @@
 using HwMgr.Addresses.Serial;
 using HwMgr.Devices;
-using HwMgr.DevicesShared;
-using HwMgr.Message;
 using System;
 using System.Threading;
 
@@ -94,7 +92,7 @@ namespace HwMgr.Addresses.Eeprom {
 
 				try {
 					// execute the command
-					BufferMgr.ReadWait<LongPack>(wrBufPtr, wrBufPtr.Size, rdReadBufPtr, (uint)(rdReadBufPtr.Length * sizeof(uint)),
+					BufferMgr.ReadWait(wrBufPtr, wrBufPtr.Size, rdReadBufPtr, (uint)(rdReadBufPtr.Length * sizeof(uint)),
 						BufferIoCtrl, -1);
 					}
 				catch (Exception e) {
@@ -141,7 +139,7 @@ namespace HwMgr.Addresses.Eeprom {
 
 				try {
 					// execute the command
-					BufferMgr.ReadWait<LongPack>(wrBufPtr, wrBufPtr.Size, readBuffer, (uint)(readBuffer.Length * sizeof(uint)),
+					BufferMgr.ReadWait(wrBufPtr, wrBufPtr.Size, readBuffer, (uint)(readBuffer.Length * sizeof(uint)),
 						BufferIoCtrl, -1);
 					}
 				catch (Exception e) {

@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 
-using Agilent.Physics.Utility;
-using Agilent.Physics.Hardware;
 
 using HwMgr.Devices;
 using HwMgr.Addresses.Serial;

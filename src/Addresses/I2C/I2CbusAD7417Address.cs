@@ -2,13 +2,12 @@ using System;
 using System.Linq;
 using System.Threading;
 
-using Agilent.Physics.Utility;
 using Agilent.Physics.Hardware;
-using Agilent.Physics.IVIAdapter;
 
 using HwMgr.Devices;
 using HwMgr.Addresses.Serial;
 using HwMgr.Addresses.Pci;
+using HwMgr.IoControlCodes;
 
 namespace HwMgr.Addresses.I2C
 {
@@ -106,36 +105,36 @@ namespace HwMgr.Addresses.I2C
                     case (int)BaseCtrl.I2C_CLASS_ADDR_SIZE:
                         ret = m_I2Cbus.Ctrl(function, ref data);
                         break;
-                    case (int)ControlCode.AD7417_READ_TEMP:
+                    case Ad7417Control.TempValueCtrl:
                         // SetUpTransaction leaves the bus open with the chip addressed for a
                         // write. The helper that follows must send the register byte and close the
                         // frame.
                         SetUpTransaction();
                         ret = (int)ReadShortValue(TempValueReg);
                         break;
-                    case (int)ControlCode.AD7417_SET_CONFIG1:
+                    case Ad7417Control.ConfigCtrl:
                         SetUpTransaction();
                         // data must box exactly a byte here and a ushort below, or the unboxing
                         // cast throws.
                         ret = (int)SetCharReg(ConfigReg, (byte)data);
                         break;
-                    case (int)ControlCode.AD7417_SET_THYST_SETPOINT:
+                    case Ad7417Control.ThystSetpointCtrl:
                         SetUpTransaction();
                         ret = (int)SetShortReg(ThystSetpointReg, (ushort)data);
                         break;
-                    case (int)ControlCode.AD7417_SET_TOTI_SETPOINT:
+                    case Ad7417Control.TotiSetpointCtrl:
                         SetUpTransaction();
                         ret = (int)SetShortReg(TotiSetpointReg, (ushort)data);
                         break;
-                    case (int)ControlCode.AD7417_READ_ADC:
+                    case Ad7417Control.ADCvalueCtrl:
                         SetUpTransaction();
                         ret = (int)ReadShortValue(ADCvalueReg);
                         break;
-                    case (int)ControlCode.AD7417_SET_CONFIG2:
+                    case Ad7417Control.Config2Ctrl:
                         SetUpTransaction();
                         ret = (int)SetCharReg(Config2Reg, (byte)data);
                         break;
-                    case (int)ControlCode.AD7417_RELOAD:
+                    case Ad7417Control.PowerUpInit:
                         // Reload only clears the flag, and PowerUpInit runs on the next access.
                         m_InitializationOK = false;
                         ret = 0;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 
 using Agilent.Physics.Hardware;
-using Agilent.Physics.IVIAdapter;
 using Agilent.Physics.Timing;
 
 using HwMgr.Addresses.Serial;
@@ -302,7 +301,7 @@ namespace HwMgr.Addresses.I2C
             WriteData(sclSda);
             m_Delay.SetDelay(m_HoldTime);
             // Keeps the SCL level that was last driven, because the read path may not reflect it.
-            m_SCLshadow = (ushort)(sclSda & SCL_BIT);
+            m_SCLshadow = (ushort)(sclSda & SCL);
         }
 
         public override ushort GetSclSda()
@@ -312,7 +311,7 @@ namespace HwMgr.Addresses.I2C
             } while (!m_Delay.DelayDone());
 
             if (ShadowScl)
-                return (ushort)(((ushort)(readData() & ~SCL_BIT)) | m_SCLshadow);
+                return (ushort)(((ushort)(readData() & ~SCL)) | m_SCLshadow);
             else
                 return readData();
         }

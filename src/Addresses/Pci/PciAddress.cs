@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Agilent.Physics.Logging;
 using HwMgr.Devices;
 
 namespace HwMgr.Addresses.Pci

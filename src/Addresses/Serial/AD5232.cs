@@ -1,10 +1,7 @@
 using System;
 using System.Threading;
-using Agilent.PhysicsServices;
 using Agilent.Physics.Timing;
-using Agilent.Serial;
 using HwMgr.Devices;
-using HwMgr.Packets;
 
 namespace HwMgr.Addresses.Serial
 {

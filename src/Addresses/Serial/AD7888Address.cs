@@ -1,5 +1,4 @@
 using System.Threading;
-using Agilent.PhysicsServices;
 
 namespace HwMgr.Addresses.Serial
 {

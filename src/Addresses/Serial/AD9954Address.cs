@@ -1,10 +1,6 @@
 using System;
 using System.Threading;
-using Agilent.PhysicsServices;
-using Agilent.Physics.Timing;
-using Agilent.Serial;
 using HwMgr.Devices;
-using HwMgr.Packets;
 
 namespace HwMgr.Addresses.Serial
 {
@@ -200,7 +196,7 @@ namespace HwMgr.Addresses.Serial
             if (m_Writing)
             {
                 m_Writing = false;
-                rtrn = Shadow;
+                rtrn = (ulong)Shadow;
             }
             else
             {

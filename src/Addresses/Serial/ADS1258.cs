@@ -1,14 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
-using Agilent.PhysicsServices;
 using Agilent.Physics.Timing;
 using Agilent.Physics.Logging;
-using Agilent.Serial;
 using HwMgr.Latches;
 using HwMgr.Devices;
-using HwMgr.Packets;
-using HwMgr.Attribute;
 
 namespace HwMgr.Addresses.Serial
 {

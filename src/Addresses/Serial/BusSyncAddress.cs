@@ -3,7 +3,7 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Threading;
 using HwMgr.Devices;
-using Agilent.Physics.Logging;
+using HwMgr.IoControlCodes;
 
 
 
@@ -72,7 +72,7 @@ namespace HwMgr.Addresses.Serial
                 // The ILB Manager should be set up to track blocking slave
                 //  addesses and block the thread during associated
                 //  address accesses.
-                case (int)ILB_IOCTRL.SET_BUFFERED_ON:
+                case GlobalControl.IlbBufferEnable:
                     {
                         // Buffering mode belongs to the buffer manager, not to this address, so it
                         // affects every address that shares that manager.
@@ -82,7 +82,7 @@ namespace HwMgr.Addresses.Serial
 
                 // Lower the flag that tells the ILB manager
                 //  to send general SB2 commands as buffered
-                case (int)ILB_IOCTRL.SET_BUFFERED_OFF:
+                case GlobalControl.IlbBufferDisable:
                     {
                         BufferMgr.DisableBuffer();
                     }// SET_BUFFERED_OFF
@@ -93,7 +93,7 @@ namespace HwMgr.Addresses.Serial
                 //  per packet, the count is 2*8 bytes (control-word pairs)
                 // + 2*2**8 bytes (control-address pairs)
                 // + variable*8 (data bytes)
-                case (int)ILB_IOCTRL.GET_OPAQUE_BYTE_COUNT:
+                case GlobalControl.IlbBufferQuery:
                     {
                         // The result here is a byte count from the buffer manager, not the
                         // function code that rtrn starts out holding.

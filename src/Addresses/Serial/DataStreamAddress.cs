@@ -1,12 +1,7 @@
 using System;
 using System.Threading;
 using System.Runtime.InteropServices;
-using Agilent.PhysicsServices;
-using Agilent.Serial;
 using HwMgr.Devices;
-using HwMgr.Packets;
-using HwMgr.Algorithms;
-using Agilent.Physics.Logging;
 
 namespace HwMgr.Addresses.Serial
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using HwMgr.Devices;
-using Agilent.Physics.Logging;
 
 
 namespace HwMgr.Addresses.Serial

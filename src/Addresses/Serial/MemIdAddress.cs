@@ -1,6 +1,5 @@
 using System.Threading;
 using HwMgr.Devices;
-using Agilent.Physics.Logging;
 
 namespace HwMgr.Addresses.Serial
 {

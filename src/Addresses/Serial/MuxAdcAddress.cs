@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading;
-using Agilent.Physics.Logging;
 using HwMgr.Devices;
 using HwMgr.Addresses;
 

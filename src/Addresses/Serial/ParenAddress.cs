@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using HwMgr.Devices;
 using HwMgr.Addresses;
-using Agilent.Physics.Timing;
 
 /////////////////////////////////////////////////
 //

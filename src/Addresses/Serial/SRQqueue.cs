@@ -4,14 +4,12 @@ using System.Xml.Serialization;
 using System.Threading;
 using System.Runtime.InteropServices;
 
-using HwMgr.Commands;
-using HwMgr.Commands.SbusCommands;
 using HwMgr.Devices;
 
 using HwMgr.Addresses.Serial;
 
 
-using HMDefinitions = Agilent.Physics.HardwareManager.Definitions;
+using HMDefinitions = HwMgr.Definitions;
 
 namespace HwMgr.Addresses.Serial
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using HwMgr.Devices;
-using HwMgr.Endian;
 
 namespace HwMgr.Addresses.Serial
 {
@@ -189,7 +188,7 @@ namespace HwMgr.Addresses.Serial
 
 				// When reads are allowed, the shadow value goes out as the data so the register
 				// keeps its last known contents. Otherwise zero is sent.
-				if (AccessType.Read == Access
+				if (AccessType.ReadWrite == Access
 					|| AccessType.WriteRead == Access)
 				{
 					value = (UInt64)Shadow;

@@ -5,19 +5,11 @@ using System.Threading;
 using System.Linq;
 using System.Collections.Generic;
 
-using Park.ExceptionHandler;
 
-using HwMgr.XmlConfig;
-using HwMgr.Commands;
-using HwMgr.Commands.SbusCommands;
 using HwMgr.Devices;
-using HwMgr.Messaging;
-using HwMgr.SpieBuffer;
 using HwMgr.Addresses.Serial;
-using HwMgr.Addresses.Decorators;
 
 
-using HMDefinitions = Agilent.Physics.HardwareManager.Definitions;
 
 
 namespace HwMgr.Addresses.Serial

@@ -1,6 +1,5 @@
 using System;
 using HwMgr.Devices;
-using HwMgr.Endian;
 
 namespace HwMgr.Addresses.Serial
 {
@@ -181,7 +180,7 @@ namespace HwMgr.Addresses.Serial
 					SetupAddressAndDirection(ioBufr, dataWidthReq, true);
 					// When reads are allowed, the shadow value goes out as the data so the other
 					// bits keep their last known state.
-					if (AccessType.Read == Access
+					if (AccessType.ReadWrite == Access
 					|| AccessType.WriteRead == Access)
 					{
 						rtrn = Shadow.u16;
@@ -237,7 +236,7 @@ namespace HwMgr.Addresses.Serial
 			{
 				// Specify address requested, and use the value read on a write to preserve other things
 				SetupAddressAndDirection(ioBufr, (ushort)(m_BitWidth), true);
-				if (AccessType.Read == Access
+				if (AccessType.ReadWrite == Access
 				|| AccessType.WriteRead == Access)
 				{
 					rtrn = Shadow.u32;
@@ -279,7 +278,7 @@ namespace HwMgr.Addresses.Serial
 			{
 				// Specify address requested, and use the value read on a write to preserve other things
 				SetupAddressAndDirection(ioBufr, (ushort)(m_BitWidth), true);
-				if (AccessType.Read == Access
+				if (AccessType.ReadWrite == Access
 				|| AccessType.WriteRead == Access)
 				{
 					rtrn = Shadow.u64;

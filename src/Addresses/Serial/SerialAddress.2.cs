@@ -42,6 +42,7 @@ namespace HwMgr.Addresses.Serial
 		public const int ILB_SLOT_MASK = 0xF8;
 		public const int ILB_SUBADDRESS_MASK = 0x07;
 		public const int ILB_MAX_PAUSE_COUNT = 65535;//0xFFFF
+		protected const int InfiniteWait = -1;
 		//End Constants
 
 		public SerialAddress(HardwareDevice devIn, System.Threading.EventWaitHandle abortHandle):base(devIn)

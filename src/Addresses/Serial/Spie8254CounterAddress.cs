@@ -2,15 +2,10 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Threading;
 
-using HwMgr.Commands;
-using HwMgr.Commands.SbusCommands;
 using HwMgr.Devices;
-using HwMgr.Messaging;
-using HwMgr.SpieBuffer;
 using HwMgr.Addresses.Serial;
 
 
-using HMDefinitions = Agilent.Physics.HardwareManager.Definitions;
 
 namespace HwMgr.Addresses.Serial
 {

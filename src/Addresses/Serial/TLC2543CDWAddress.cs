@@ -3,18 +3,10 @@ using System.Xml.Serialization;
 using System.Threading;
 using System.Linq;
 
-using Park.ExceptionHandler;
 
-using HwMgr.XmlConfig;
-using HwMgr.Commands;
-using HwMgr.Commands.SbusCommands;
 using HwMgr.Devices;
-using HwMgr.Messaging;
-using HwMgr.SpieBuffer;
 using HwMgr.Addresses.Serial;
-using HwMgr.Addresses.Decorators;
 
-using HMDefinitions = Agilent.Physics.HardwareManager.Definitions;
 
 
 namespace HwMgr.Addresses.Serial

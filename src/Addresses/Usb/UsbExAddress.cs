@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Agilent.PhysicsServices;
 using HwMgr.Devices;
 
 namespace HwMgr.Addresses.Usb

@@ -1,7 +1,6 @@
 using System.Threading;
 
 using HwMgr.Devices;
-using HwMgr.Instruments;
 
 namespace HwMgr.Addresses.Usb
 {

@@ -1,4 +1,3 @@
-using Agilent.Physics.Logging;
 using HwMgr.Devices;
 using System;
 using System.Text;

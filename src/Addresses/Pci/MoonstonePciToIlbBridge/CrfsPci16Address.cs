@@ -3,6 +3,7 @@ using System.Diagnostics;
 
 using Agilent.Physics.Logging;
 using HwMgr.Devices;
+using HwMgr.IoControlCodes;
 
 namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
 {
@@ -34,9 +35,9 @@ namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
             switch (function)
             {
                 // Tells the caller this register is 16 bits wide.
-                case (int)CrfsControl.GET_BITSPERREG:
-                    return (int)ValueSizes.SIZE16;
-                case (int)CrfsControl.GET_CURRENT_VALUE:
+                case GlobalControl.CRFSSerialRegisterType:
+                    return GlobalControl.CRFSSerial16;
+                case GlobalControl.GetShadowVal:
                     ushort val;
                     this.Shadow.GetShadow<UInt16>(out val);
                     data = (object)val;

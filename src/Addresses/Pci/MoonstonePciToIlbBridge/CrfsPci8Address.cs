@@ -3,6 +3,7 @@ using System.Diagnostics;
 
 using Agilent.Physics.Logging;
 using HwMgr.Devices;
+using HwMgr.IoControlCodes;
 
 namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
 {
@@ -35,9 +36,9 @@ namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
             byte val = 0;
             switch (function)
             {
-                case (int)CrfsControl.GET_BITSPERREG:
-                    return (int)ValueSizes.SIZE8;
-                case (int)CrfsControl.GET_CURRENT_VALUE:
+                case GlobalControl.CRFSSerialRegisterType:
+                    return GlobalControl.CRFSSerial8;
+                case GlobalControl.GetShadowVal:
                     val = this.Shadow.u8;
                     data = (object)val;
                     break;

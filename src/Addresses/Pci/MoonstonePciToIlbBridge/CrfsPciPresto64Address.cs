@@ -3,6 +3,7 @@ using System.Diagnostics;
 
 using Agilent.Physics.Logging;
 using HwMgr.Devices;
+using HwMgr.IoControlCodes;
 
 namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
 {
@@ -34,9 +35,9 @@ namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
 
             switch (function)
             {
-                case (int)CrfsControl.GET_BITSPERREG:
-                    return (int)ValueSizes.PRESTO64;
-                case (int)CrfsControl.GET_CURRENT_VALUE:
+                case GlobalControl.CRFSSerialRegisterType:
+                    return GlobalControl.CRFSPresto64;
+                case GlobalControl.GetShadowVal:
                     ulong val;
                     this.Shadow.GetShadow<UInt64>(out val);
                     data = (object) val;

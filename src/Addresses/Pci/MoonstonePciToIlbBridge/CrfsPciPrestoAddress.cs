@@ -3,6 +3,7 @@ using System.Diagnostics;
 
 using Agilent.Physics.Logging;
 using HwMgr.Devices;
+using HwMgr.IoControlCodes;
 
 namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
 {
@@ -33,9 +34,9 @@ namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
 		{
 			switch (function)
 			{
-				case (int)CrfsControl.GET_BITSPERREG:
-					return (int)ValueSizes.PRESTO16;
-				case (int)CrfsControl.GET_CURRENT_VALUE:
+				case GlobalControl.CRFSSerialRegisterType:
+					return GlobalControl.CRFSPresto;
+				case GlobalControl.GetShadowVal:
 					// this is Presto-16...  for raw unrolled part of Telluride
 						ushort val;
 						this.Shadow.GetShadow<UInt16>(out val);

@@ -1,7 +1,7 @@
 using System;
 
-using Agilent.Physics.Logging;
 using HwMgr.Devices;
+using HwMgr.IoControlCodes;
 
 namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
 {
@@ -45,14 +45,14 @@ namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
         {
             switch (function)
             {
-                case (int)CrfsControl.GET_CURRENT_ADDR:
+                case GlobalControl.IoRegisterCtrl:
                     return (int)IlbAddress;
-                case (int)CrfsControl.STREAMING_STATE:
+                case GlobalControl.CRFSSerialStreamState:
                     // Any non-zero value stops the hardware writes in subclasses until 0 is set
                     // again; data must be a boxed int.
                     m_Streaming = (int)data;
                     break;
-                case (int)CrfsControl.GET_CURRENT_VALUE:
+                case GlobalControl.GetShadowVal:
                     // The 32-bit shadow is cast to int, so values above int.MaxValue come back
                     // negative.
                     return (int) Shadow.u32;

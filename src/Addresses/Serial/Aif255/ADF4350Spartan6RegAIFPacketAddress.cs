@@ -36,7 +36,7 @@ namespace HwMgr.Addresses.Serial.Aif255
 
             // The low 3 bits of RegAddress select the target register and are merged into every
             // write.
-            m_TargetAddress = RegAddress & ADF4350AddressMask;
+            m_TargetAddress = (uint)(RegAddress & ADF4350AddressMask);
 
             if (m_Transport != null)
             {

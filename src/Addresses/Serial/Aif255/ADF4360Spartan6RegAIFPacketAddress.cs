@@ -34,7 +34,7 @@ namespace HwMgr.Addresses.Serial.Aif255
             base.ConfigureTransport();
 
             // The low 2 bits of RegAddress select the target register.
-            m_TargetAddress = RegAddress & ADF4360AddressMask;
+            m_TargetAddress = (uint)(RegAddress & ADF4360AddressMask);
 
             if (m_Transport != null)
             {

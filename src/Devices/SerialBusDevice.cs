@@ -1,0 +1,56 @@
+using System.Runtime.InteropServices;
+using System.Threading;
+using HwMgr.Addresses;
+using HwMgr.Addresses.Serial;
+
+namespace HwMgr.Devices
+{
+    /// <summary>
+    /// The PCI host adapter of a serial bus. The serial devices on the bus send their transfers
+    /// through its buffer manager and driver controls.
+    /// </summary>
+    public class SerialBusDevice : PciDevice
+    {
+        private readonly SerialAddressBufferMgr m_BufferManager;
+
+        /// <summary>
+        /// busBufferFactor sizes the deferred-write buffer; with no board found nothing is
+        /// buffered.
+        /// </summary>
+        public SerialBusDevice(string nameIn, string driverIn, uint instanceIn, string assemblyIdIn, int revisionIn,
+                               int busBufferFactor, PciDeviceAddressHelper addrHelper)
+            : base(nameIn, driverIn, instanceIn, assemblyIdIn, revisionIn, addrHelper)
+        {
+            m_BufferManager = new SerialAddressBufferMgr(this, busBufferFactor);
+        }
+
+        public SerialAddressBufferMgr SerialBufferManager
+        {
+            get { return m_BufferManager; }
+        }
+
+        /// <summary>
+        /// Sets the bus speed that new serial addresses take. On a board, a transfer with no
+        /// packets carries the new speed to the bus.
+        /// </summary>
+        public void SetBaudRate(uint baudRate)
+        {
+            SerialAddress.BusBaudRate = baudRate;
+            if (Simulated || !HardwareFound)
+            {
+                return;
+            }
+            using (SpieDataBuffer<WordPack> header = new SpieDataBuffer<WordPack>(0))
+            using (SerialAddressBufferMgr.IoCtrlStruct ioCtrl = new SerialAddressBufferMgr.IoCtrlStruct())
+            {
+                header.head.packetCount = 0;
+                header.head.packetSize = Marshal.SizeOf(typeof(WordPack));
+                header.head.useDTL = false;
+                header.head.useDSCKL = false;
+                header.head.baudRate = SerialAddress.BusBaudRate;
+                ioCtrl.Events.Add(new ManualResetEvent(false));
+                m_BufferManager.WriteWait(header, header.Size, ioCtrl);
+            }
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using HwMgr.Latches;
+using Xunit;
+
+namespace HwMgr.Tests
+{
+    public class BuildTests
+    {
+        [Fact]
+        public void SimulatedBuildGivesLatchesOfPciCardAndProbedSerialBoard()
+        {
+            HardwareManager manager = HardwareManager.Instance;
+            manager.Build(TestData.Path("Device_File.xml"), new string[0], true, null, 0);
+
+            Assert.Empty(manager.ErrorList);
+
+            // PCI card, instance 0: a pass-through latch and a masked latch on the same register.
+            Latch ctrl = manager.GetLatch("CTRL_0");
+            Latch mode = manager.GetLatch("CTRL_MODE_0");
+            Assert.True(ctrl.Set(0x12345678u));
+            Assert.True(mode.Set((uint)0xA));
+            uint value = 0;
+            Assert.True(ctrl.Get(ref value));
+            Assert.Equal(0x123456A8u, value);
+
+            // The board found at slot 3, subaddress 0 of bus 0 through its hardware id.
+            Latch freq = manager.GetLatch("SYNTH_FREQ_0030");
+            Assert.True(freq.Set((ushort)0xBEEF));
+            ushort freqValue = 0;
+            Assert.True(freq.Get(ref freqValue));
+            Assert.Equal(0xBEEF, freqValue);
+        }
+    }
+}
