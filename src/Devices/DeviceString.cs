@@ -94,7 +94,9 @@ namespace HwMgr.Devices
     // Overloaded operators
     public static bool operator ==(DeviceString ImpliedObject, DeviceString other)
     {
-      // Compares only the full string and throws if either operand is null.
+      // Compares only the full string; a null operand equals only null.
+      if ((object)ImpliedObject == null || (object)other == null)
+        return (object)ImpliedObject == (object)other;
       return (ImpliedObject.m_String.CompareTo(other.m_String) == 0);
     }
     public static bool operator !=(DeviceString ImpliedObject, DeviceString other)

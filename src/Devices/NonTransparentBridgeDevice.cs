@@ -280,6 +280,10 @@ namespace HwMgr.Devices
             bool retval = true;
             byte[] packet = new byte[10];
 
+            // A simulated bridge has no driver to ask and counts as present.
+            if (simulated)
+                return true;
+
             using (NonTransparentBridgeChannel fileChannel = new NonTransparentBridgeChannel(deviceHandle))
             {
                 // This shouldn't be needed, but Windows support has it, so adding it here, too
