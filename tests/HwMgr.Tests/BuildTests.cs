@@ -29,5 +29,18 @@ namespace HwMgr.Tests
             Assert.True(freq.Get(ref freqValue));
             Assert.Equal(0xBEEF, freqValue);
         }
+
+        [Fact]
+        public void SwapEndianAddressReachesTheSimulatedPciRegion()
+        {
+            HardwareManager manager = HardwareManager.Instance;
+            manager.Build(TestData.Path("Device_File.xml"), new string[0], true, null, 0);
+
+            // <setvalue> 0x11223344 was written through the region during Build, bytes swapped.
+            uint value = 0;
+            Assert.True(manager.GetLatch("SWAPPED_0").Get(ref value));
+            Assert.Equal(0x11223344u, value);
+            Assert.Equal(0x44332211, manager.GetPciDevice("E1000-60001", "0").MemReadInt(0x20));
+        }
     }
 }
