@@ -2249,7 +2249,7 @@ namespace HwMgr
                         latchInfo.AssemblyID = devIn.AssemblyId;
                         // if this is a header latch and we're building a virtual instrument and the 
                         // header is not yet set...
-                        if (isHeader && !devIn.HardwareBuilt
+                        if (isHeader && m_HardwareSimulated
                             && devIn is SerialDevice && !string.IsNullOrWhiteSpace((devIn as SerialDevice).VirtualHeader))
                         {
                             EepromHeader hdr = new EepromHeader(latchInfo);
@@ -2391,6 +2391,10 @@ namespace HwMgr
                                 {
                                     SerialDevice dev = new SerialDevice("slot" + serialAddress, bus, serialAddress, "");
                                     dev.SubAddress = i;
+                                    if (m_HardwareSimulated)
+                                    {
+                                        dev.SetVirtualInformation(simDeviceInfo);
+                                    }
                                     FindSerialDevices(dev, busElement, hardwareId, boardRev, lockObject);
                                     if (dev.HardwareBuilt || m_HardwareSimulated)
                                     {

@@ -144,9 +144,9 @@ namespace HwMgr.Addresses.Eeprom {
                 headerBuffer.Append(",");
                 headerBuffer.Append( hdr.name );
                 headerBuffer.Append(",");
-                headerBuffer.Append( System.Net.IPAddress.NetworkToHostOrder( (int) hdr.optionFlags ).ToString() );
+                headerBuffer.Append( ( (ushort)System.Net.IPAddress.NetworkToHostOrder( (short) hdr.optionFlags ) ).ToString() );
                 headerBuffer.Append(",");
-                headerBuffer.Append( System.Net.IPAddress.NetworkToHostOrder( (int) hdr.extra ).ToString() );				
+                headerBuffer.Append( ( (ushort)System.Net.IPAddress.NetworkToHostOrder( (short) hdr.extra ) ).ToString() );				
             } catch {
                 rtrn = false;			// assume serialization failure
             }

@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using HwMgr.Latches;
+using Xunit;
+
+namespace HwMgr.Tests
+{
+    /// <summary>
+    /// A device file with harmless mistakes: Build lists each one and builds everything else.
+    /// </summary>
+    public class BuildErrorTests
+    {
+        private static HardwareManager Build(string fileName)
+        {
+            HardwareManager manager = HardwareManager.Instance;
+            manager.Build(TestData.Path("Latches/" + fileName), new string[0], true, null, 0);
+            return manager;
+        }
+
+        [Fact]
+        public void ErrorListNamesEachHarmlessMistake()
+        {
+            HardwareManager manager = Build("Bad_File.xml");
+            Assert.Equal(new List<string>
+                         {
+                             "Bad pcimarkers specification for device BadCard",
+                             "Bad region specification for device BadCard",
+                             "Can't find address class NoSuchType",
+                             "Unable to parse setvalue entry (0x10) of latch HEXSET_0",
+                             "ERROR: FIELD Illegal latch width: 0",
+                         },
+                         manager.ErrorList);
+            Assert.Null(manager.GetLatch("LOST_0"));
+            Assert.Null(manager.GetLatch("FIELD_0"));
+            Assert.NotNull(manager.GetLatch("GOOD_0"));
+        }
+
+        [Fact]
+        public void SetvalueThatDoesNotParseDropsOnlyThatLatch()
+        {
+            HardwareManager manager = Build("Bad_File.xml");
+            Assert.Null(manager.GetLatch("HEXSET_0"));
+            Latch good = manager.GetLatch("GOOD_0");
+            good.Value = 0x10;
+            Assert.Equal(0x10UL, good.Value);
+        }
+
+        [Fact]
+        public void CompletePciMarkersAreReadAsHex()
+        {
+            HardwareManager manager = Build("Device_File.xml");
+            Assert.Equal(0xAu, manager.GetPciDevice("E1000-61001", "0").PciMarkerCount);
+            Assert.Equal(0x10u, manager.GetPciDevice("E1000-61001", "0").PciMarkerOffset);
+        }
+
+        [Fact]
+        public void AbortIOSetsTheAbortEventAndLatchesStillWorkInSimulation()
+        {
+            HardwareManager manager = Build("Device_File.xml");
+            Assert.True(manager.AbortIO());
+            Latch reg = manager.GetLatch("REG_0");
+            Assert.True(reg.Set(0x5u));
+            Assert.Equal(0x5UL, reg.Value);
+        }
+    }
+}
