@@ -385,7 +385,7 @@ namespace HwMgr.Devices
             : base(nameIn, assemblyIdIn)
         {
             m_Identifier = xmlDesc.Element("deviceid").Value;
-            m_LatchFiles = UsbDeviceDescription.ReadLatchFiles(xmlDesc, xmlPath, "FTDI USB Device - ", Name);
+            m_LatchFiles = ReadLatchFiles(xmlDesc, xmlPath, "FTDI USB Device - ");
             m_RevisionXml = xmlDesc.Element("revision");
 
             m_ControlBuffer = new WriteControlByteBuffer();
@@ -538,14 +538,7 @@ namespace HwMgr.Devices
 
         public override bool RemoveUsbDevice()
         {
-            HardwareBuilt = false;
-            m_IsConnected = false;
-            if (m_Handle != null)
-            {
-                m_Handle.Dispose();
-                return true;
-            }
-            return false;
+            return ReleaseConnection();
         }
 
         public override void MoveConnectionTo(UsbDevice targetDevice)
@@ -554,26 +547,12 @@ namespace HwMgr.Devices
             if (ftdiTarget == null)
                 throw new HardwareManagerException("FtdiUsbDevice.MoveConnectionTo(UsbDevice): Invalid target, expect derived FtdiUsbDevice");
 
-            // Ownership moves: only the target closes the channel.
-            if (m_IsConnected)
-            {
-                ftdiTarget.m_DeviceString = m_DeviceString;
-                m_DeviceString = null;
-
-                ftdiTarget.m_Handle = m_Handle;
-                m_Handle = null;
-
-                ftdiTarget.m_IsConnected = m_IsConnected;
-                m_IsConnected = false;
-
-                ftdiTarget.m_ExtensionString = m_ExtensionString;
-                m_ExtensionString = null;
-            }
+            MoveConnection(ftdiTarget);
         }
 
         public override bool CheckRevision(List<LatchBase> devLatches)
         {
-            return UsbDeviceDescription.CheckRevision(this, m_RevisionXml, devLatches);
+            return CheckRevision(m_RevisionXml, devLatches);
         }
         #endregion
 

@@ -86,7 +86,7 @@ namespace HwMgr.Devices
             : base(nameIn, assemblyIdIn)
         {
             m_Identifier = xmlDesc.Element("deviceid").Value;
-            m_LatchFiles = UsbDeviceDescription.ReadLatchFiles(xmlDesc, xmlPath, "HID USB Device - ", Name);
+            m_LatchFiles = ReadLatchFiles(xmlDesc, xmlPath, "HID USB Device - ");
             m_RevisionXml = xmlDesc.Element("revision");
         }
 
@@ -135,14 +135,7 @@ namespace HwMgr.Devices
 
         public override bool RemoveUsbDevice()
         {
-            HardwareBuilt = false;
-            m_IsConnected = false;
-            if (m_Handle != null)
-            {
-                m_Handle.Dispose();
-                return true;
-            }
-            return false;
+            return ReleaseConnection();
         }
 
         public override void MoveConnectionTo(UsbDevice targetDevice)
@@ -151,28 +144,16 @@ namespace HwMgr.Devices
             if (hidTarget == null)
                 throw new HardwareManagerException("HidUsbDevice.MoveConnectionTo(UsbDevice): Invalid target, expect derived HidUsbDevice");
 
-            // Ownership moves: only the target disposes the handle.
             if (m_IsConnected)
             {
-                hidTarget.m_DeviceString = m_DeviceString;
-                m_DeviceString = null;
-
-                hidTarget.m_Handle = m_Handle;
-                m_Handle = null;
-
                 hidTarget.m_OutputReportLength = m_OutputReportLength;
-
-                hidTarget.m_IsConnected = m_IsConnected;
-                m_IsConnected = false;
-
-                hidTarget.m_ExtensionString = m_ExtensionString;
-                m_ExtensionString = null;
             }
+            MoveConnection(hidTarget);
         }
 
         public override bool CheckRevision(List<LatchBase> devLatches)
         {
-            return UsbDeviceDescription.CheckRevision(this, m_RevisionXml, devLatches);
+            return CheckRevision(m_RevisionXml, devLatches);
         }
 
         /// <summary>

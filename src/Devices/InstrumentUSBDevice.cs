@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Xml.Linq;
 
 using HwMgr.Latches;
@@ -27,7 +26,7 @@ namespace HwMgr.Devices
             : base(nameIn, assemblyIdIn)
         {
             m_Identifier = xmlDesc.Element("deviceid").Value;
-            m_LatchFiles = UsbDeviceDescription.ReadLatchFiles(xmlDesc, xmlPath, "USB Instrument Device - ", Name);
+            m_LatchFiles = ReadLatchFiles(xmlDesc, xmlPath, "USB Instrument Device - ");
             m_RevisionXml = xmlDesc.Element("revision");
         }
 
@@ -73,22 +72,12 @@ namespace HwMgr.Devices
             if (instrumentTarget == null)
                 throw new HardwareManagerException("InstrumentUSBDevice.MoveConnectionTo(UsbDevice): Invalid target, expect derived InstrumentUSBDevice");
 
-            if (m_IsConnected)
-            {
-                instrumentTarget.m_DeviceString = m_DeviceString;
-                m_DeviceString = null;
-
-                instrumentTarget.m_IsConnected = m_IsConnected;
-                m_IsConnected = false;
-
-                instrumentTarget.m_ExtensionString = m_ExtensionString;
-                m_ExtensionString = null;
-            }
+            MoveConnection(instrumentTarget);
         }
 
         public override bool CheckRevision(List<LatchBase> devLatches)
         {
-            return UsbDeviceDescription.CheckRevision(this, m_RevisionXml, devLatches);
+            return CheckRevision(m_RevisionXml, devLatches);
         }
 
         /// <summary>
@@ -117,82 +106,6 @@ namespace HwMgr.Devices
                 return null;
 
             return String.Format("USB0::0x{0:X4}::0x{1:X4}::{2}::INSTR", vendorId, productId, devStr.ID);
-        }
-    }
-
-    /// <summary>
-    /// The parts of a usbdevice XML description that the FTDI, HID and VISA instrument devices
-    /// read alike: the latch files and the revision check.
-    /// </summary>
-    internal static class UsbDeviceDescription
-    {
-        /// <summary>
-        /// Latch file paths from the latchfile elements, each combined with xmlPath. Throws when
-        /// there is none, naming the device kind given by kindLabel.
-        /// </summary>
-        internal static string[] ReadLatchFiles(XElement xmlDesc, string xmlPath, string kindLabel, string deviceName)
-        {
-            var tmpPathList = new List<string>();
-            foreach (XElement e in xmlDesc.Elements("latchfile"))
-                tmpPathList.Add(Path.Combine(xmlPath, e.Value));
-
-            if (tmpPathList.Count < 1)
-                throw new Exception(kindLabel + "No Latch file defined: " + deviceName);
-
-            return tmpPathList.ToArray();
-        }
-
-        /// <summary>
-        /// True when the device has no revision element, or when the latch it names (plus the
-        /// device's extension string) holds a code within the hexadecimal min/max limits; only
-        /// the second case sets HardwareBuilt. Must follow ConnectToUsbDevice, which sets the
-        /// extension string.
-        /// </summary>
-        internal static bool CheckRevision(UsbDevice device, XElement revisionXml, List<LatchBase> devLatches)
-        {
-            if (revisionXml == null)
-            {
-                return true;
-            }
-
-            // Locate the identification latch
-            XElement latchXml = revisionXml.Element("latch");
-            if (latchXml == null)
-                throw new HardwareManagerException(device.GetType().Name + ".CheckRevision(): latch xml entry missing: " + revisionXml);
-
-            string latchName = latchXml.Value + device.ExtensionString;
-            HdwLatch latch = null;
-            foreach (LatchBase latchX in devLatches)
-            {
-                // The last latch with a matching name wins.
-                if (latchX.Name == latchName)
-                    latch = latchX as HdwLatch;
-            }
-            if (latch == null)
-            {
-                return false;
-            }
-
-            UInt16 code = 0;
-            latch.Get(ref code);
-
-            Boolean isValid = true;
-            if (revisionXml.Element("min") != null)
-            {
-                UInt16 min = Convert.ToUInt16(revisionXml.Element("min").Value, 16);
-                isValid &= (code >= min);
-            }
-            if (revisionXml.Element("max") != null)
-            {
-                UInt16 max = Convert.ToUInt16(revisionXml.Element("max").Value, 16);
-                isValid &= (code <= max);
-            }
-
-            if (isValid)
-            {
-                device.HardwareBuilt = true;
-            }
-            return isValid;
         }
     }
 }

@@ -27,10 +27,6 @@ namespace HwMgr.Devices
         private readonly string m_DevicePath;
         private uint m_Instance;
         private readonly SafeFileHandle m_DeviceId;
-        /// <summary>
-        /// PCI bus, device and function of the board, when it was found.
-        /// </summary>
-        private PciDeviceAddressHelper.PciDeviceAddressInfo m_Location;
         private HardwareDevice m_ExtensionInfo;
         private uint m_RegionOffset;
         private byte[] m_SimulatedRegion;
@@ -39,8 +35,8 @@ namespace HwMgr.Devices
         private readonly IntPtr m_OverlapPtr;
 
         /// <summary>
-        /// Opens the device file; HardwareFound tells whether the board answered. The board's PCI
-        /// location is looked up through the driver's symbolic link.
+        /// Opens the device file; HardwareFound tells whether the board answered. Nothing here
+        /// needs the board's PCI location, so addrHelper is not asked for it.
         /// </summary>
         public unsafe PciDevice(string nameIn, string driverIn, uint instanceIn, string assemblyIdIn, int revisionIn,
                                 PciDeviceAddressHelper addrHelper)
@@ -58,7 +54,6 @@ namespace HwMgr.Devices
                 // callbacks on the thread pool.
                 ThreadPool.BindHandle(m_DeviceId);
                 m_OverlapPtr = new IntPtr(new Overlapped().UnsafePack(TaskCompletionCallback, null));
-                m_Location = addrHelper.LookupBySymbolicLink(driverIn, instanceIn);
             }
         }
 

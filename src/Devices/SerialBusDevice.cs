@@ -42,13 +42,14 @@ namespace HwMgr.Devices
             }
             using (SpieDataBuffer<WordPack> header = new SpieDataBuffer<WordPack>(0))
             using (SerialAddressBufferMgr.IoCtrlStruct ioCtrl = new SerialAddressBufferMgr.IoCtrlStruct())
+            using (ManualResetEvent done = new ManualResetEvent(false))
             {
                 header.head.packetCount = 0;
                 header.head.packetSize = Marshal.SizeOf(typeof(WordPack));
                 header.head.useDTL = false;
                 header.head.useDSCKL = false;
                 header.head.baudRate = SerialAddress.BusBaudRate;
-                ioCtrl.Events.Add(new ManualResetEvent(false));
+                ioCtrl.Events.Add(done);
                 m_BufferManager.WriteWait(header, header.Size, ioCtrl);
             }
         }

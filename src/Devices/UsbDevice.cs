@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.InteropServices;
+using System.Xml.Linq;
 
 using HwMgr.Latches;
 
@@ -55,6 +57,120 @@ namespace HwMgr.Devices
         public SafeHandle GetHandle()
         {
             return m_Handle;
+        }
+
+        /// <summary>
+        /// Latch file paths from the latchfile elements of a usbdevice description, each combined
+        /// with xmlPath. Every USB device must name at least one, or this throws with kindLabel and
+        /// the device name.
+        /// </summary>
+        protected string[] ReadLatchFiles(XElement xmlDesc, string xmlPath, string kindLabel)
+        {
+            var tmpPathList = new List<string>();
+            foreach (XElement e in xmlDesc.Elements("latchfile"))
+                tmpPathList.Add(Path.Combine(xmlPath, e.Value));
+
+            if (tmpPathList.Count < 1)
+                throw new Exception(kindLabel + "No Latch file defined: " + this.Name);
+
+            return tmpPathList.ToArray();
+        }
+
+        /// <summary>
+        /// Checks the revision latch named by a revision element against its min and max limits.
+        /// A device with no revision element always passes.
+        /// </summary>
+        protected bool CheckRevision(XElement revisionXml, List<LatchBase> devLatches)
+        {
+            if (revisionXml == null)
+            {
+                return true;
+            }
+
+            // Locate the identification latch
+            XElement latchXml = revisionXml.Element("latch");
+            if (latchXml == null)
+                throw new HardwareManagerException(GetType().Name + ".CheckRevision(): latch xml entry missing: " + revisionXml);
+
+            // The latch name carries the per-assembly suffix, so the check must follow
+            // ConnectToUsbDevice.
+            string latchName = latchXml.Value + m_ExtensionString;
+            HdwLatch latch = null;
+            foreach (LatchBase latchX in devLatches)
+            {
+                // The last latch with a matching name wins; a match that is not an HdwLatch leaves
+                // latch null.
+                if (latchX.Name == latchName)
+                    latch = latchX as HdwLatch;
+            }
+            if (latch == null)
+            {
+                return false;
+            }
+
+            // Now check the minimum revision from the latch
+            UInt16 code = 0;
+            latch.Get(ref code);
+
+            Boolean isValid = true;
+            if (revisionXml.Element("min") != null)
+            {
+                // Limits are parsed as hexadecimal; for example min "0A" accepts codes of 10 and
+                // above.
+                UInt16 min = Convert.ToUInt16(revisionXml.Element("min").Value, 16);
+                isValid &= (code >= min);
+            }
+            if (revisionXml.Element("max") != null)
+            {
+                UInt16 max = Convert.ToUInt16(revisionXml.Element("max").Value, 16);
+                isValid &= (code <= max);
+            }
+
+            if (isValid)
+            {
+                // HardwareBuilt is only set on success; a failed check leaves it unchanged.
+                HardwareBuilt = true;
+            }
+            return isValid;
+        }
+
+        /// <summary>
+        /// Hands the open connection (device string, handle, extension string) to the target.
+        /// Ownership moves rather than being shared: only the target disposes the handle. Does
+        /// nothing while not connected.
+        /// </summary>
+        protected void MoveConnection(UsbDevice target)
+        {
+            if (m_IsConnected)
+            {
+                target.m_DeviceString = m_DeviceString;
+                m_DeviceString = null;
+
+                target.m_Handle = m_Handle;
+                m_Handle = null;
+
+                target.m_IsConnected = m_IsConnected;
+                m_IsConnected = false;
+
+                target.m_ExtensionString = m_ExtensionString;
+                m_ExtensionString = null;
+            }
+        }
+
+        /// <summary>
+        /// Marks the device unbuilt and disconnected and disposes its handle; false when no
+        /// handle was held.
+        /// </summary>
+        protected bool ReleaseConnection()
+        {
+            HardwareBuilt = false;
+            m_IsConnected = false;
+            if (m_Handle != null)
+            {
+                m_Handle.Dispose();
+                return true;
+            }
+            return false;
         }
 
         /// <summary>

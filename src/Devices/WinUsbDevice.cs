@@ -126,14 +126,7 @@ namespace HwMgr.Devices
 
       // Build latch file list from the XML
       //
-      var tmpPathList = new List<string>();
-      foreach (XElement e in xmlDesc.Elements("latchfile"))
-        tmpPathList.Add(Path.Combine(xmlPath, e.Value));
-      m_LatchFiles = tmpPathList.ToArray();
-
-      // Every WinUSB device must name at least one latch file or construction fails.
-      if (m_LatchFiles.Length < 1)
-        throw new Exception("WIN USB Device - No Latch file defined: " + this.Name);
+      m_LatchFiles = ReadLatchFiles(xmlDesc, xmlPath, "WIN USB Device - ");
 
       m_RevisionXml = xmlDesc.Element("revision");
 
@@ -300,16 +293,13 @@ namespace HwMgr.Devices
 
     public override bool RemoveUsbDevice()
     {
-      HardwareBuilt = false;
-      m_IsConnected = false;
-      if (m_Handle != null)
+      if (!ReleaseConnection())
       {
-        m_Handle.Dispose();
-        // The WinUSB interface handle is freed before the file handle it was initialised on.
-        m_Win32Handle.Dispose();
-        return true;
+        return false;
       }
-      return false;
+      // The WinUSB interface handle is freed before the file handle it was initialised on.
+      m_Win32Handle.Dispose();
+      return true;
     }
 
     /// <summary>
@@ -500,80 +490,17 @@ namespace HwMgr.Devices
       if (winUsbTarget == null)
         throw new HardwareManagerException("WinUsbDevice.MoveConnectionTo(UsbDevice): Invalid target, expect derived WinUsbDevice");
 
-      // Ownership moves rather than being shared: the source is cleared so only the target
-      // disposes the handles.
       if (m_IsConnected)
       {
-        // Transfer the open-device information
-        winUsbTarget.m_DeviceString = m_DeviceString;
-        m_DeviceString = null;
-
-        winUsbTarget.m_Handle = m_Handle;
-        m_Handle = null;
-
         winUsbTarget.m_Win32Handle = m_Win32Handle;
         m_Win32Handle = null;
-
-        winUsbTarget.m_IsConnected = m_IsConnected;
-        m_IsConnected = false;
-
-        winUsbTarget.m_ExtensionString = m_ExtensionString;
-        m_ExtensionString = null;
       }
+      MoveConnection(winUsbTarget);
     }
 
     public override bool CheckRevision(List<LatchBase> devLatches)
     {
-      // A device with no revision element always passes.
-      if (m_RevisionXml == null)
-      {
-        return true;
-      }
-
-      // Locate the identification latch
-      XElement latchXml = m_RevisionXml.Element("latch");
-      if (latchXml == null)
-        throw new HardwareManagerException("WinUsbDevice.CheckRevision(): latch xml entry missing: " + m_RevisionXml);
-
-      // The latch name carries the per-assembly suffix, so the check must follow
-      // ConnectToUsbDevice.
-      string latchName = latchXml.Value + m_ExtensionString;
-      HdwLatch latch = null;
-      foreach (LatchBase latchX in devLatches)
-      {
-        // The last latch with a matching name wins; a match that is not an HdwLatch leaves latch
-        // null.
-        if (latchX.Name == latchName)
-          latch = latchX as HdwLatch;
-      }
-      if (latch == null)
-      {
-        return false;
-      }
-
-      // Now check the minimum revision from the latch
-      UInt16 code = 0;
-      latch.Get(ref code);
-
-      Boolean isValid = true;
-      if (m_RevisionXml.Element("min") != null)
-      {
-        // Limits are parsed as hexadecimal; for example min "0A" accepts codes of 10 and above.
-        UInt16 min = Convert.ToUInt16(m_RevisionXml.Element("min").Value, 16);
-        isValid &= (code >= min);
-      }
-      if (m_RevisionXml.Element("max") != null)
-      {
-        UInt16 max = Convert.ToUInt16(m_RevisionXml.Element("max").Value, 16);
-        isValid &= (code <= max);
-      }
-
-      if (isValid)
-      {
-        // HardwareBuilt is only set on success; a failed check leaves it unchanged.
-        HardwareBuilt = true;
-      }
-      return isValid;
+      return CheckRevision(m_RevisionXml, devLatches);
     }
 
   }
