@@ -2247,8 +2247,8 @@ namespace HwMgr
                                                                           latchElement,
                                                                           out isHeader);
                         latchInfo.AssemblyID = devIn.AssemblyId;
-                        // if this is a header latch and we're building a virtual instrument and the 
-                        // header is not yet set...
+                        // if this is a header latch and we're building a virtual instrument whose
+                        // topology gives this board a header, write that header...
                         if (isHeader && m_HardwareSimulated
                             && devIn is SerialDevice && !string.IsNullOrWhiteSpace((devIn as SerialDevice).VirtualHeader))
                         {

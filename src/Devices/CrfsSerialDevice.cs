@@ -19,7 +19,8 @@ namespace HwMgr.Devices
         }
 
         /// <summary>
-        /// In simulation there is no register to read, so value keeps what it was handed.
+        /// In simulation value gets what was written at the address; before any write it keeps
+        /// what it was handed.
         /// </summary>
         public void readRegister(uint ilbAddress, ref byte value)
         {
@@ -27,16 +28,25 @@ namespace HwMgr.Devices
             {
                 value = m_Bridge.MemReadByte((int)ilbAddress);
             }
+            else if (m_SimulatedValues.ContainsKey(ilbAddress))
+            {
+                value = (byte)m_SimulatedValues[ilbAddress];
+            }
         }
 
         /// <summary>
-        /// In simulation there is no register to read, so value keeps what it was handed.
+        /// In simulation value gets what was written at the address; before any write it keeps
+        /// what it was handed.
         /// </summary>
         public void readRegister(uint ilbAddress, ref ushort value)
         {
             if (!Simulated)
             {
                 value = (ushort)m_Bridge.MemReadShort((int)ilbAddress);
+            }
+            else if (m_SimulatedValues.ContainsKey(ilbAddress))
+            {
+                value = (ushort)m_SimulatedValues[ilbAddress];
             }
         }
 

@@ -7,7 +7,7 @@ namespace HwMgr.Devices
     /// <summary>
     /// An instrument reached through VISA under its device name. It is asked for its identity
     /// ("*IDN?") when built; in simulation, or where VISA is missing, there is no instrument to
-    /// ask and Model and Serial stay empty.
+    /// ask and Model and Serial stay empty. An instrument that answers counts as built.
     /// </summary>
     public class IviDevice : HardwareDevice
     {
@@ -40,6 +40,7 @@ namespace HwMgr.Devices
             {
                 string identity = QueryIdentity(nameIn);
                 HardwareFound = identity != null;
+                HardwareBuilt = HardwareFound;
                 if (HardwareFound)
                 {
                     // The answer is "maker,model,serial,firmware".

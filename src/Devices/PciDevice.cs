@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -10,8 +11,9 @@ namespace HwMgr.Devices
     /// <summary>
     /// A PCI board opened through its driver as the device file driver name + instance. Memory
     /// accesses go to the mapped region through the driver's register read and write controls;
-    /// in simulation the region is RAM. The optional extension device (a non-transparent bridge or
-    /// a CRFS serial bridge) is built from the description's extension element.
+    /// in simulation the region is RAM, and a card without a region keeps its values by offset.
+    /// The optional extension device (a non-transparent bridge or a CRFS serial bridge) is built
+    /// from the description's extension element.
     /// </summary>
     public class PciDevice : HardwareDevice
     {
@@ -30,6 +32,7 @@ namespace HwMgr.Devices
         private HardwareDevice m_ExtensionInfo;
         private uint m_RegionOffset;
         private byte[] m_SimulatedRegion;
+        private readonly Dictionary<int, ulong> m_SimulatedValues = new Dictionary<int, ulong>();
         private readonly object m_IoLock = new object();
         private readonly ManualResetEvent m_CompleteEvent = new ManualResetEvent(false);
         private readonly IntPtr m_OverlapPtr;
@@ -304,6 +307,13 @@ namespace HwMgr.Devices
         private ulong ReadMemory(int offset, int size)
         {
             byte[] value = new byte[sizeof(ulong)];
+            if (Simulated && m_SimulatedRegion == null)
+            {
+                // The last value written at the offset, 0 before any write.
+                ulong kept;
+                m_SimulatedValues.TryGetValue(offset, out kept);
+                return kept;
+            }
             if (Simulated)
             {
                 Buffer.BlockCopy(m_SimulatedRegion, offset, value, 0, size);
@@ -320,7 +330,11 @@ namespace HwMgr.Devices
         /// </summary>
         private void WriteMemory(int offset, ulong value, int size)
         {
-            if (Simulated)
+            if (Simulated && m_SimulatedRegion == null)
+            {
+                m_SimulatedValues[offset] = value;
+            }
+            else if (Simulated)
             {
                 Buffer.BlockCopy(BitConverter.GetBytes(value), 0, m_SimulatedRegion, offset, size);
             }

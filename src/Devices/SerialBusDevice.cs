@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-using System.Threading;
 using HwMgr.Addresses;
 using HwMgr.Addresses.Serial;
 
@@ -30,28 +28,11 @@ namespace HwMgr.Devices
         }
 
         /// <summary>
-        /// Sets the bus speed that new serial addresses take. On a board, a transfer with no
-        /// packets carries the new speed to the bus.
+        /// Sets the bus speed; every transfer header carries it to the bus.
         /// </summary>
         public void SetBaudRate(uint baudRate)
         {
             SerialAddress.BusBaudRate = baudRate;
-            if (Simulated || !HardwareFound)
-            {
-                return;
-            }
-            using (SpieDataBuffer<WordPack> header = new SpieDataBuffer<WordPack>(0))
-            using (SerialAddressBufferMgr.IoCtrlStruct ioCtrl = new SerialAddressBufferMgr.IoCtrlStruct())
-            using (ManualResetEvent done = new ManualResetEvent(false))
-            {
-                header.head.packetCount = 0;
-                header.head.packetSize = Marshal.SizeOf(typeof(WordPack));
-                header.head.useDTL = false;
-                header.head.useDSCKL = false;
-                header.head.baudRate = SerialAddress.BusBaudRate;
-                ioCtrl.Events.Add(done);
-                m_BufferManager.WriteWait(header, header.Size, ioCtrl);
-            }
         }
     }
 }

@@ -68,7 +68,7 @@ namespace HwMgr.Latches
             String lName = m_ShadowLatchName + m_Addr[0].ExtensionString;
             LatchBase tLtch;
 
-            tLtch = HardwareManager.Instance.GetLatch(lName);
+            tLtch = HardwareManager.Instance.GetEepromLatch(lName);
             this.m_ShadowedLatch = tLtch as EepromLatch;
          }
          // A failed lookup leaves the field null, so binding is tried again on the next call.

@@ -53,10 +53,10 @@ namespace HwMgr.Tests
         {
             HardwareManager manager = Build();
             Assert.IsType<CrfsSerialDevice>(manager.GetPciDeviceExtension("E1000-60003", "0"));
-            Latch gain = manager.GetLatch("ILB_GAIN_0");
-            Assert.True(gain.Set((byte)0x5A));
+            Assert.True(manager.GetLatch("ILB_GAIN_0").Set((byte)0x5A));
+            // A second address at the same ILB address reads the register, not its own shadow.
             byte value = 0;
-            Assert.True(gain.Get(ref value));
+            Assert.True(manager.GetLatch("ILB_GAIN_READ_0").Get(ref value));
             Assert.Equal(0x5A, value);
         }
     }

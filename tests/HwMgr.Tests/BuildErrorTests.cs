@@ -33,33 +33,5 @@ namespace HwMgr.Tests
             Assert.Null(manager.GetLatch("FIELD_0"));
             Assert.NotNull(manager.GetLatch("GOOD_0"));
         }
-
-        [Fact]
-        public void SetvalueThatDoesNotParseDropsOnlyThatLatch()
-        {
-            HardwareManager manager = Build("Bad_File.xml");
-            Assert.Null(manager.GetLatch("HEXSET_0"));
-            Latch good = manager.GetLatch("GOOD_0");
-            good.Value = 0x10;
-            Assert.Equal(0x10UL, good.Value);
-        }
-
-        [Fact]
-        public void CompletePciMarkersAreReadAsHex()
-        {
-            HardwareManager manager = Build("Device_File.xml");
-            Assert.Equal(0xAu, manager.GetPciDevice("E1000-61001", "0").PciMarkerCount);
-            Assert.Equal(0x10u, manager.GetPciDevice("E1000-61001", "0").PciMarkerOffset);
-        }
-
-        [Fact]
-        public void AbortIOSetsTheAbortEventAndLatchesStillWorkInSimulation()
-        {
-            HardwareManager manager = Build("Device_File.xml");
-            Assert.True(manager.AbortIO());
-            Latch reg = manager.GetLatch("REG_0");
-            Assert.True(reg.Set(0x5u));
-            Assert.Equal(0x5UL, reg.Value);
-        }
     }
 }

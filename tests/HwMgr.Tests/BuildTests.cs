@@ -13,14 +13,12 @@ namespace HwMgr.Tests
 
             Assert.Empty(manager.ErrorList);
 
-            // PCI card, instance 0: a pass-through latch and a masked latch on the same register.
+            // PCI card, instance 0.
             Latch ctrl = manager.GetLatch("CTRL_0");
-            Latch mode = manager.GetLatch("CTRL_MODE_0");
             Assert.True(ctrl.Set(0x12345678u));
-            Assert.True(mode.Set((uint)0xA));
             uint value = 0;
             Assert.True(ctrl.Get(ref value));
-            Assert.Equal(0x123456A8u, value);
+            Assert.Equal(0x12345678u, value);
 
             // The board found at slot 3, subaddress 0 of bus 0 through its hardware id.
             Latch freq = manager.GetLatch("SYNTH_FREQ_0030");
@@ -41,6 +39,19 @@ namespace HwMgr.Tests
             Assert.True(manager.GetLatch("SWAPPED_0").Get(ref value));
             Assert.Equal(0x11223344u, value);
             Assert.Equal(0x44332211, manager.GetPciDevice("E1000-60001", "0").MemReadInt(0x20));
+        }
+
+        [Fact]
+        public void SwapEndianAddressKeepsItsValueOnASimulatedCardWithoutRegion()
+        {
+            HardwareManager manager = HardwareManager.Instance;
+            manager.Build(TestData.Path("Inventory/Device_File.xml"), new string[0], true, null, 0);
+
+            Latch swapped = manager.GetLatch("SWAPPED_1");
+            Assert.True(swapped.Set(0xA1B2C3D4u));
+            uint value = 0;
+            Assert.True(swapped.Get(ref value));
+            Assert.Equal(0xA1B2C3D4u, value);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using HwMgr.Devices;
 using HwMgr.Latches;
@@ -10,7 +9,8 @@ namespace HwMgr.Tests
 {
     /// <summary>
     /// EEPROM bytes and board headers of the example's device file: a synthesizer found on the
-    /// serial bus through its hardware id word and a filter board found through its EEPROM header.
+    /// serial bus through its hardware id word and a filter board found through its EEPROM header;
+    /// and Eeprom/Device_File.xml: a board with a shadowed EEPROM latch, and an IVI instrument.
     /// </summary>
     public class EepromTests
     {
@@ -18,14 +18,12 @@ namespace HwMgr.Tests
         private const string TopologyHeader = "20,1,E2000-60020,US00001234,A0001,A,Filter,0,0";
 
         /// <summary>
-        /// Builds the example's device file, found from the test output directory.
+        /// Builds the example's device file, which the test project copies to Data/Example.
         /// </summary>
-        private static HardwareManager Build()
+        private static HardwareManager Build(string fileName = "Example/Device_File.xml")
         {
-            string path = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-                                       "examples", "HwMgrExample", "Devices", "Device_File.xml");
             HardwareManager manager = HardwareManager.Instance;
-            manager.Build(path, new string[0], true, null, 0);
+            manager.Build(TestData.Path(fileName), new string[0], true, null, 0);
             return manager;
         }
 
@@ -49,14 +47,10 @@ namespace HwMgr.Tests
         }
 
         [Fact]
-        public void BoardHeaderIsWrittenAndReadByLatchNameAndBySlot()
+        public void BoardHeaderIsWrittenAndReadBySlot()
         {
             HardwareManager manager = Build();
             string header;
-            Assert.True(manager.EeHeaderWrite("EEHEAD_0050", FilterHeader));
-            Assert.True(manager.EeHeaderRead("EEHEAD_0050", out header));
-            Assert.Equal(FilterHeader, header);
-
             string revised = "20,2,E2000-60020,US00005678,A0002,C,Filter,0,1";
             Assert.True(manager.EeHeaderWrite(5, 0, revised));
             Assert.True(manager.EeHeaderRead(5, 0, out header));
@@ -86,6 +80,38 @@ namespace HwMgr.Tests
             Assert.Equal(new[] { "EEHEAD_0050 E2000-60020 0.5.0 0020.01", " E2000-60010 0.3.0 0012.03" },
                          manager.GetLocalBusAssemblies().Select(h => String.Format("{0} {1} {2}.{3}.{4} {5}",
                              h.LatchName, h.AssemblyName, h.Bus, h.Slot, h.SubAddress, h.HardwareIdString)));
+        }
+
+        [Fact]
+        public void HeaderChangedBehindItsChecksumIsRefused()
+        {
+            HardwareManager manager = Build();
+            Assert.True(manager.EeHeaderWrite("EEHEAD_0050", FilterHeader));
+
+            // One byte of the serial number changes; the stored checksum does not.
+            Assert.True(manager.GetEepromLatch("EEHEAD_0050").Set(1, new byte[] { (byte)'X' }, 14));
+            string header;
+            Assert.False(manager.EeHeaderRead("EEHEAD_0050", out header));
+            Assert.Equal(string.Empty, header);
+        }
+
+        [Fact]
+        public void IviInstrumentIsListedAfterTheBoardHeaders()
+        {
+            List<ManagedEepromHeader> headers = Build("Eeprom/Device_File.xml").GetEepromHeaders();
+            Assert.Equal(new[] { "EEHEAD_0061 E4000-60020", " E4000-60030" },
+                         headers.Select(h => h.LatchName + " " + h.AssemblyName));
+        }
+
+        [Fact]
+        public void ShadowEepromLatchCopiesItsWritesToItsShadow()
+        {
+            HardwareManager manager = Build("Eeprom/Device_File.xml");
+            byte[] data = { 0xC0, 0xFF, 0xEE };
+            Assert.True(manager.GetEepromLatch("AMP_LIVE_0061").Set(data.Length, data, 0));
+            byte[] copy = new byte[data.Length];
+            Assert.True(manager.GetEepromLatch("AMP_COPY_0061").Get(copy.Length, copy, 0));
+            Assert.Equal(data, copy);
         }
 
         [Fact]

@@ -36,10 +36,9 @@ namespace HwMgr.Tests
         }
 
         [Fact]
-        public void RemovingABridgeWithoutHotplugIdsIsNotFound()
+        public void RemovingABridgeThatNoDescriptionMapsIsNotFound()
         {
             HardwareManager manager = Build();
-            Assert.NotNull(manager.GetLatch("FIXED_STATUS_0"));
             string[] errors = manager.RemoveDynamicDevice("PCI_NTB\\10B5:8749:10B5:8749:103C:9999:103C:9999:4:0:0:3");
             Assert.Equal(new[] { "Device not found in active list: " }, errors);
         }

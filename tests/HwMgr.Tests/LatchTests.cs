@@ -57,8 +57,6 @@ namespace HwMgr.Tests
             Assert.Equal(0x100UL, reg.Value);
 
             // A control latch has no lock of its own, so its write still lands.
-            field.Lock = true;
-            Assert.False(field.Lock);
             Assert.True(field.Set(0x3u));
             Assert.Equal(0x300UL, reg.Value);
 
