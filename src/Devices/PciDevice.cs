@@ -306,7 +306,6 @@ namespace HwMgr.Devices
         /// </summary>
         private ulong ReadMemory(int offset, int size)
         {
-            byte[] value = new byte[sizeof(ulong)];
             if (Simulated && m_SimulatedRegion == null)
             {
                 // The last value written at the offset, 0 before any write.
@@ -314,6 +313,7 @@ namespace HwMgr.Devices
                 m_SimulatedValues.TryGetValue(offset, out kept);
                 return kept;
             }
+            byte[] value = new byte[sizeof(ulong)];
             if (Simulated)
             {
                 Buffer.BlockCopy(m_SimulatedRegion, offset, value, 0, size);
