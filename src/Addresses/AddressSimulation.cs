@@ -42,7 +42,7 @@ namespace HwMgr.Addresses
     ///  saved when an address is created as a shadow address.  This attribute specificies the property ot be set, and the value.  This value may
     ///  be used to give the value a register should power on with (for example, powering a radio on during an initialization)
     /// </remarks>
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = true)]
     class SimulationPropertySet : Attribute
     {
         /// <summary>
