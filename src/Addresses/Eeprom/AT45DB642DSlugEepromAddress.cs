@@ -345,7 +345,7 @@ namespace HwMgr.Addresses.Eeprom
                         buffer.data[counter].dataVal = 0;
                     }
                     // add one for final byte
-                    counter++;
+                    counter = (Int32)headOfst + totalNumberOfPasses - 1;
                     buffer.data[counter].cmdVal = (ushort)( ( 32 << 8 ) | 0x1B );  // 32 bits  := 4 bytes
                     buffer.data[counter].dataVal = 0;
 
