@@ -477,7 +477,7 @@ namespace HwMgr.Addresses.Eeprom
                 //// In this clause the LSb is also clocked from the original lastByte, so we need to 'decrement' the index here.            
                 if (0 == remainder)
                 {
-                    m_IoBuffer.data[m_IoBufferIndex].dataVal = tdiBites[--index];
+                    m_IoBuffer.data[m_IoBufferIndex].dataVal = tdiBites[(0 < bitCount) ? --index : index];
                     bitCounter++;
                 }
                 else  // This is the last walk past
