@@ -211,15 +211,15 @@ namespace HwMgr.Addresses.Eeprom
                     compactHeader =
                         (CompactHeader)Marshal.PtrToStructure(readPin.Ptr, typeof(CompactHeader));
                 }
-                // A failed or short read fills the target with 0xFF, the erased-memory pattern.
-                if ((ftStatus == (UInt32)FtdiUsbDevice.FTCKERROR.FT_OK) && (Marshal.SizeOf(typeof(CompactHeader)) == bytesRead))
+                // A failed or short read, or an id unknown to the table, fills the target with
+                // 0xFF, the erased-memory pattern.
+                if ((ftStatus == (UInt32)FtdiUsbDevice.FTCKERROR.FT_OK) && (Marshal.SizeOf(typeof(CompactHeader)) == bytesRead) &&
+                    m_InfoTable.Contains((UInt16)IPAddress.NetworkToHostOrder((Int16)compactHeader.hardware_Id)))
                 {
 
                     EepromHeader.EeHeader fullHeader = new EepromHeader.EeHeader();
                     Compact2Header(compactHeader, ref fullHeader);
 
-                    // Compact2Header throws if the stored id has no table entry, because the
-                    // lookup returns null.
                     Buffer.BlockCopy(fullHeader.ByteBuffer, 0, trgtPtr, 0, byteCount);
                 }
                 else
