@@ -130,14 +130,14 @@ namespace HwMgr.Addresses.Eeprom {
 			if ((startOffset % 4) != 0)	// Read first 4 if not on a 4 byte boundary, need to override
 										// the first write.
 				{
-				read(4, xmtPg0Hdr, startOffset & ~0xFF);
+				read(4, xmtPg0Hdr, startOffset & ~0x3);
 				}
 			// An unaligned end also shares its last word with bytes to keep, so that word is read
 			// as well.
 			if (((startOffset + byteCount) % 4) != 0)	// Read first 4 if not on a 4 byte boundary, need to override
 														// the last write.
 				{
-				read(4, xmtPg1Hdr, (startOffset + byteCount + 3) & ~0xFF);
+				read(4, xmtPg1Hdr, (startOffset + byteCount) & ~0x3);
 				}
 
 			int WordCount = 0;
@@ -218,12 +218,20 @@ namespace HwMgr.Addresses.Eeprom {
 					WordCount = 0;
 					}
 				// Test for writing low order data existing in last quadword
-				else if ((i == byteCount - 1) && ((bufOfst % 4) != 0))
+				else if (i == byteCount - 1)
 					{
 					for (uint j = 0; j < 4 - WordCount; j++)
 						{
 						m_WriteDataBuffer.Buffer[WordCount + j] = xmtPg1Hdr[WordCount + j];
 						}
+					m_ControlBuffer.Buffer[0] = mc_WriteOpcode;
+					m_ControlBuffer.Buffer[1] = (byte)(GetDeviceAddress() + mc_EepromDataOffset);
+
+					if ((retVal = CommonWrite(m_ControlBuffer, 2, 16, m_WriteDataBuffer, 4, 32)) != 0)
+						{
+						throw new Exception("FtdiUsbToXilinxSpiAT45DB642DEepromAddress::write: " + ErrorString(retVal));
+						}
+					WordCount = 0;
 					}
 
 				// Commit data to FLASH memory
