@@ -249,7 +249,7 @@ namespace HwMgr.Addresses.Eeprom
                     // Retry only while no failure has yet come after the timeout.
                     if (!firstFailCheck)
                         tryAgain = true;
-                    if (!PollTimeoutTimer.DelayDone ())
+                    if (PollTimeoutTimer.DelayDone ())
                         firstFailCheck = true;
                 }
             } while (tryAgain);
