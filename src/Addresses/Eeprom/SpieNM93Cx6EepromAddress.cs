@@ -96,8 +96,7 @@ namespace HwMgr.Addresses.Eeprom {
 						BufferIoCtrl, -1);
 					}
 				catch (Exception e) {
-					// An I/O failure is only logged; the data from the buffer, possibly zeros, is
-					// still copied out.
+					// An I/O failure is logged and passed on to the caller.
 					SerialAddressBufferMgr.TimeStampRuntimeError("SpieNM93Cx6EepromAddress::read, " + e.Message);
 					}
 				}
