@@ -139,7 +139,18 @@ namespace HwMgr.Addresses.Eeprom
 
                     m_UsbDevice.Send(command.ToString(), command.Length, m_WritePipe, m_AbortHandle);
                 }
-                m_UsbDevice.Receive(bufferSeg, 64, out bytesRead, m_ReadPipe, m_AbortHandle);
+                if (!SupportsBatching && bufferSeg.Count < 64)
+                {
+                    // A single read returns up to 64 bytes; keep only what fits the remaining segment.
+                    byte[] tmpBuffer = new byte[64];
+                    m_UsbDevice.Receive(new ArraySegment<byte>(tmpBuffer, 0, 64), 64, out bytesRead, m_ReadPipe, m_AbortHandle);
+                    bytesRead = Math.Min(bytesRead, bufferSeg.Count);
+                    System.Buffer.BlockCopy(tmpBuffer, 0, buffer, bufferSeg.Offset, bytesRead);
+                }
+                else
+                {
+                    m_UsbDevice.Receive(bufferSeg, 64, out bytesRead, m_ReadPipe, m_AbortHandle);
+                }
                 // The loop runs until byteCount bytes have arrived; a zero-byte reply makes no
                 // progress.
                 remainingBytes -= bytesRead;
