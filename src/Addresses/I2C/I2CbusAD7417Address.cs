@@ -164,7 +164,7 @@ namespace HwMgr.Addresses.I2C
             vread(out voltTemp);
             // Drops the 6 low bits of the 10-bit reading, then quarter-degree steps give degrees
             // C; for example 0x1900 >> 6 = 100, so 25.0. The float bits are returned as a uint.
-            floatOverLay.FloatField = ((voltTemp >> TempBitShift) / 4.0F);
+            floatOverLay.FloatField = (((short)voltTemp >> TempBitShift) / 4.0F);
             rtrn = floatOverLay.UInt32Field;
         }
 
