@@ -100,9 +100,9 @@ namespace HwMgr.Addresses.Pci
                 }
                 else 
                 {
-                    // The offset and startPos are added without scaling startPos by the element
-                    // size, unlike the byte offsets PciRegionAddress uses.
-                    m_PciDevice.MemWriteIntArray(value_array, (Int32)((UInt64)m_Offset.Value + (UInt32)startPos), count);
+                    // startPos is scaled by the element size and added to the offset, like the
+                    // byte offsets PciRegionAddress uses.
+                    m_PciDevice.MemWriteIntArray(value_array, (Int32)((UInt64)m_Offset.Value + (UInt32)(startPos * sizeof(UInt32))), count);
                 }
             }
         }
