@@ -30,7 +30,7 @@ namespace HwMgr.Addresses.Serial.Aif255
         /// </summary>
         protected override void ConfigureTransport()
         {
-            m_Transport = new ILBAIFPacketRegisterAddress(this.m_SerialDevice, this.m_AbortEvent, 2, 1);
+            m_Transport = new ILBAIFPacketRegisterAddress(this.m_SerialDevice, this.m_AbortEvent, Spartan6ADF4350DataSize, 1);
 
             this.CommonTransportSetup();
 
