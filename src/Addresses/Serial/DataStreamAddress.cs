@@ -25,13 +25,13 @@ namespace HwMgr.Addresses.Serial
         { }
 
         /// <summary>
-        /// This constructor sets the byte and element counts but not m_ElementSize. Init recomputes
-        /// m_Bytes from m_ElementSize, so the ElementSize property must be set before Init, or the
-        /// byte size becomes zero.
+        /// This constructor sets the element size, byte and element counts. Init recomputes
+        /// m_Bytes from m_ElementSize and m_Elements.
         /// </summary>
         protected DataStreamAddress(HardwareDevice devIn, EventWaitHandle abortHandle, int elementSize, int numElements)
             : base(devIn, abortHandle)
         {
+            m_ElementSize = elementSize;
             m_Bytes = elementSize * numElements;
             m_Elements = numElements;
         }
@@ -257,7 +257,7 @@ namespace HwMgr.Addresses.Serial
             }
             else
             {
-                Array.Clear(buffer, 0, count);
+                Array.Clear(buffer, 0, count / Marshal.SizeOf(typeof(DataType)));
             }
         }
 
