@@ -169,8 +169,8 @@ namespace HwMgr.Addresses.Serial
                 }
             }
 
-            // Word 4 holds the data only when exactly one pause packet was sent.
-            rtrn = IoBufr[4];  //Last packet contains the data
+            // The data word follows the header, the channel packet and any pause packets.
+            rtrn = IoBufr[3 + m_pauseHiByte + (m_pauseLoByte != 0 ? 1 : 0)];  //Last packet contains the data
 
             // The reply is masked with ILB_MAX_PAUSE_COUNT to keep only the data bits.
             rtrn &= ILB_MAX_PAUSE_COUNT;
