@@ -137,10 +137,10 @@ namespace HwMgr.Addresses.Serial
             using (SpieDataBuffer<LongPack> pdata = new SpieDataBuffer<LongPack>(3))
             {
                 this.SetupAddressAndDirection<LongPack>(pdata, (MS16)m_PacketWidth, true, false);
-                // Readable access sends the cached shadow. Otherwise the data field is zeroed in
-                // m_PacketShadow itself, which also changes what later writes send.
+                // Readable access sends the cached packet shadow. Otherwise the data field is zeroed
+                // in m_PacketShadow itself, which also changes what later writes send.
                 if (Access == AccessType.ReadOnly || Access == AccessType.WriteRead) // return current value
-                    rtrn = (uint)(Shadow.u32);
+                    rtrn = m_PacketShadow;
                 else
                 {
                     rtrn = 0;
