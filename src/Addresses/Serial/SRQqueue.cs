@@ -91,8 +91,14 @@ namespace HwMgr.Addresses.Serial
                 case (int)HMDefinitions.IOControlFunc.WaitOnIntplus:
 				{
 					// Blocks with no timeout while SetOnInt with null data has the interrupt
-					// disabled.
-					WaitHandle.WaitAny( new WaitHandle[]{ m_DisableEvent } );
+					// disabled, unless an abort is signalled. An earlier abort is cleared first, as
+					// queueOnInterrupt does.
+					m_AbortWaitEvent.Reset( );
+					if( 1 == WaitHandle.WaitAny( new WaitHandle[]{ m_DisableEvent, m_AbortWaitEvent } ) )
+					{
+						err = AbortReturn;
+						break;
+					}
 					err = queueOnInterrupt( function, data );
 					break;
 				}
@@ -119,7 +125,7 @@ namespace HwMgr.Addresses.Serial
                 case (int)HMDefinitions.IOControlFunc.AbortOnIntPluts:
 				{
 					// Signals the abort event in m_IoCtrl, which ends a pending queueOnInterrupt
-					// wait.
+					// wait or a wait for the interrupt to be enabled.
 					if( m_AbortWaitEvent.Set( ) )
 					{
 						err = 0;
