@@ -105,6 +105,7 @@ namespace HwMgr.Addresses.Serial {
       m_DelayInitNeeded = false;
 
       m_SetupLatches = new List<HwMgr.Latches.ControlLatch>();
+      m_SetupValues.Clear();
       // SetupList must be set before the first access, or this loop throws on a null reference.
       foreach(var nameValue in SetupList.List){
         // Add extensions here because we should
@@ -117,6 +118,7 @@ namespace HwMgr.Addresses.Serial {
         m_SetupValues.Add(nameValue.Value);
       }
       m_AccessLatches = new List<HwMgr.Latches.ControlLatch>();
+      m_AccessValues.Clear();
       foreach(var nameValue in AccesssList.List){
         m_AccessLatches.Add(
           HardwareManager.Instance.GetLatch(nameValue.Key + m_SerialDevice.ExtensionString)
@@ -124,6 +126,7 @@ namespace HwMgr.Addresses.Serial {
         m_AccessValues.Add(nameValue.Value);
       }
       m_StrobeLatches = new List<HwMgr.Latches.ControlLatch>();
+      m_StrobeValues.Clear();
       foreach(var nameValue in StrobeList.List){
         m_StrobeLatches.Add(
           HardwareManager.Instance.GetLatch(nameValue.Key + m_SerialDevice.ExtensionString)
@@ -131,6 +134,7 @@ namespace HwMgr.Addresses.Serial {
         m_StrobeValues.Add(nameValue.Value);
       }
       m_CleanupLatches = new List<HwMgr.Latches.ControlLatch>();
+      m_CleanupValues.Clear();
       foreach(var nameValue in CleanupList.List){
         m_CleanupLatches.Add(
           HardwareManager.Instance.GetLatch(nameValue.Key + m_SerialDevice.ExtensionString)
@@ -142,14 +146,19 @@ namespace HwMgr.Addresses.Serial {
       // We can use their result here, and then add one for ourselves.
       // Note that we do *NOT* have to do anything here.  
       // Our attempts to update the latches will be redirected.
+      uint latchWidth;
       m_XmitCount += GetLatchInfo(m_SetupLatches.ToArray(), m_SetupValues.ToArray(),
-                                  m_PauseCount, out m_XmitWidth);
+                                  m_PauseCount, out latchWidth);
+      m_XmitWidth = Math.Max(m_XmitWidth, latchWidth);
       m_XmitCount += GetLatchInfo(m_AccessLatches.ToArray(), m_AccessValues.ToArray(),
-                                  m_PauseCount, out m_XmitWidth);
+                                  m_PauseCount, out latchWidth);
+      m_XmitWidth = Math.Max(m_XmitWidth, latchWidth);
       m_XmitCount += GetLatchInfo(m_StrobeLatches.ToArray(), m_StrobeValues.ToArray(),
-                                  m_PauseCount, out m_XmitWidth);
+                                  m_PauseCount, out latchWidth);
+      m_XmitWidth = Math.Max(m_XmitWidth, latchWidth);
       m_XmitCount += GetLatchInfo(m_CleanupLatches.ToArray(), m_CleanupValues.ToArray(),
-                                  m_PauseCount, out m_XmitWidth);
+                                  m_PauseCount, out latchWidth);
+      m_XmitWidth = Math.Max(m_XmitWidth, latchWidth);
 
       // Patch up to include pause value data.
       if (0 != m_PauseCount) {
@@ -652,11 +661,17 @@ namespace HwMgr.Addresses.Serial {
     // Get description data points.
     private int vinfoValue<Type>(Type value, int pause, out uint width) where Type : struct {
       // Total
-      return base.vinfo(value, pause, out width)
-        + GetLatchInfo(m_SetupLatches.ToArray(), m_SetupValues.ToArray(), pause, out width)
-        + GetLatchInfo(m_AccessLatches.ToArray(), m_AccessValues.ToArray(), pause, out width)
-        + GetLatchInfo(m_StrobeLatches.ToArray(), m_StrobeValues.ToArray(), pause, out width)
-        + GetLatchInfo(m_CleanupLatches.ToArray(), m_CleanupValues.ToArray(), pause, out width);
+      uint partWidth;
+      int total = base.vinfo(value, pause, out width);
+      total += GetLatchInfo(m_SetupLatches.ToArray(), m_SetupValues.ToArray(), pause, out partWidth);
+      width = Math.Max(width, partWidth);
+      total += GetLatchInfo(m_AccessLatches.ToArray(), m_AccessValues.ToArray(), pause, out partWidth);
+      width = Math.Max(width, partWidth);
+      total += GetLatchInfo(m_StrobeLatches.ToArray(), m_StrobeValues.ToArray(), pause, out partWidth);
+      width = Math.Max(width, partWidth);
+      total += GetLatchInfo(m_CleanupLatches.ToArray(), m_CleanupValues.ToArray(), pause, out partWidth);
+      width = Math.Max(width, partWidth);
+      return total;
     }
     #endregion // Generic API calls ...
   } // Sb2CompoundAddress class.
