@@ -685,8 +685,8 @@ namespace HwMgr.Addresses.Serial
 
         protected override void vwrite(int count, ulong[] valueArray)
         {
-            // ulong values use LongPack here, while the read path uses LongLongPack.
-            vwriteValues<ulong, LongPack>(count, valueArray);
+            // ulong values use LongLongPack, as the read path does.
+            vwriteValues<ulong, LongLongPack>(count, valueArray);
         }
 
         /// <summary>
