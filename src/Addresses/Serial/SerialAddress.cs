@@ -524,10 +524,9 @@ namespace HwMgr.Addresses.Serial
             {
                 SetupHeader(data, READ_PACKETS);
                 SetupAddressAndDirection(data, 24, true, false);
-                // The write uses the same frame as a read, with bit 7 set; the data byte is OR'ed
-                // into bits 7..0, so bit 7 of the sent word is always 1 whatever the value. For
-                // example, register 0x005 with value 0x12 sends 0x000592.
-                data.data[2].dataVal = (ulong)((0x80) | (((m_RegNum & 0x3FF) << 8)));
+                // The write uses the same register field as a read, without bit 7; the data byte is
+                // OR'ed into bits 7..0. For example, register 0x005 with value 0x12 sends 0x000512.
+                data.data[2].dataVal = (ulong)(((m_RegNum & 0x3FF) << 8));
                 data.data[2].dataVal |= value;
 
                 try
@@ -882,7 +881,7 @@ namespace HwMgr.Addresses.Serial
 
     #region LTC2262Address
     /// <summary>
-    /// Write-only 16-bit SPI word: bit 15 set, register number in bits 9..4, data byte OR'ed into
+    /// Write-only 16-bit SPI word: bit 15 set, register number in bits 13..8, data byte OR'ed into
     /// the low bits.
     /// </summary>
     [XmlType("LTC2262")]
@@ -1004,9 +1003,9 @@ namespace HwMgr.Addresses.Serial
             {
                 SetupHeader(data, READ_PACKETS);
                 SetupAddressAndDirection(data, 16, true, false);
-                // The data byte overlaps bits 7..4, which already hold the low register bits; e.g.
-                // register 1 with value 0xFF sends 0x80FF.
-                data.data[2].dataVal = (ulong)((0x8000) | (((m_RegNum & 0x3F) << 4)));
+                // The register number sits above the data byte in bits 13..8; e.g.
+                // register 1 with value 0xFF sends 0x81FF.
+                data.data[2].dataVal = (ulong)((0x8000) | (((m_RegNum & 0x3F) << 8)));
                 data.data[2].dataVal |= value;
 
                 try
@@ -1048,7 +1047,7 @@ namespace HwMgr.Addresses.Serial
     #region AD9208Address
     /// <summary>
     /// Reads and writes 8-bit registers through 24-bit SPI words. Register number occupies bits
-    /// 18..8 (11 bits) and bit 7 is always set.
+    /// 18..8 (11 bits) and bit 7 is set on reads.
     /// </summary>
     [XmlType("AD9208")]
     [SimulationType(typeof(RamAddress))]
@@ -1188,10 +1187,9 @@ namespace HwMgr.Addresses.Serial
             {
                 SetupHeader(data, READ_PACKETS);
                 SetupAddressAndDirection(data, 24, true, false);
-                data.data[2].dataVal = (ulong)((0x80) | (((m_RegNum & 0x7FF) << 8)));
-                // The data byte is OR'ed into bits 7..0, which already hold bit 7, so the top bit
-                // of the sent byte is always 1. For example, register 0x010 with value 0x05 sends
-                // 0x001085.
+                data.data[2].dataVal = (ulong)(((m_RegNum & 0x7FF) << 8));
+                // The data byte is OR'ed into bits 7..0. For example, register 0x010 with value
+                // 0x05 sends 0x001005.
                 data.data[2].dataVal |= value;
 
                 try
