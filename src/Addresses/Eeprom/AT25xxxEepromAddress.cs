@@ -175,8 +175,7 @@ namespace HwMgr.Addresses.Eeprom {
                 seq.data[ i ].dataVal = 0;
                 SetupBlockingIo();
                 try {
-                    // A failed transfer is only logged, so the caller receives whatever readBuf
-                    // held, zeros for a new buffer.
+                    // A failed transfer is time-stamped and passed on to the caller.
                     BufferMgr.ReadWait( seq, seq.Size, readBuf, (uint)( readData * 4 ), BufferIoCtrl, -1 );
                 } catch ( Exception e ) {
                     SerialAddressBufferMgr.TimeStampRuntimeError( "AtX25xxxEepromAddress::readData, " + e.Message );

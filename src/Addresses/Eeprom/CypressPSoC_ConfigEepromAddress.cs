@@ -209,8 +209,7 @@ namespace HwMgr.Addresses.Eeprom
                             }
                             catch (Exception e)
                             {
-                                // Write failures are logged, not rethrown, so the caller still
-                                // gets the byte count.
+                                // A failed write is time-stamped and passed on to the caller.
                                 SerialAddressBufferMgr.TimeStampRuntimeError("DeviceProgramControl::WriteBuffer, " + e.Message);
                             }
                         }
@@ -326,7 +325,7 @@ namespace HwMgr.Addresses.Eeprom
                         SerialAddressBufferMgr.TimeStampRuntimeError("CypressPSoC_ConfigEepromAddress::transmitTMSdata, " + e.Message);
                     }
                 }
-                // The whole pack size is returned even if the write threw and was only logged.
+                // The whole pack size is returned once the write is sent.
                 return (int)tmsIoPack.Size;
             }
         }

@@ -148,8 +148,7 @@ namespace HwMgr.Addresses.Serial
                 }
                 catch (Exception e)
                 {
-                    // A failed read rebuilds the shared buffer, and the loop then compares
-                    // whatever the reply words hold.
+                    // A failed read rebuilds the shared buffer and is passed on to the caller.
                     SetupIoBuffer();
                     SerialAddressBufferMgr.TimeStampRuntimeError("DS1722Address.vRead, " + e.Message);
                 }

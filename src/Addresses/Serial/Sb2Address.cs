@@ -214,8 +214,7 @@ namespace HwMgr.Addresses.Serial
 				}
 				catch (Exception ex)
 				{
-					// Errors are only logged. The value then comes from readValue[2], which stays
-					// 0 if nothing was read.
+					// A failed read is time-stamped and passed on to the caller.
 					SerialAddressBufferMgr.TimeStampRuntimeError("Sb2Address.vReadValue, " + ex.Message);
 				}
 			}

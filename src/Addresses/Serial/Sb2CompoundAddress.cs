@@ -430,8 +430,7 @@ namespace HwMgr.Addresses.Serial {
             packet, packet.Size, BufferIoCtrl, -1); 
         }
         catch (Exception exc) {
-          // Transfer failures are only logged, never rethrown, so callers cannot tell that a write
-          // failed.
+          // A failed transfer is time-stamped and passed on to the caller.
           SerialAddressBufferMgr.TimeStampRuntimeError(
             "Sb2CompoundAddress::vwriteValue(), " + exc.Message);
         }

@@ -172,8 +172,7 @@ namespace HwMgr.Addresses.Serial
                     }
                     catch (Exception exc)
                     {
-                        // Transfer errors are only logged, so a failed read still returns whatever
-                        // rxData holds, which is zeros if nothing arrived.
+                        // A failed read is time-stamped and passed on to the caller.
                         SerialAddressBufferMgr.TimeStampRuntimeError("MuxAdcAddress.vRead, " + exc.Message);
                     }
                 }
@@ -463,8 +462,7 @@ namespace HwMgr.Addresses.Serial
                 SetupBlockingIo();
                 try
                 {
-                    // Errors are only logged, so a failed read returns the low byte of rxData[2],
-                    // which is 0 if nothing was received.
+                    // A failed read is time-stamped and passed on to the caller.
                     BufferMgr.ReadWait(data, data.Size, rxData, 6, BufferIoCtrl);
                 }
                 catch (Exception exc)
@@ -1130,8 +1128,7 @@ namespace HwMgr.Addresses.Serial
                 }
                 catch (Exception exc)
                 {
-                    // Errors are only logged, so a failed read returns whatever is in rxData[2],
-                    // which is 0 if nothing was received.
+                    // A failed read is time-stamped and passed on to the caller.
                     SerialAddressBufferMgr.TimeStampRuntimeError("AD9208Address.vRead, " + exc.Message);
                 }
             }

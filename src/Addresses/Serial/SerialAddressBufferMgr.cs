@@ -230,12 +230,18 @@ namespace HwMgr.Addresses.Serial
 
         public void WriteWait(Object bufPtr, uint bufLen, IoCtrlStruct ioPtr, int timeout = InfiniteTimeout)
         {
-            IoCtrlWait(WriteControlCode, bufPtr, bufLen, null, 0, ioPtr, timeout);
+            if (IoCtrlWait(WriteControlCode, bufPtr, bufLen, null, 0, ioPtr, timeout) != 0)
+            {
+                TimeStampRuntimeError("Serial address write failed");
+            }
         }
 
         public void ReadWait(Object bufPtr, uint bufLen, Object rtrnPtr, uint rtrnLen, IoCtrlStruct ioPtr = null, int timeout = InfiniteTimeout)
         {
-            IoCtrlWait(ReadControlCode, bufPtr, bufLen, rtrnPtr, rtrnLen, ioPtr, timeout);
+            if (IoCtrlWait(ReadControlCode, bufPtr, bufLen, rtrnPtr, rtrnLen, ioPtr, timeout) != 0)
+            {
+                TimeStampRuntimeError("Serial address read failed");
+            }
         }
 
         /// <summary>

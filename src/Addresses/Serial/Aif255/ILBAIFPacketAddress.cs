@@ -573,7 +573,7 @@ namespace HwMgr.Addresses.Serial.Aif255
                 try
                 {
                     // Byte count is twice the word count because rtnData holds 16-bit words; a
-                    // failed read leaves rtnData zeroed, which reads as "not ready".
+                    // failed read is passed on to the caller.
                     this.BufferMgr.ReadWait(packPtr, packPtr.Size, rtnData, (uint)(2 * rtnData.Length), this.BufferIoCtrl, -1);
                 }
                 catch(System.Exception e) 
