@@ -113,7 +113,11 @@ namespace HwMgr.Addresses.Usb
             m_ReadDataBuffer.Buffer[0] = 0;
 
             FtdiUsbDevice.WriteControlByteBuffer controlBuffer = new FtdiUsbDevice.WriteControlByteBuffer();
-            CommonRead(controlBuffer, 0, 0, m_ReadDataBuffer, 1, m_Width);
+            uint status = CommonRead(controlBuffer, 0, 0, m_ReadDataBuffer, 1, m_Width);
+            if (status != 0)
+            {
+                throw new Exception("FT4232hToSpiAddress::vread: " + ErrorString(status));
+            }
 
             rtrn = (byte)m_ReadDataBuffer.Buffer[0];
         }
@@ -124,7 +128,11 @@ namespace HwMgr.Addresses.Usb
             m_ReadDataBuffer.Buffer[1] = 0;
 
             FtdiUsbDevice.WriteControlByteBuffer controlBuffer = new FtdiUsbDevice.WriteControlByteBuffer();
-            CommonRead(controlBuffer, 0, 0, m_ReadDataBuffer, 2, m_Width);
+            uint status = CommonRead(controlBuffer, 0, 0, m_ReadDataBuffer, 2, m_Width);
+            if (status != 0)
+            {
+                throw new Exception("FT4232hToSpiAddress::vread: " + ErrorString(status));
+            }
 
             // Bytes are taken little-endian, unlike the big-endian order of the Xilinx subclass.
             rtrn = BitConverter.ToUInt16(m_ReadDataBuffer.Buffer, 0);
@@ -138,7 +146,11 @@ namespace HwMgr.Addresses.Usb
             m_ReadDataBuffer.Buffer[3] = 0;
 
             FtdiUsbDevice.WriteControlByteBuffer controlBuffer = new FtdiUsbDevice.WriteControlByteBuffer();
-            CommonRead(controlBuffer, 0, 0, m_ReadDataBuffer, 4, m_Width);
+            uint status = CommonRead(controlBuffer, 0, 0, m_ReadDataBuffer, 4, m_Width);
+            if (status != 0)
+            {
+                throw new Exception("FT4232hToSpiAddress::vread: " + ErrorString(status));
+            }
 
             rtrn = BitConverter.ToUInt32(m_ReadDataBuffer.Buffer, 0);
         }
@@ -155,7 +167,11 @@ namespace HwMgr.Addresses.Usb
             m_ReadDataBuffer.Buffer[7] = 0;
 
             FtdiUsbDevice.WriteControlByteBuffer controlBuffer = new FtdiUsbDevice.WriteControlByteBuffer();
-            CommonRead(controlBuffer, 0, 0, m_ReadDataBuffer, 8, m_Width);
+            uint status = CommonRead(controlBuffer, 0, 0, m_ReadDataBuffer, 8, m_Width);
+            if (status != 0)
+            {
+                throw new Exception("FT4232hToSpiAddress::vread: " + ErrorString(status));
+            }
 
             rtrn = BitConverter.ToUInt64(m_ReadDataBuffer.Buffer, 0);
         }
@@ -170,7 +186,11 @@ namespace HwMgr.Addresses.Usb
 
             m_ControlBuffer.Buffer[0] = value;
 
-            CommonControl(m_ControlBuffer, controlLengthInBytes, m_Width);
+            uint status = CommonControl(m_ControlBuffer, controlLengthInBytes, m_Width);
+            if (status != 0)
+            {
+                throw new Exception("FT4232hToSpiAddress::vwrite: " + ErrorString(status));
+            }
         }
 
         protected override void vwrite(ushort value)
@@ -179,7 +199,11 @@ namespace HwMgr.Addresses.Usb
 
             Buffer.BlockCopy(BitConverter.GetBytes(value), 0, m_ControlBuffer.Buffer, 0, 2);
 
-            CommonControl(m_ControlBuffer, controlLengthInBytes, m_Width);
+            uint status = CommonControl(m_ControlBuffer, controlLengthInBytes, m_Width);
+            if (status != 0)
+            {
+                throw new Exception("FT4232hToSpiAddress::vwrite: " + ErrorString(status));
+            }
         }
 
         protected override void vwrite(uint value)
@@ -188,17 +212,25 @@ namespace HwMgr.Addresses.Usb
 
             Buffer.BlockCopy(BitConverter.GetBytes(value), 0, m_ControlBuffer.Buffer, 0, 4);
 
-            CommonControl(m_ControlBuffer, controlLengthInBytes, m_Width);
+            uint status = CommonControl(m_ControlBuffer, controlLengthInBytes, m_Width);
+            if (status != 0)
+            {
+                throw new Exception("FT4232hToSpiAddress::vwrite: " + ErrorString(status));
+            }
         }
 
         protected override void vwrite(ulong value)
         {
             uint controlLengthInBytes = ComputeBytes(m_Width);
 
-            // Only the low 2 bytes of the 8-byte value are copied here.
-            Buffer.BlockCopy(BitConverter.GetBytes(value), 0, m_ControlBuffer.Buffer, 0, 2);
+            // All 8 bytes of the value are copied here.
+            Buffer.BlockCopy(BitConverter.GetBytes(value), 0, m_ControlBuffer.Buffer, 0, 8);
 
-            CommonControl(m_ControlBuffer, controlLengthInBytes, m_Width);
+            uint status = CommonControl(m_ControlBuffer, controlLengthInBytes, m_Width);
+            if (status != 0)
+            {
+                throw new Exception("FT4232hToSpiAddress::vwrite: " + ErrorString(status));
+            }
         }
 
         protected uint CommonWrite(FtdiUsbDevice.WriteControlByteBuffer control
