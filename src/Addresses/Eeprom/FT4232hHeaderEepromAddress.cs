@@ -280,7 +280,11 @@ namespace HwMgr.Addresses.Eeprom
 
             // Read EEPROM values prior to erase and reprogram.  This is to keep the values that we do not manage.
             // If we don't do this module device name "FT4232H" will not be preserved
-            m_UsbDevice.FT_EERead(ref FTData);
+            uint status = m_UsbDevice.FT_EERead(ref FTData);
+            if (status != Ftdi.FT_OK && status != Ftdi.FT_EEPROM_NOT_PROGRAMMED)
+            {
+                throw new Exception("FT4232hHeaderEepromAddress::ConfigureDevice: EEPROM read failed");
+            }
 
             // Only the descriptor fields below are overwritten. The other values read back from
             // the chip are reprogrammed as they were.

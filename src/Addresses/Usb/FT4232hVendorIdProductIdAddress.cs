@@ -192,10 +192,14 @@ namespace HwMgr.Addresses.Usb
                 epData.USBVersionEnable = 1;
                 epData.USBVersion = 0x200;
             }
-            else
+            else if (status == Ftdi.FT_OK)
             {
                 epData.VendorId = vendorId;
                 epData.ProductId = productId;
+            }
+            else
+            {
+                throw new Exception("FT4232hVendorIdProductIdAddress::vwrite: EEPROM read failed");
             }
 
             // The status of the program call is not checked.
