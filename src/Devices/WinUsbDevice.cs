@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -135,7 +136,7 @@ namespace HwMgr.Devices
 
       // check to see if timeout is being overridden from the default
       // if yes, read it and set m_Timeout property
-      if (timeoutElem != null && Double.TryParse(timeoutElem.Value, out timeout)) {
+      if (timeoutElem != null && Double.TryParse(timeoutElem.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out timeout)) {
         // Timeout is in seconds and is handed to TryOpenDevice as the retry window.
         m_Timeout = timeout;
       } else { //default value

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Threading;
 using HwMgr.Devices;
@@ -124,7 +125,7 @@ namespace HwMgr.Addresses.Usb
             double temperature;
             // If the reply does not parse, TryParse leaves temperature at 0, so a failed read
             // yields Offset / Scale rather than an error.
-            Double.TryParse(RxBuffer.ToString(), out temperature);
+            Double.TryParse(RxBuffer.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out temperature);
             // Raw register value = (temperature + Offset) / Scale, truncated toward zero; e.g.
             // 35.7 with Offset 0 and Scale 0.1 gives 357. Scale of zero gives an infinite
             // quotient, so Scale must be set in XML.
@@ -209,7 +210,7 @@ namespace HwMgr.Addresses.Usb
 
             // On a parse failure the double field stays 0.0, whose bit pattern is all zero bits,
             // so the register reads back as 0.
-            Double.TryParse(RxBuffer.ToString(), out overload.DoubleField);
+            Double.TryParse(RxBuffer.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out overload.DoubleField);
             rtrn = overload.UInt64Field;
         }
 
@@ -235,9 +236,9 @@ namespace HwMgr.Addresses.Usb
             int sizeOut;
             m_UsbDevice.Receive(out RxBuffer, 64, out sizeOut, m_ReadPipe, null);
 
-            // The double is formatted with the current culture, so the decimal separator in the
-            // command depends on the thread's culture settings.
-            testString = "SYST:OLVOLT " + overloadTemp;
+            // The double is formatted with the invariant culture, so the decimal separator in the
+            // command does not depend on the thread's culture settings.
+            testString = "SYST:OLVOLT " + overloadTemp.ToString(CultureInfo.InvariantCulture);
 
             m_UsbDevice.Send(testString, testString.Length, m_WritePipe, null);
             m_UsbDevice.Receive(out RxBuffer, 64, out sizeOut, m_ReadPipe, null);
@@ -353,7 +354,7 @@ namespace HwMgr.Addresses.Usb
             {
                 double overload;
                 // A reply that does not parse yields 0, so data becomes 0 rather than an error.
-                Double.TryParse(RxBuffer.ToString(), out overload);
+                Double.TryParse(RxBuffer.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out overload);
                 // The event value is divided by Scale and truncated; e.g. 2.5 with Scale 0.5 gives
                 // 5.
                 data = (ulong)(overload / Scale);

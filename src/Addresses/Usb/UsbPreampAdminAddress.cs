@@ -1,6 +1,7 @@
 //! \file UsbPreampAdminAddress.cs
 
 using System;
+using System.Globalization;
 using System.Text;
 
 using System.Threading;
@@ -127,7 +128,7 @@ namespace HwMgr.Addresses.Usb
             // Note the conversion into milllivolts is to get the value into the file
             // as an integer. Otherwise the value is read into the file as 0 due to
             // conversion from double to ulong.
-            double returned = Double.Parse(result.ToString());
+            double returned = Double.Parse(result.ToString(), CultureInfo.InvariantCulture);
             // With Scale 0.001, a reply of 1.5 is stored as 1500.0.
             data.DoubleField = returned / Scale;
             // The double's bit pattern is returned, not a converted integer; the reader must
@@ -439,7 +440,7 @@ namespace HwMgr.Addresses.Usb
             // conversion from double to ulong.
             double tempVal;
             // The TryParse result is ignored; unparsable text gives 0.
-            double.TryParse(outBufferIn.ToString(), out tempVal);
+            double.TryParse(outBufferIn.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempVal);
             // Divides by Scale and truncates; a negative reading wraps to a large ulong.
             rtrn = (UInt64)(tempVal / (Double)Scale);
         }
