@@ -212,8 +212,8 @@ namespace HwMgr.Addresses.Usb
                     default:
                         throw new Exception(String.Format("UsbPreampErrorAddress: Parse error - Expected \'P\' or \'F\' at character {0} of \"{1}\"", positionCounter, outString));
                 }
-                // Each entry is counted as sign, digits, dash and 1 more character.
-                numBytes = numBytes +  4 + bitNumArray[0].Length;
+                // Each entry is counted as its full length plus 1 separator character.
+                numBytes = numBytes + elem.Length + 1;
                 lastBit++;
             }
             // Throws if the counted characters fall short of the reply length.
