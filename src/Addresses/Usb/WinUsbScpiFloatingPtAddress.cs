@@ -1,5 +1,6 @@
 using HwMgr.Devices;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -17,13 +18,13 @@ namespace HwMgr.Addresses.Usb
 
         protected override void vread(out float rtrn)
         {
-            // Parse uses the current culture, so the decimal separator in the reply must match it.
-            rtrn = Single.Parse(GetReturnString());
+            // Parse uses the invariant culture, matching the dot decimal separator in the reply.
+            rtrn = Single.Parse(GetReturnString(), CultureInfo.InvariantCulture);
         }
 
         protected override void vread(out double rtrn)
         {
-            rtrn = Double.Parse(GetReturnString());
+            rtrn = Double.Parse(GetReturnString(), CultureInfo.InvariantCulture);
         }
 
         private string GetReturnString()
