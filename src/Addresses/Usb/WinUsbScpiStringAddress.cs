@@ -93,10 +93,9 @@ namespace HwMgr.Addresses.Usb
 
             // Characters outside ASCII become '?' in the output.
             Encoding.ASCII.GetBytes(rxBuf, 0, countRx, value, startPos);
-            // Clears from countRx to the end of the array, measured from index 0 rather than from
-            // startPos.
-            if (countRx < value.Length) {
-                Array.Clear(value, countRx, value.Length - countRx);
+            // Clears from startPos + countRx to the end of the array.
+            if (startPos + countRx < value.Length) {
+                Array.Clear(value, startPos + countRx, value.Length - startPos - countRx);
             }
         }
 
