@@ -69,7 +69,7 @@ namespace HwMgr.Devices
         public NonTransparentBridgeDevice(NonTransparentBridgeDevice source)
             : base(source.Name, source.AssemblyId)
         {
-            m_Bound = source.m_Bound;
+            m_Bound = false;
 			m_InSimulation = source.m_InSimulation;
 			// The transfer state is not copied; the copy has no channel and must be bound again.
 			m_ResyncNeeded = false;
@@ -351,6 +351,10 @@ namespace HwMgr.Devices
             else
             {
                 retval = false;
+                if (ctrlChannel != null)
+                {
+                    ctrlChannel.Dispose();
+                }
             }
 
             return retval;
@@ -421,9 +425,18 @@ namespace HwMgr.Devices
                     ctrlChannel.Dispose();
                 }
             }
+            else
+            {
+                // A simulated bridge has no control channel and claims the device, as
+                // HotplugDevicePresent counts it present.
+                retval = m_InSimulation;
+                if (ctrlChannel != null)
+                {
+                    ctrlChannel.Dispose();
+                }
+            }
 
-            // The PCI identity is kept only when this device claimed it, or when the channel could
-            // not be synced, since retval starts true.
+            // The PCI identity is kept only when this device claimed it.
             if (retval)
                 m_DeviceString = path;
 
@@ -1255,11 +1268,8 @@ namespace HwMgr.Devices
                                     break;
                                 case WaitHandle.WaitTimeout: // The timeout has expired; abort the transfer
                                     CancelIo(channel.Fd);
-                                    // Unlike the byte[] and IntPtr overloads, a timeout here
-                                    // leaves the wait loop at once without checking the
-                                    // completion, and the outer loop then issues a new ReadFile
-                                    // for the remaining length.
-                                    done = true;
+                                    // As in the byte[] and IntPtr overloads, a timeout only
+                                    // cancels the I/O; the loop keeps waiting for the completion.
                                     break;
                                 case 0: // It finished.
                                     if (!GetOverlappedResult(channel.Fd, channel.OverlapBuffer, out bytes_xferd, false))
