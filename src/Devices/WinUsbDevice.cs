@@ -87,6 +87,9 @@ namespace HwMgr.Devices
 
     [DllImport("winusb.dll", SetLastError = true, CharSet = CharSet.Auto)]
     protected static extern bool WinUsb_FlushPipe([In] WinUsbHandle DeviceHandle, [In] byte PipeId);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool CancelIoEx([In] SafeFileHandle FileHandle, [In] IntPtr Overlapped);
     //--------------------------------------//
 
     //
@@ -416,7 +419,7 @@ namespace HwMgr.Devices
     // Exposes the device's I/O cancellation
     internal Boolean CancelIo()
     {
-      return HardwareDevice.CancelIo(m_Handle);
+      return HardwareDevice.CancelIo(m_Win32Handle);
     }
     #endregion
     //-----
@@ -468,9 +471,13 @@ namespace HwMgr.Devices
           bResult = WinUsb_GetOverlappedResult((WinUsbHandle)m_Handle, m_OverlapPtr, out lenTransferred, true);
           break;
         case WAIT_OBJECT_0 + 1:
-          bResult = false;
-          break;
         case WAIT_FAILED:
+          // Cancel the pending transfer and wait until it has finished before the buffer and
+          // overlap are released or reused.
+          uint abortedLen;
+          CancelIoEx(m_Win32Handle, IntPtr.Zero);
+          waitHandles[0].WaitOne();
+          WinUsb_GetOverlappedResult((WinUsbHandle)m_Handle, m_OverlapPtr, out abortedLen, true);
           bResult = false;
           break;
         }
