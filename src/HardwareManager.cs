@@ -1063,6 +1063,14 @@ namespace HwMgr
                             SaveLatches(ParseLatchFile(pciDev, latchFile, new object()));
                         }
                     }
+                    else
+                    {
+                        m_ErrorList.Add("Unable to bind Pci-Ntb Device: " + deviceString);
+                    }
+                }
+                else if (pciDev == null)
+                {
+                    m_ErrorList.Add("Unable to map Pci-Ntb Device: " + deviceString);
                 }
             }
             else

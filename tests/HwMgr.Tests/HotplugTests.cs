@@ -44,6 +44,14 @@ namespace HwMgr.Tests
         }
 
         [Fact]
+        public void AddingABridgeThatNoHotplugBridgeClaimsIsReported()
+        {
+            HardwareManager manager = HardwareManager.Instance;
+            manager.Build(TestData.Path("Device_File.xml"), new string[0], true, null, 0);
+            Assert.Equal(new[] { "Unable to map Pci-Ntb Device: " + HotBridge }, manager.AddDynamicDevice(HotBridge));
+        }
+
+        [Fact]
         public void UsbDescriptionsRegisterAndConnectRunToTheirEnd()
         {
             HardwareManager manager = Build();
