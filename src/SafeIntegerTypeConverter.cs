@@ -19,6 +19,7 @@ namespace HwMgr
             // InvalidCastException, and a null value throws NullReferenceException.
             switch(((IConvertible)value).GetTypeCode())
             {
+                case TypeCode.SByte:
                 case TypeCode.Int16:
                 case TypeCode.Int32:
                 case TypeCode.Int64:
@@ -51,7 +52,7 @@ namespace HwMgr
                 default:
                     {
                         // Other sources go through ToUInt64, which throws OverflowException for a
-                        // negative SByte or a negative floating value.
+                        // negative floating value.
                         ulong tmpValue = Convert.ToUInt64(value);
 
                         switch (bitwidth)
@@ -75,8 +76,24 @@ namespace HwMgr
                     break;
             }
 
-            // ChangeType converts numerically, not bitwise. uint 5 becomes 5.0f, and a byte above
-            // 127 throws OverflowException when DataType is sbyte.
+            // Signed integer targets take the bits as they are, so 0xFF becomes -1 as an sbyte.
+            switch (Type.GetTypeCode(typeof(DataType)))
+            {
+                case TypeCode.SByte:
+                    valueObj = unchecked((sbyte)(byte)valueObj);
+                    break;
+                case TypeCode.Int16:
+                    valueObj = unchecked((short)(ushort)valueObj);
+                    break;
+                case TypeCode.Int32:
+                    valueObj = unchecked((int)(uint)valueObj);
+                    break;
+                case TypeCode.Int64:
+                    valueObj = unchecked((long)(ulong)valueObj);
+                    break;
+            }
+
+            // ChangeType converts numerically, not bitwise. uint 5 becomes 5.0f.
             return (DataType)Convert.ChangeType(valueObj, typeof(DataType));
         }
     }

@@ -84,6 +84,11 @@ namespace HwMgr.Tests
             Assert.Equal(0xFFFFFFFEu, SafeIntegerTypeConverter.ConvertTo<uint>((short)-2));
             Assert.Equal((byte)0x34, SafeIntegerTypeConverter.ConvertTo<byte>(0x1234u));
             Assert.Equal((ushort)0x2345, SafeIntegerTypeConverter.ConvertTo<ushort>(0x12345L));
+
+            // Signed targets take the bits as they are, and a signed byte sign-extends too.
+            Assert.Equal(-2, SafeIntegerTypeConverter.ConvertTo<int>((short)-2));
+            Assert.Equal((sbyte)-1, SafeIntegerTypeConverter.ConvertTo<sbyte>((byte)0xFF));
+            Assert.Equal(0xFFFFFFFEu, SafeIntegerTypeConverter.ConvertTo<uint>((sbyte)-2));
         }
     }
 }
