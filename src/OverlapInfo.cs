@@ -18,7 +18,7 @@ namespace HwMgr
             CleanupBuffer();
                         
             m_DataBuffer = buffer;
-            m_PinnedObject = new SafePinnedObject(buffer, buffer.Length, offset);
+            m_PinnedObject = new SafePinnedObject(buffer, 0, offset);
             
         }
         public override void CleanupBuffer()

@@ -95,7 +95,7 @@ namespace HwMgr
         /// 
         /// Objects that are statically typed and known by the CLR can have their size delegated to the CLR, by calling
         /// the SizeOf() method.  Arrays will need to be sized based on the length argument passed in, or the SizeOf each index
-        /// multiplied by the array length.
+        /// multiplied by the number of elements from the offset to the end of the array.
         /// </summary>
         public UInt32 Size
         {
@@ -115,9 +115,9 @@ namespace HwMgr
                 else
                 {
                     Array selfArray = (Array)selfObject;
-                    // Size does not depend on the offset. A ushort[10] with length 0 gives 20
-                    // bytes, and with length 4 gives 8.
-                    return (UInt32)(((m_Length > 0) ? m_Length : selfArray.Length)
+                    // With length 0 the size covers the elements from the offset to the end. A ushort[10]
+                    // with offset 0 and length 0 gives 20 bytes, and with length 4 gives 8.
+                    return (UInt32)(((m_Length > 0) ? m_Length : Math.Max(0, selfArray.Length - m_Offset))
                                     * Marshal.SizeOf(selfArray.GetType().GetElementType()));
                 }
             }
