@@ -213,7 +213,7 @@ namespace HwMgr.Addresses.Eeprom
             {
                 // Bit 5 marks LSB-first data and is only added when the caller asks for order
                 // handling.
-                ioBufr.data [ 2].cmdVal |= (ushort)( 1 << 5 );
+                ioBufr.data [ 2].cmdVal |= 1 << 5;
             }
         }
 
@@ -252,7 +252,7 @@ namespace HwMgr.Addresses.Eeprom
         // Check whether the data is supposed to be MSB or LSB first.
         if ((setupOrder) && (Order == SerialAddress.DataOrder.LsbFirst))
         {
-          ioBufr.data[2].cmdVal |= (ushort)(1 << 5);
+          ioBufr.data[2].cmdVal |= 1 << 5;
         }
       }
         /// <summary>
@@ -333,7 +333,7 @@ namespace HwMgr.Addresses.Eeprom
 
                     int nread = 0;
                     Int32 counter = 2;
-                    buffer.data[counter].cmdVal  = (ushort)( ( 32 << 8 ) | 0x1B );    // 32 bits  := 4 bytes
+                    buffer.data[counter].cmdVal  = (32 << 8) | 0x1B;    // 32 bits  := 4 bytes
                     buffer.data[counter].dataVal = 0;
 
                     // The first and last data words are set outside this loop; for one pass the
@@ -341,12 +341,12 @@ namespace HwMgr.Addresses.Eeprom
                     for (nread = 1; nread < totalNumberOfPasses-1; nread++)
                     {
                         counter++;
-                        buffer.data[counter].cmdVal = (ushort)( ( 32 << 8 ) | 0x1B );  // 32 bits  := 4 bytes
+                        buffer.data[counter].cmdVal = (32 << 8) | 0x1B;  // 32 bits  := 4 bytes
                         buffer.data[counter].dataVal = 0;
                     }
                     // add one for final byte
                     counter = (Int32)headOfst + totalNumberOfPasses - 1;
-                    buffer.data[counter].cmdVal = (ushort)( ( 32 << 8 ) | 0x1B );  // 32 bits  := 4 bytes
+                    buffer.data[counter].cmdVal = (32 << 8) | 0x1B;  // 32 bits  := 4 bytes
                     buffer.data[counter].dataVal = 0;
 
 
@@ -501,7 +501,7 @@ namespace HwMgr.Addresses.Eeprom
                 read( pageWidth - evenBit - byteCount, oddbitBuffer, pageOffset + evenBit + byteCount );
                 // The kept tail is put after the new data's slot, so the written page keeps the
                 // old bytes on both sides.
-                System.Buffer.BlockCopy((Array) oddbitBuffer, 0, (Array) pageBuffer, ((int) evenBit + byteCount), oddbitBuffer.Length);
+                System.Buffer.BlockCopy(oddbitBuffer, 0, pageBuffer, (evenBit + byteCount), oddbitBuffer.Length);
 
                 for( Int32 i = 0; i < byteCount; i ++ )
                 {
@@ -545,7 +545,7 @@ namespace HwMgr.Addresses.Eeprom
                     writeData ++;
                     // Every data word but the last keeps chip select asserted; the final word
                     // below omits 0x80 so the transfer ends after it.
-                    buffer.data[ writeData].cmdVal = (ushort)( ( 32 << 8 ) | 0x80 | 0x1B );
+                    buffer.data[ writeData].cmdVal = (32 << 8) | 0x80 | 0x1B;
                     //32 bits  := 4 bytes
                     wData = 0;
                     for( Int32 wordcount = 0; wordcount < sizeof(UInt32); wordcount ++ )
@@ -559,7 +559,7 @@ namespace HwMgr.Addresses.Eeprom
                 }
 
                 writeData ++;
-                buffer.data[ writeData].cmdVal = (ushort)( ( 32 << 8 ) | 0x1B );
+                buffer.data[ writeData].cmdVal = (32 << 8) | 0x1B;
                 wData = 0;
                 for( Int32 wordcount = 0; wordcount < sizeof(UInt32); wordcount ++ )
                 {
@@ -656,7 +656,7 @@ namespace HwMgr.Addresses.Eeprom
                 
                 // now read the actual status from the chip
                 Int32 counter = 2;
-                buffer.data[ counter].cmdVal = (ushort)( ( 32 << 8 ) | 0x1B );
+                buffer.data[ counter].cmdVal = (32 << 8) | 0x1B;
                 buffer.data[ counter].dataVal = 0;
 
                 SetupBlockingIo ( );
@@ -718,7 +718,7 @@ namespace HwMgr.Addresses.Eeprom
             ResetFIFO();
 
             // Write the device ID byte
-            WriteReadCommand<byte, WordPack>((byte)AT45DB642DSlugEepromAddress.DeviceIDCommand, default(WordPack));
+            WriteReadCommand<byte, WordPack>(DeviceIDCommand, default(WordPack));
 
             // Provide an extra word for the returned data
             const Int32 trailLings = 1;
@@ -737,11 +737,11 @@ namespace HwMgr.Addresses.Eeprom
                 Int32 writeIndex = 2;
                 // The first read word keeps chip select asserted so the second word continues the
                 // same device ID transfer.
-                buffer.data[ writeIndex].cmdVal = (ushort)( ( 32 << 8 ) | 0x80 | 0x1B );   // 32-bits  := 4-byes
+                buffer.data[ writeIndex].cmdVal = (32 << 8) | 0x80 | 0x1B;   // 32-bits  := 4-byes
                 buffer.data[ writeIndex].dataVal = 0;
 
                 writeIndex++;
-                buffer.data[ writeIndex].cmdVal = (ushort)( ( 32 << 8 ) | 0x1B );         // 32-bits  := 4-byes
+                buffer.data[ writeIndex].cmdVal = (32 << 8) | 0x1B;         // 32-bits  := 4-byes
                 buffer.data[ writeIndex].dataVal = 0;
 
 

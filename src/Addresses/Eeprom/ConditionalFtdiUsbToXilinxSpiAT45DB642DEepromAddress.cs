@@ -43,7 +43,7 @@ namespace HwMgr.Addresses.Eeprom
           EepromHeader.EeHeader data = new EepromHeader.EeHeader(srcPtr);
           // The stored hardware ID is in network byte order and is converted to host order before
           // the base ID is extracted.
-          ushort hwId = (ushort)(EepromHeader.ExtractBaseHdwId((ushort)System.Net.IPAddress.NetworkToHostOrder((Int32)data.hardware_Id)));
+          ushort hwId = (ushort)(EepromHeader.ExtractBaseHdwId((ushort)System.Net.IPAddress.NetworkToHostOrder(data.hardware_Id)));
           if (m_HWIDs.Contains(hwId))
           {
             base.write(byteCount, srcPtr, startOffset);

@@ -615,7 +615,7 @@ namespace HwMgr.Addresses.Eeprom
             m_NumPacks = 0;
 
             // 16 bytes are taken off before the division, rounding up to whole packs.
-            double count = Math.Ceiling((double)(m_IoBufferByteSize - 16) / (double)System.Runtime.InteropServices.Marshal.SizeOf(typeof(WordPack)));
+            double count = Math.Ceiling((m_IoBufferByteSize - 16) / (double)System.Runtime.InteropServices.Marshal.SizeOf(typeof(WordPack)));
             m_IoBuffer = new SpieDataBuffer<WordPack>((int)count);
             
             // The header is written with a zero count; SendTransmitBuffer sets the real count.

@@ -143,7 +143,7 @@ namespace HwMgr.Addresses.Eeprom {
 			int WordCount = 0;
 			// This is the page holding the first byte, for example offset 2050 / 1024 gives page
 			// 2.
-			ushort xPageNumber = (ushort)((double)(startOffset) / (double)mc_PageSize);
+			ushort xPageNumber = (ushort)(startOffset / (double)mc_PageSize);
 			for (int i = 0; i < byteCount; i++)
 				{
 				int bufOfst = i + startOffset;
@@ -158,7 +158,7 @@ namespace HwMgr.Addresses.Eeprom {
 						}
 					m_ControlBuffer.Buffer[0] = mc_WriteOpcode;
 					m_ControlBuffer.Buffer[1] = (byte)(GetDeviceAddress() + mc_EepromControlOffset);
-					m_ControlBuffer.Buffer[2] = (byte)(mc_IACtrl_ResetFlash);
+					m_ControlBuffer.Buffer[2] = mc_IACtrl_ResetFlash;
 					m_ControlBuffer.Buffer[3] = 0x00;
 					m_ControlBuffer.Buffer[4] = 0x00;
 					m_ControlBuffer.Buffer[5] = (byte)((m_DeviceNumber << 4) | mc_IACtrl_ResetFlash);
@@ -257,7 +257,7 @@ namespace HwMgr.Addresses.Eeprom {
 			ushort pageAddressIncrement = 0;
 
 			// Set page number in those Xilinx DPRs
-			ushort xPageNumber = (ushort)((double)startOffset / (double)mc_PageSize);
+			ushort xPageNumber = (ushort)(startOffset / (double)mc_PageSize);
 			pageAddressIncrement = xPageNumber;
 			int RdWord = 0;
 			for (int i = 0; i < byteCount; i++)
@@ -294,7 +294,7 @@ namespace HwMgr.Addresses.Eeprom {
 					{
 					m_ControlBuffer.Buffer[0] = mc_ReadOpcode;
 					m_ControlBuffer.Buffer[1] = (byte)(GetDeviceAddress() + mc_EepromDataOffset);
-					m_ControlBuffer.Buffer[2] = (byte)(0x00);
+					m_ControlBuffer.Buffer[2] = 0x00;
 					if ((retVal = CommonRead(m_ControlBuffer, 3, 17, m_ReadDataBuffer, 4, 32)) !=	0)
 						{
 						Array.Clear(trgtPtr, 0, byteCount);
@@ -362,9 +362,9 @@ namespace HwMgr.Addresses.Eeprom {
 			// Signal kicking page load into the flash sense registers (Cache A or
 			// Cache B), pre-fetch one cycle ahead of next load
 			m_ControlBuffer.Buffer[1] = (byte)(GetDeviceAddress() + mc_EepromControlOffset);
-			m_ControlBuffer.Buffer[2] = (byte)(0x00);
-			m_ControlBuffer.Buffer[3] = (byte)(0x00);
-			m_ControlBuffer.Buffer[4] = (byte)(0x00);
+			m_ControlBuffer.Buffer[2] = 0x00;
+			m_ControlBuffer.Buffer[3] = 0x00;
+			m_ControlBuffer.Buffer[4] = 0x00;
 			m_ControlBuffer.Buffer[5] = (byte)(deviceId | mc_StatusDoneMask | mc_IACtrl_GetFromFlash);
 
 			if ((ftstatus = CommonControl(m_ControlBuffer, 6, 48)) != 0)
@@ -373,7 +373,7 @@ namespace HwMgr.Addresses.Eeprom {
 				}
 
 			// Release control
-			m_ControlBuffer.Buffer[5] = (byte)((byte)(deviceId | mc_StatusDoneMask | mc_IACtrl_MemoryRead));
+			m_ControlBuffer.Buffer[5] = (byte)(deviceId | mc_StatusDoneMask | mc_IACtrl_MemoryRead);
 			
 			if ((ftstatus = CommonControl(m_ControlBuffer, 6, 48)) != 0)
 				{
@@ -413,9 +413,9 @@ namespace HwMgr.Addresses.Eeprom {
 
 			// Clock data by kicking register control germane to cache A or B
 			m_ControlBuffer.Buffer[1] = (byte)(GetDeviceAddress() + mc_EepromControlOffset);
-			m_ControlBuffer.Buffer[2] = (byte)(0x00);
-			m_ControlBuffer.Buffer[3] = (byte)(0x00);
-			m_ControlBuffer.Buffer[4] = (byte)(0x00);
+			m_ControlBuffer.Buffer[2] = 0x00;
+			m_ControlBuffer.Buffer[3] = 0x00;
+			m_ControlBuffer.Buffer[4] = 0x00;
 			m_ControlBuffer.Buffer[5] = (byte)(deviceId | 0x00 | mc_IACtrl_SendToFlash);
 
 			if ((ftstatus = CommonControl(m_ControlBuffer, 6, 48)) != 0)
@@ -424,7 +424,7 @@ namespace HwMgr.Addresses.Eeprom {
 				}
 
 			// Release control
-			m_ControlBuffer.Buffer[5] = (byte)((byte)(deviceId | 0X01 | 0x00));
+			m_ControlBuffer.Buffer[5] = (byte)(deviceId | 0X01 | 0x00);
 
 			if ((ftstatus = CommonControl(m_ControlBuffer, 6, 48)) != 0)
 				{
@@ -512,14 +512,14 @@ namespace HwMgr.Addresses.Eeprom {
 			m_ControlBuffer.Buffer[2] = 0x00;
 			m_ControlBuffer.Buffer[3] = 0x00;
 			m_ControlBuffer.Buffer[4] = 0x00;
-			m_ControlBuffer.Buffer[5] = (byte)((byte)(deviceId | 0x01 | mc_IACtrl_GetFromFlash));
+			m_ControlBuffer.Buffer[5] = (byte)(deviceId | 0x01 | mc_IACtrl_GetFromFlash);
 
 			if ((ftstatus = CommonControl(m_ControlBuffer, 6, 48)) != 0)
 				{
 				throw new Exception("FtdiUsbToXilinxSpiAT45DB642DEepromAddress::QueryFlashStatusReadyBit: " + ErrorString(ftstatus));
 				}
 
-			m_ControlBuffer.Buffer[5] = (byte)((byte)(deviceId | mc_StatusDoneMask | mc_IACtrl_MemoryRead));
+			m_ControlBuffer.Buffer[5] = (byte)(deviceId | mc_StatusDoneMask | mc_IACtrl_MemoryRead);
 
 			if ((ftstatus = CommonControl(m_ControlBuffer, 6, 48)) != 0)
 				{
@@ -600,10 +600,10 @@ namespace HwMgr.Addresses.Eeprom {
 			uint ftstatus = 0;
 
 			// The buffer is cleared before the read so that stale data cannot show up as status.
-			m_ReadDataBuffer.Buffer[3] = (byte)0;
-			m_ReadDataBuffer.Buffer[2] = (byte)0;
-			m_ReadDataBuffer.Buffer[1] = (byte)0;
-			m_ReadDataBuffer.Buffer[0] = (byte)0;
+			m_ReadDataBuffer.Buffer[3] = 0;
+			m_ReadDataBuffer.Buffer[2] = 0;
+			m_ReadDataBuffer.Buffer[1] = 0;
+			m_ReadDataBuffer.Buffer[0] = 0;
 
 			// Get status - shift Flash2Spi SPI Status + 2 bytes placed in the EepromFlashCommand register
 			m_ControlBuffer.Buffer[0] = mc_ReadRegOpcode;

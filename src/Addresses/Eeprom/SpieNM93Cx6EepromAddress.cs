@@ -84,7 +84,7 @@ namespace HwMgr.Addresses.Eeprom {
 					// The command width grows by readShift bits so the data word is clocked in
 					// after the read command.
 					wrBufPtr.data[pktIndex].cmdVal = (ushort)((m_EeProm.CmdWidth + readShift << 8) | 27);
-					wrBufPtr.data[pktIndex].dataVal = (uint)((m_EeProm.ReadCmd | eeAdrs) << readShift);
+					wrBufPtr.data[pktIndex].dataVal = (m_EeProm.ReadCmd | eeAdrs) << readShift;
 					++eeAdrs;
 					}
 
@@ -162,7 +162,7 @@ namespace HwMgr.Addresses.Eeprom {
 				wrBufPtr.data[3].cmdVal = (ushort)((m_EeProm.CmdWidth + writeShift << 8) | 27);
 				// The 16-bit value takes the low writeShift bits, with the write command and
 				// address above it.
-				wrBufPtr.data[3].dataVal = (uint)(value | ((m_EeProm.WriteCmd | eeAdrs) << writeShift));
+				wrBufPtr.data[3].dataVal = value | ((m_EeProm.WriteCmd | eeAdrs) << writeShift);
 
 				wrBufPtr.data[4].cmdVal = wrBufPtr.data[5].cmdVal =
 					wrBufPtr.data[6].cmdVal = wrBufPtr.data[7].cmdVal = 0x104F;

@@ -177,7 +177,7 @@ namespace HwMgr.Addresses.Eeprom
                 bufIdx++;
                 // The final data pack carries the remaining bit count in its upper byte of cmdVal.
                 ioBuf.data [bufIdx].cmdVal = (ushort) ((jtagDataBitCount << 8) | (0x1B | 0x20));
-                ioBuf.data [bufIdx].dataVal = (ushort) jtagData [dByteCount--];
+                ioBuf.data [bufIdx].dataVal = jtagData[dByteCount--];
                 if (jtagDataBitCount > 8) {
                     tmpByte = jtagData [dByteCount--];
                     tmpByte <<= 8;
@@ -188,8 +188,8 @@ namespace HwMgr.Addresses.Eeprom
             // Setup the Instruction register
             if (0 < irByteCount--) {
                 bufIdx++;
-                ioBuf.data [bufIdx].cmdVal = (ushort) ((2 << 8) | 0x1B);
-                ioBuf.data [bufIdx].dataVal = (ushort) jtagData [dByteCount--];
+                ioBuf.data [bufIdx].cmdVal = (2 << 8) | 0x1B;
+                ioBuf.data [bufIdx].dataVal = jtagData[dByteCount--];
 
                 // Exactly two instruction bytes are accepted; any other count is rejected.
                 if ((irByteCount -= 1) != 0) {
