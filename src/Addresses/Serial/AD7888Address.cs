@@ -29,7 +29,7 @@ namespace HwMgr.Addresses.Serial
             m_PacketWidth = 16;
             m_Shift = m_DataStart;
             // Speed is only lowered to the 2 MHz cap, never raised.
-            Speed.Value = Speed.Value > AD7888Address.MAX_DATA_SPEED ? (uint)AD7888Address.MAX_DATA_SPEED : Speed.Value;
+            Speed.Value = Speed.Value > AD7888Address.MAX_DATA_SPEED ? MAX_DATA_SPEED : Speed.Value;
             SetupMasksForData();
         }
     }

@@ -176,7 +176,7 @@ namespace HwMgr.Addresses.Serial
                         // The receive length is in bytes, at four per 32-bit word across three
                         // words; the chip's reply is in the third word.
                         BufferMgr.ReadWait(txBuff, txBuff.Size, rxBuff,
-                                           (uint)4 * (uint)rxBuff.Length, BufferIoCtrl, -1);
+                                           4 * (uint)rxBuff.Length, BufferIoCtrl, -1);
                     }
                     catch (Exception exc)
                     {
@@ -215,8 +215,8 @@ namespace HwMgr.Addresses.Serial
                     SetupBlockingIo();
                     try
                     {
-                        BufferMgr.ReadWait(txBuff, txBuff.Size, rxBuff, 
-                                           (uint)8 * (uint)rxBuff.Length, BufferIoCtrl, -1);
+                        BufferMgr.ReadWait(txBuff, txBuff.Size, rxBuff,
+                                           8 * (uint)rxBuff.Length, BufferIoCtrl, -1);
                     }
                     catch (Exception exc)
                     {
@@ -245,7 +245,7 @@ namespace HwMgr.Addresses.Serial
         }
         protected override void update(ulong value)
         {
-            base.update((ulong)(value & m_SetMask));
+            base.update(value & m_SetMask);
         }
 
         private int FindWidth()

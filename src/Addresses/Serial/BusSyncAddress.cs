@@ -364,9 +364,9 @@ namespace HwMgr.Addresses.Serial
             try
             {
                 // This is a read-control function.
-                rtrn = (int)BufferMgr.IoCtrlWait((uint)function,
+                rtrn = BufferMgr.IoCtrlWait((uint)function,
                                                         null, 0,
-                                                        data, (uint)bytes,
+                                                        data, bytes,
                                                         BufferIoCtrl, -1);
             }
             catch (Exception e)
@@ -387,7 +387,7 @@ namespace HwMgr.Addresses.Serial
             try
             {
                 // This is a write-control function.
-                rtrn = (int)BufferMgr.IoCtrlWait((uint)function,
+                rtrn = BufferMgr.IoCtrlWait((uint)function,
                                                         data, bytes,
                                                         null, 0,
                                                         BufferIoCtrl, -1);

@@ -43,20 +43,20 @@ namespace HwMgr.Addresses.Serial
         {
             // Narrow integer writes are turned into the bit pattern of a double, so 3 becomes 3.0
             // seconds before the ulong path decodes it.
-            vwrite((ulong)(BitConverter.DoubleToInt64Bits((double)intSec)));
+            vwrite((ulong)(BitConverter.DoubleToInt64Bits(intSec)));
             return;
         }// protected override void vwrite(byte)
 
 
         protected override void vwrite(ushort intSec)
         {
-            vwrite((ulong)(BitConverter.DoubleToInt64Bits((double)intSec)));
+            vwrite((ulong)(BitConverter.DoubleToInt64Bits(intSec)));
             return;
         }// protected override void vwrite(ushort)
 
         protected override void vwrite(uint intSec)
         {
-            vwrite((ulong)(BitConverter.DoubleToInt64Bits((double)intSec)));
+            vwrite((ulong)(BitConverter.DoubleToInt64Bits(intSec)));
             return;
         }// protected override void vwrite(uint)
 

@@ -64,7 +64,7 @@ namespace HwMgr.Addresses.Serial
             int chnlLclCopy = this.MuxChannel;
 
             //Documented SBUS maximum bus frequency
-            Speed.Value = Math.Min(Speed.Value, (uint)AddressConstants.MaxDataSpeed);
+            Speed.Value = Math.Min(Speed.Value, AddressConstants.MaxDataSpeed);
 
             uint pauseCount = SerialAddress.SBusDelayCount(m_readDelay, DevSpeed);
             // The pause count is split into whole 0xFFFF pause packets plus a remainder; e.g.
@@ -144,7 +144,7 @@ namespace HwMgr.Addresses.Serial
                 {
                     ii++;
                     bufr.data[ii].cmdVal = 0x104f;
-                    bufr.data[ii].dataVal = (ushort)0xFFFF;
+                    bufr.data[ii].dataVal = 0xFFFF;
                 }
 
                 if (m_pauseLoByte != 0)

@@ -160,7 +160,7 @@ namespace HwMgr.Addresses.Serial
             uint[] IoBufr = new uint[m_NumPackets];
 
             // Accommodate 1,2,3,or 4 byte values
-            using (SpieDataBuffer<LongPack> bufr = new SpieDataBuffer<LongPack>((int)m_NumPackets))
+            using (SpieDataBuffer<LongPack> bufr = new SpieDataBuffer<LongPack>(m_NumPackets))
             {
                 SetupAddressAndDirection(bufr, 8, true, false);
                 // Bit 0 set marks the packet as a read request.
@@ -304,12 +304,12 @@ namespace HwMgr.Addresses.Serial
         {
             if (pause != 0)
             {
-                width = (uint)packetWidth;
+                width = packetWidth;
                 return (pauseEchoCount);
             }
             else
             {
-                width = (uint)packetWidth;
+                width = packetWidth;
                 return (echoCount);
             }
         }// vinfo

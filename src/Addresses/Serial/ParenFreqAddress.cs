@@ -165,12 +165,12 @@ namespace HwMgr.Addresses.Serial
                 // Each pass fills two slots and steps ii twice: a read request for the next
                 // register, then a 0x111B packet that clocks the reply back. Slots 2 to 9 cover
                 // four registers.
-                for (int ii = (int)(regShift); ii < readPackets; ii++)
+                for (int ii = regShift; ii < readPackets; ii++)
                 {
                     pdata.data[ii].cmdVal = 0x081B;
                     if (DataOrder.LsbFirst == Order)
                         pdata.data[ii].cmdVal |= 32;
-                    pdata.data[ii++].dataVal = (reg++ << regShift) | (MS16)readDataShift;
+                    pdata.data[ii++].dataVal = (reg++ << regShift) | readDataShift;
                     pdata.data[ii].cmdVal = 0x111B;
                     if (DataOrder.LsbFirst == Order)
                         pdata.data[ii].cmdVal |= 32;
@@ -198,7 +198,7 @@ namespace HwMgr.Addresses.Serial
             // Replies land in the odd slots 9, 7, 5 and 3. Starting from the highest register puts
             // its chunk in the top 16 bits once all four shifts are done. Each reply is shifted
             // right by readDataShift before masking.
-            for (int ii = (int)readPackets - 1; ii > regShift; ii -= 2)
+            for (int ii = readPackets - 1; ii > regShift; ii -= 2)
             {
                 rtrn <<= valueShift;
                 rtrn |= (MS64)(inpack[ii] >> readDataShift) & valueMask;

@@ -90,7 +90,7 @@ namespace HwMgr.Addresses.Serial
                 this.SetupAddressAndDirection<LongPack>(pdata, packetWidth, true, false);
                 // Slot 2 is the data slot after the header. The value goes at bit 8, so writes
                 // from MS32 or MS64 are truncated to 16 bits before they get here.
-                pdata.data[regShift].dataVal = (MS32)(packetShadow | (MS32)(value << writeDataShift));
+                pdata.data[regShift].dataVal = packetShadow | (MS32)(value << writeDataShift);
                 this.SetupHeader<LongPack>(pdata, writePackets);             // trigger and strobe
                 try
                 {
@@ -127,11 +127,11 @@ namespace HwMgr.Addresses.Serial
             {
                 this.SetupAddressAndDirection<LongPack>(pdata, 8, true, false);
                 // Bit 0 set in the register packet marks a read request.
-                pdata.data[regShift].dataVal = packetShadow | (MS32)readDataShift;
-                pdata.data[regShift + (int)readCommand].cmdVal = 0x080D;
+                pdata.data[regShift].dataVal = packetShadow | readDataShift;
+                pdata.data[regShift + readCommand].cmdVal = 0x080D;
                 // The reply is clocked from the read device address, and the last packet receives
                 // it.
-                pdata.data[regShift + (int)readCommand].dataVal = m_ReadDevAdrs;
+                pdata.data[regShift + readCommand].dataVal = m_ReadDevAdrs;
                 pdata.data[readPackets - 1].cmdVal = 0x111B;
                 if (DataOrder.LsbFirst == Order)
                     pdata.data[readPackets - 1].cmdVal |= 32;
@@ -162,14 +162,14 @@ namespace HwMgr.Addresses.Serial
         {
             MS16 wordValue;
             this.vread(out wordValue);
-            rtrn = (MS32)wordValue;
+            rtrn = wordValue;
         }
 
         protected override void vread(out MS64 rtrn)
         {
             MS16 wordValue;
             this.vread(out wordValue);
-            rtrn = (MS64)wordValue;
+            rtrn = wordValue;
         }
         #endregion protected functions
     }

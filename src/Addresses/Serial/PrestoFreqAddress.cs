@@ -165,7 +165,7 @@ namespace HwMgr.Addresses.Serial
                 pdata.data[0].dataVal = (MS16)(m_SerialDevice.DeviceAddress);
                 // Groups are control select, read request (bit 0 set), read-device select, and
                 // clock-out. Four groups fill slots 1 to 16, which is why readPackets is 17.
-                for (int ii = (int)readCommand; ii < (readPackets); ii++)
+                for (int ii = readCommand; ii < (readPackets); ii++)
                 {
                     pdata.data[ii].cmdVal = 0x080D;
                     pdata.data[ii++].dataVal = Control;
@@ -199,7 +199,7 @@ namespace HwMgr.Addresses.Serial
             }
             // The replies sit in slots 16, 12, 8 and 4, with the last register first, so the base
             // register's chunk ends up in the low 16 bits.
-            for (int ii = (int)(readPackets - 1); ii > 0; ii -= 4)
+            for (int ii = readPackets - 1; ii > 0; ii -= 4)
             {
                 rtrn <<= valueShift;
                 rtrn |= (inpack[ii] & valueMask);

@@ -148,7 +148,7 @@ namespace HwMgr.Addresses.Serial
                     m_PacketShadow |= (rtrn << m_Shift);
                     rtrn = m_PacketShadow;
                 }
-                pdata.data[2].dataVal = (uint)rtrn;
+                pdata.data[2].dataVal = rtrn;
                 this.SetupHeader<LongPack>(pdata, 3);
                 SetupBlockingIo();
                 try

@@ -257,7 +257,7 @@ namespace HwMgr.Addresses.Serial
 			
 			try
 			{ 
-				BufferMgr.IoCtrlWait( (uint)function, val, (uint)sizeof(int), null, 0u, BufferIoCtrl, -1 );
+				BufferMgr.IoCtrlWait( (uint)function, val, sizeof(int), null, 0u, BufferIoCtrl, -1 );
 			}
 			catch( Exception e )
 			{

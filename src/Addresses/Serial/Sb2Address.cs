@@ -320,10 +320,10 @@ namespace HwMgr.Addresses.Serial
 				rdPkg.Data = (UInt64)pause;
 				stream.Add(rdPkg);
 
-				return (int)(SerialAddress.DEVICE_ADDRESS_HEADER_LENGTH + 1); //address the device, queue the packets.
+				return SerialAddress.DEVICE_ADDRESS_HEADER_LENGTH + 1; //address the device, queue the packets.
 			}
 			else
-				return (int)(SerialAddress.DEVICE_ADDRESS_HEADER_LENGTH); //address the device, queue the packets.
+				return SerialAddress.DEVICE_ADDRESS_HEADER_LENGTH; //address the device, queue the packets.
 		}
 
 		/// <summary>

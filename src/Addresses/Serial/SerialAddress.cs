@@ -403,7 +403,7 @@ namespace HwMgr.Addresses.Serial
 				if (0 != remCount)
 				{
 					ioBufr.data[p].cmdVal = (UInt16)PackAction.OPC_PAUSE;
-					ioBufr.data[p].dataVal =  (UInt16) remCount;
+					ioBufr.data[p].dataVal = remCount;
 				}
 
 				try

@@ -149,7 +149,7 @@ namespace HwMgr.Addresses.Serial
                     data.data[2].dataVal = rtrn;
                     // Command 0x104F in slot 3 carries the pause count, putting a pause in the
                     // byte stream between the two data packets.
-                    data.data[3].cmdVal = (UInt16)0x104F;
+                    data.data[3].cmdVal = 0x104F;
                     data.data[3].dataVal = m_PauseCount;
                     data.data[4].cmdVal = (UInt16)((m_PacketWidth << 8) | 27);
                     if ((this.Access == 0) || (this.Access == AccessType.WriteRead))
@@ -485,7 +485,7 @@ namespace HwMgr.Addresses.Serial
         {
             byte rxByte;
             this.vread(out rxByte);
-            rtrn = (uint)(rxByte);
+            rtrn = rxByte;
         }
 
         /// <summary>
@@ -497,7 +497,7 @@ namespace HwMgr.Addresses.Serial
         {
             byte rxByte;
             this.vread(out rxByte);
-            rtrn = (ulong)(rxByte);
+            rtrn = rxByte;
         }
 
         /// <summary>
@@ -509,7 +509,7 @@ namespace HwMgr.Addresses.Serial
         {
             byte rxByte;
             this.vread(out rxByte);
-            rtrn = (ushort)(rxByte);
+            rtrn = rxByte;
         }
 
         /// <summary>
@@ -840,8 +840,8 @@ namespace HwMgr.Addresses.Serial
                 SetupAddressAndDirection(data, 32, true, false);
                 // Bits 31 and 30 of the value are dropped and bit 31 is set; e.g. 0xFFFFFFFF is
                 // sent as 0xBFFFFFFF.
-                data.data[2].dataVal = (ulong)(0x80000000);
-                data.data[2].dataVal |= (ulong)(value & 0x3FFFFFFF); //Need to clear bit 31 & 30
+                data.data[2].dataVal = 0x80000000;
+                data.data[2].dataVal |= value & 0x3FFFFFFF; //Need to clear bit 31 & 30
 
                 try
                 {
@@ -1147,7 +1147,7 @@ namespace HwMgr.Addresses.Serial
         {
             byte rxByte;
             this.vread(out rxByte);
-            rtrn = (uint)(rxByte);
+            rtrn = rxByte;
         }
 
         /// <summary>
@@ -1159,7 +1159,7 @@ namespace HwMgr.Addresses.Serial
         {
             byte rxByte;
             this.vread(out rxByte);
-            rtrn = (ulong)(rxByte);
+            rtrn = rxByte;
         }
 
         /// <summary>
@@ -1171,7 +1171,7 @@ namespace HwMgr.Addresses.Serial
         {
             byte rxByte;
             this.vread(out rxByte);
-            rtrn = (ushort)(rxByte);
+            rtrn = rxByte;
         }
 
         /// <summary>

@@ -75,9 +75,9 @@ namespace HwMgr.Addresses.Serial
             base.vread(out msb);
 
 
-            result = (ushort)(msb);
+            result = msb;
             result <<= 8;
-            result |= (ushort)(lsb);
+            result |= lsb;
             rtrn = result;
 
         }
@@ -87,7 +87,7 @@ namespace HwMgr.Addresses.Serial
             ushort tmpRtrn;
 
             vread( out tmpRtrn );
-            rtrn = (uint)tmpRtrn;
+            rtrn = tmpRtrn;
         }
 
         protected override  void vread( out ulong rtrn )
@@ -95,7 +95,7 @@ namespace HwMgr.Addresses.Serial
             ushort tmpRtrn;
 
             vread( out tmpRtrn );
-            rtrn = (ulong)tmpRtrn;
+            rtrn = tmpRtrn;
         }
 
         protected override int vecho(byte value, int pause, List<DataPacket> stream)

@@ -28,7 +28,7 @@ namespace HwMgr.Addresses.Serial
             : base((size - SpieDataBufferHead.HeaderSize) / Marshal.SizeOf(typeof(PackType)))
         {
             m_Size = (uint)size;
-            if (m_Count * Marshal.SizeOf(typeof(PackType)) + SpieDataBufferHead.HeaderSize != (long)m_Size)
+            if (m_Count * Marshal.SizeOf(typeof(PackType)) + SpieDataBufferHead.HeaderSize != m_Size)
             {
                 throw new System.Exception("Size mismatch when SpieDataBuffer");
             }
