@@ -119,7 +119,7 @@ namespace HwMgr.Addresses.Usb
                 throw new Exception("FT4232hToSpiAddress::vread: " + ErrorString(status));
             }
 
-            rtrn = (byte)m_ReadDataBuffer.Buffer[0];
+            rtrn = m_ReadDataBuffer.Buffer[0];
         }
 
         protected override void vread(out ushort rtrn)

@@ -168,7 +168,7 @@ namespace HwMgr.Addresses.Usb
 
                 controlBuffer.Buffer[0] = mc_WriteOpcode;
                 controlBuffer.Buffer[1] = (byte)GetDeviceAddress();
-                dataBuffer.Buffer[0] = (byte)value;
+                dataBuffer.Buffer[0] = value;
 
                 status = CommonWrite(controlBuffer, 2, 16, dataBuffer, 1, GetWidth());
                 if (status != 0)

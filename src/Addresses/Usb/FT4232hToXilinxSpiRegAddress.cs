@@ -389,7 +389,7 @@ namespace HwMgr.Addresses.Usb
         private ulong ExtractData(ulong regValue)
         {
             // The mask is narrowed through uint, so only data in the low 32 bits can be extracted.
-            return (ulong)((regValue & (uint)m_DataMask) >> m_DataShift);
+            return (regValue & (uint)m_DataMask) >> m_DataShift;
         }
     }
 }

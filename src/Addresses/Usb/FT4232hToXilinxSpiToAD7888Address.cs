@@ -108,7 +108,7 @@ namespace HwMgr.Addresses.Usb
         {
             ushort tmp;
             vread(out tmp);
-            rtrn = (uint)tmp;
+            rtrn = tmp;
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace HwMgr.Addresses.Usb
         {
             ushort tmp;
             vread(out tmp);
-            rtrn = (ulong)tmp;
+            rtrn = tmp;
         }
 
         /// <summary>

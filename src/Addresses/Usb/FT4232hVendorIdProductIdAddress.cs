@@ -122,7 +122,7 @@ namespace HwMgr.Addresses.Usb
         {
             UInt32 tmp;
             vread(out tmp);
-            rtrn = (ulong)tmp;
+            rtrn = tmp;
         }
 
         /// <summary>

@@ -287,7 +287,7 @@ namespace HwMgr.Addresses.Usb
             // TaskCompletionCallback; it must later be unpacked and freed exactly once, which the
             // m_Disposed flag ensures.
             m_Overlap = (new Overlapped()).UnsafePack(TaskCompletionCallback, null);
-            m_OverlapPtr = new IntPtr((void*)m_Overlap);
+            m_OverlapPtr = new IntPtr(m_Overlap);
         }
         /// <summary>
         /// Set default access type..

@@ -122,10 +122,10 @@ namespace HwMgr.Addresses.Usb
         protected override void doRead(out ulong rtrn)
         {
             Byte[] setCmd = new byte[] { this.Command };
-            this.m_UsbDevice.Send((object)setCmd, setCmd.Length, this.WritePipe, this.m_AbortHandle);
+            this.m_UsbDevice.Send(setCmd, setCmd.Length, this.WritePipe, this.m_AbortHandle);
             Byte[] resp = new Byte[Size];
             int len;
-            this.m_UsbDevice.Receive((object)resp, resp.Length, out len, this.ReadPipe, null);
+            this.m_UsbDevice.Receive(resp, resp.Length, out len, this.ReadPipe, null);
             // With BitWidth 0 this only requires OffsetBytes bytes. BitWidth/8 rounds down, so 12
             // bits with offset 1 needs only 2 bytes.
             if (len < (OffsetBytes + (BitWidth / 8)))
@@ -210,11 +210,11 @@ namespace HwMgr.Addresses.Usb
             {
                 Buffer.BlockCopy(BitConverter.GetBytes(value), 0, setCmd, OffsetBytes + 1, valLen);
             }
-            this.m_UsbDevice.Send((object)setCmd, writeLen, this.WritePipe, this.m_AbortHandle);
+            this.m_UsbDevice.Send(setCmd, writeLen, this.WritePipe, this.m_AbortHandle);
             var buf = new byte[64];
             int actualLen;
             // The reply is read into a 64-byte buffer and then discarded; the write waits for it.
-            this.m_UsbDevice.Receive((object)buf, buf.Length, out actualLen, this.ReadPipe, this.m_AbortHandle);
+            this.m_UsbDevice.Receive(buf, buf.Length, out actualLen, this.ReadPipe, this.m_AbortHandle);
         }
         #endregion AddressImplementation
     }
