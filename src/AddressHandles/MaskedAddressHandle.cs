@@ -73,7 +73,7 @@ namespace HwMgr.AddressHandles
             else if (gT == typeof(ushort))
                 m_ClearMask = (ushort)(~(ushort)m_SetMask);
             else if (gT == typeof(uint))
-                m_ClearMask = (uint)(~(uint)m_SetMask);
+                m_ClearMask = ~(uint)m_SetMask;
             else if (gT == typeof(ulong))
                 m_ClearMask = ~m_SetMask;
             else throw new Exception("MaskedAddressHandle - Invalid type: " + gT.ToString());

@@ -244,13 +244,13 @@ namespace HwMgr.AddressHandles
             // The deferred value is cast to DataType and queued as a whole value. The bit-field
             // merge that DoWrite performs is not applied to it.
             if (type == typeof(byte))
-                return ((m_Addr as IDataStreamAddress) as IAddress).echoWrite((byte)value, pause, stream);
+                return (m_Addr as IDataStreamAddress).echoWrite((byte)value, pause, stream);
             else if (type == typeof(ushort))
-                return ((m_Addr as IDataStreamAddress) as IAddress).echoWrite((ushort)value, pause, stream);
+                return (m_Addr as IDataStreamAddress).echoWrite((ushort)value, pause, stream);
             else if (type == typeof(uint))
-                return ((m_Addr as IDataStreamAddress) as IAddress).echoWrite((uint)value, pause, stream);
+                return (m_Addr as IDataStreamAddress).echoWrite((uint)value, pause, stream);
             else /*type==typeof(ulong)*/
-                return ((m_Addr as IDataStreamAddress) as IAddress).echoWrite((ulong)value, pause, stream);
+                return (m_Addr as IDataStreamAddress).echoWrite(value, pause, stream);
         }
 
         /// <summary>
@@ -273,13 +273,13 @@ namespace HwMgr.AddressHandles
 
             // The ulong case is passed without a cast, because value is already ulong.
             if (type == typeof(byte))
-                return ((m_Addr as IDataStreamAddress) as IAddress).echoInfo((byte)value, pause, out width);
+                return (m_Addr as IDataStreamAddress).echoInfo((byte)value, pause, out width);
             else if (type == typeof(ushort))
-                return ((m_Addr as IDataStreamAddress) as IAddress).echoInfo((ushort)value, pause, out width);
+                return (m_Addr as IDataStreamAddress).echoInfo((ushort)value, pause, out width);
             else if (type == typeof(uint))
-                return ((m_Addr as IDataStreamAddress) as IAddress).echoInfo((uint)value, pause,out width);
+                return (m_Addr as IDataStreamAddress).echoInfo((uint)value, pause,out width);
             else /*type==typeof(ulong)*/
-                return ((m_Addr as IDataStreamAddress) as IAddress).echoInfo(value, pause, out width);
+                return (m_Addr as IDataStreamAddress).echoInfo(value, pause, out width);
         }
 
         #region private methods

@@ -269,7 +269,7 @@ namespace HwMgr.AddressHandles
             else if (typeof(DataType) == typeof(uint))
                 return m_Addr.echoWrite((uint)value, pause, stream);
             else if (typeof(DataType) == typeof(ulong))
-                return m_Addr.echoWrite((ulong)value, pause, stream);
+                return m_Addr.echoWrite(value, pause, stream);
             else throw new NotImplementedException();
         }
 
@@ -282,7 +282,7 @@ namespace HwMgr.AddressHandles
             else if (typeof(DataType) == typeof(uint))
                 return m_Addr.echoInfo((uint)value, pause, out width);
             else if (typeof(DataType) == typeof(ulong))
-                return m_Addr.echoInfo((ulong)value, pause, out width);
+                return m_Addr.echoInfo(value, pause, out width);
             else throw new NotImplementedException();
         }
 

@@ -165,12 +165,12 @@ namespace HwMgr.AddressHandles
         public override int DeferWrite(ulong value, int pause, List<DataPacket> stream)
         {
             // The ulong is queued unchanged. Any width handling is up to the address.
-            return ((IAddress)HdwDataStreamAddress).echoWrite(value, pause, stream);
+            return HdwDataStreamAddress.echoWrite(value, pause, stream);
         }
 
         public override int AdrsInfo(ulong value, int pause, out uint width)
         {
-            return ((IAddress)HdwDataStreamAddress).echoInfo(value, pause, out width);
+            return HdwDataStreamAddress.echoInfo(value, pause, out width);
         }        
     }
 }

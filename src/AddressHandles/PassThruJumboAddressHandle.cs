@@ -55,7 +55,7 @@ namespace HwMgr.AddressHandles
 
       public override void read(out UInt64 value) 
       {
-         value = (UInt64) SingleRead(); 
+         value = SingleRead(); 
       }
 
       public override void read(int count, Byte[] buffer, UInt32 startPos)
@@ -269,13 +269,13 @@ namespace HwMgr.AddressHandles
       // ---------------- Deferred Write and Address Information Members ---------------- //
 
       public override int DeferWrite(UInt64 value, int pause, List<DataPacket> stream) 
-      { return HdwJumboAddress.echoWrite((ulong)value, pause, stream); }
+      { return HdwJumboAddress.echoWrite(value, pause, stream); }
 
       /// <summary>
       /// Passes through to echoInfo, which reports the access width through the out parameter.
       /// </summary>
       public override int AdrsInfo(UInt64 value, int pause, out UInt32 width) 
-      { return HdwJumboAddress.echoInfo((ulong)value, pause, out width); }
+      { return HdwJumboAddress.echoInfo(value, pause, out width); }
 
       // ---------------- Private Methods ---------------- //
       protected UInt64 SingleRead()
@@ -288,25 +288,25 @@ namespace HwMgr.AddressHandles
          {
             byte[] scalar = new byte[1];
             HdwJumboAddress.read<byte>(1, scalar, 0, false);
-            return (UInt64)scalar[0];
+            return scalar[0];
          }
          else if (tDataType == typeof(UInt16))
          {
             UInt16[] scalar = new UInt16[1];
             HdwJumboAddress.read<UInt16>(1, scalar, 0, false);
-            return (UInt64)scalar[0];
+            return scalar[0];
          }
          else if (tDataType == typeof(UInt32))
          {
             UInt32[] scalar = new UInt32[1];
             HdwJumboAddress.read<UInt32>(1, scalar, 0, false);
-            return (UInt64)scalar[0];
+            return scalar[0];
          }
          else
          {
             UInt64[] scalar = new UInt64[1];
             HdwJumboAddress.read<UInt64>(1, scalar, 0, false);
-            return (UInt64)scalar[0];
+            return scalar[0];
          }
       }
 

@@ -301,10 +301,10 @@ namespace HwMgr.AddressHandles
       // ---------------- Deferred Write and Address Information Members ---------------- //
 
       public override int DeferWrite(UInt64 value, int pause, List<DataPacket> stream) 
-      { return HdwDataStreamAddress.echoWrite((ulong)value, pause, stream); }
+      { return HdwDataStreamAddress.echoWrite(value, pause, stream); }
 
       public override int AdrsInfo(UInt64 value, int pause, out UInt32 width) 
-      { return HdwDataStreamAddress.echoInfo((ulong)value, pause, out width); }
+      { return HdwDataStreamAddress.echoInfo(value, pause, out width); }
 
 
       // ---------------- Private Methods ---------------- //

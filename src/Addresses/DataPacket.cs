@@ -70,11 +70,11 @@ namespace HwMgr.Addresses
             {
                 if (m_Is64Bit)
                 {
-                    Buffer.BlockCopy(BitConverter.GetBytes(((IntPtr)value).ToInt64()), 0, m_Array, 0, 8);
+                    Buffer.BlockCopy(BitConverter.GetBytes(value.ToInt64()), 0, m_Array, 0, 8);
                 }
                 else
                 {
-                    Buffer.BlockCopy(BitConverter.GetBytes(((IntPtr)value).ToInt32()), 0, m_Array, 0, 4);
+                    Buffer.BlockCopy(BitConverter.GetBytes(value.ToInt32()), 0, m_Array, 0, 4);
                 }
             }
         }

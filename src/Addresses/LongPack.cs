@@ -10,7 +10,7 @@ namespace HwMgr.Addresses
         public ushort m_CmdVal;
         public uint m_DataVal;
         public ushort cmdVal { get { return m_CmdVal; } set { m_CmdVal = value; } }
-        public ulong dataVal { get { return (ulong)m_DataVal; } set { m_DataVal = (uint)value; } }
+        public ulong dataVal { get { return m_DataVal; } set { m_DataVal = (uint)value; } }
         public static int Size { get { return Marshal.SizeOf(typeof(LongPack)); } }
     }
 }

@@ -52,7 +52,7 @@ namespace HwMgr.Addresses
                     case 1: vwrite((byte)InitialValue); break;
                     case 2: vwrite((ushort)InitialValue); break;
                     case 4: vwrite((uint)InitialValue); break;
-                    case 8: vwrite((ulong)InitialValue); break;
+                    case 8: vwrite(InitialValue); break;
                 }
             }
         }

@@ -10,7 +10,7 @@ namespace HwMgr.Addresses
         public ushort m_CmdVal;
         public ushort m_DataVal;
         public ushort cmdVal { get { return m_CmdVal; } set { m_CmdVal = value; } }
-        public ulong dataVal { get { return (ulong)m_DataVal; } set { m_DataVal = (ushort)value; } }
+        public ulong dataVal { get { return m_DataVal; } set { m_DataVal = (ushort)value; } }
         public static int Size { get { return Marshal.SizeOf(typeof(WordPack)); } }
     }
 }

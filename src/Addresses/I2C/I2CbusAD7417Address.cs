@@ -237,7 +237,7 @@ namespace HwMgr.Addresses.I2C
                     rValue = m_I2Cbus.GetByte();
                     m_I2Cbus.SendAck();
                     rValue <<= 8;
-                    rValue |= (ushort)m_I2Cbus.GetByte();
+                    rValue |= m_I2Cbus.GetByte();
                     m_I2Cbus.NullAck();
                     m_I2Cbus.SendStop();
                     #endregion
@@ -380,8 +380,8 @@ namespace HwMgr.Addresses.I2C
             byte temp = m_I2Cbus.GetByte();
             m_I2Cbus.SendAck();
             // The high byte arrives first; the low byte gets no ack, to end the read.
-            ushort returnValue = (ushort)((ushort)temp << 8);
-            returnValue |= (ushort)m_I2Cbus.GetByte();
+            ushort returnValue = (ushort)(temp << 8);
+            returnValue |= m_I2Cbus.GetByte();
             m_I2Cbus.NullAck();
             m_I2Cbus.SendStop();
             #endregion
@@ -420,7 +420,7 @@ namespace HwMgr.Addresses.I2C
             m_I2Cbus.ReceiveAck();
             m_I2Cbus.SendStop();
             #endregion
-            return (uint)data;
+            return data;
         }
         #endregion
 

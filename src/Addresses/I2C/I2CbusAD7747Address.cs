@@ -284,8 +284,8 @@ namespace HwMgr.Addresses.I2C
             if ((int)BaseCtrl.I2C_CLASS_ADDR_SIZE == function)
             {
                 // The address-size query returns the lower of the two register offsets.
-                if (m_WriteOffset < m_ReadOffset) return (int)m_WriteOffset;
-                else return (int)m_ReadOffset;
+                if (m_WriteOffset < m_ReadOffset) return m_WriteOffset;
+                else return m_ReadOffset;
             }
             else
                 return m_PciAddress.Ctrl(function, ref data);
@@ -336,10 +336,10 @@ namespace HwMgr.Addresses.I2C
                     m_PciDevice.MemWriteShort(val, m_WriteOffset);
                     break;
                 case 4:
-                    m_PciDevice.MemWriteInt((int)val, m_WriteOffset);
+                    m_PciDevice.MemWriteInt(val, m_WriteOffset);
                     break;
                 case 8:
-                    m_PciDevice.MemWriteLong((long)val, m_WriteOffset);
+                    m_PciDevice.MemWriteLong(val, m_WriteOffset);
                     break;
                 default:
                     // An unsupported width fails on the first access, not in the constructor.
@@ -353,7 +353,7 @@ namespace HwMgr.Addresses.I2C
             switch (m_AdrsBytes)
             {
                 case 1:
-                    value = (ushort)m_PciDevice.MemReadByte(m_ReadOffset);
+                    value = m_PciDevice.MemReadByte(m_ReadOffset);
                     break;
                 case 2:
                     value = (ushort)m_PciDevice.MemReadShort(m_ReadOffset);

@@ -59,7 +59,7 @@ namespace HwMgr.Addresses.I2C
 			m_BufPtr.head.useDTL     = false;
 			m_BufPtr.head.useDSCKL   = false;
 			m_BufPtr.head.baudRate   = m_Speed;
-			m_SCLshadow              = (ushort) (SCL);
+			m_SCLshadow              = SCL;
 		}
 
 		public override void ShutdownI2Cbus()

@@ -383,14 +383,14 @@ namespace HwMgr.Addresses.Pci
             // The bridge is read one aligned 32-bit word at a time; the low two offset bits then
             // pick the byte, e.g. offset 0x106 reads 0x104 and returns work[2].
             this.m_Device.ReadRegisters<byte>(m_AddressOffset.Value & ~(UInt32)3, m_SubChannelId, new ArraySegment<byte>(work), 4);
-            rtrn = work[(int)(m_AddressOffset.Value  & (UInt32)3)];
+            rtrn = work[(int)(m_AddressOffset.Value  & 3)];
         }
         protected override void vread(out System.UInt16 rtrn)
         {
             byte[] work = new byte[4];
             this.m_Device.ReadRegisters<byte>(m_AddressOffset.Value & ~(UInt32)3, m_SubChannelId, new ArraySegment<byte>(work), 4);
             // A 16-bit read is allowed only at byte 0 or byte 2 of the word; odd offsets throw.
-            switch (m_AddressOffset.Value & (UInt32)3)
+            switch (m_AddressOffset.Value & 3)
             {
                 case 0x00:
                     rtrn = BitConverter.ToUInt16(work,0);
@@ -421,7 +421,7 @@ namespace HwMgr.Addresses.Pci
         {
             UInt32 work;
             vread(out work);
-            switch (m_AddressOffset.Value & (UInt32)3)
+            switch (m_AddressOffset.Value & 3)
             {
                 case 0x00:
                     // Lane 0 is the low byte, e.g. value 0xAB at offset 0x101 with word 0x11223344
@@ -448,7 +448,7 @@ namespace HwMgr.Addresses.Pci
         {
             UInt32 work;
             vread(out work);
-            switch (m_AddressOffset.Value & (UInt32)3)
+            switch (m_AddressOffset.Value & 3)
             {
                 case 0x00:
                     work = (value) | (work & 0xffff0000);

@@ -143,21 +143,21 @@ namespace HwMgr.Addresses.Pci
 		/// </summary>
 		public void WriteShort(UInt16 val)
 		{
-			m_PciDevice.MemWriteShort((UInt16)val, (int)m_Offset.Value);
+			m_PciDevice.MemWriteShort(val, (int)m_Offset.Value);
 		}
 		/// <summary>
 		/// Use prefered Address.Write() methods
 		/// </summary>
 		public void WriteInt(UInt32 val)
 		{
-			m_PciDevice.MemWriteInt((UInt32)val, (int)m_Offset.Value);
+			m_PciDevice.MemWriteInt(val, (int)m_Offset.Value);
 		}
 		/// <summary>
 		/// Use prefered Address.Write() methods
 		/// </summary>
 		public void WriteLong(UInt64 val)
 		{
-			m_PciDevice.MemWriteLong((UInt64)val, (int)m_Offset.Value);
+			m_PciDevice.MemWriteLong(val, (int)m_Offset.Value);
 		}
 
 		#endregion MemoryMethods

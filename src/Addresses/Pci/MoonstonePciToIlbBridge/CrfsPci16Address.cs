@@ -40,7 +40,7 @@ namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
                 case GlobalControl.GetShadowVal:
                     ushort val;
                     this.Shadow.GetShadow<UInt16>(out val);
-                    data = (object)val;
+                    data = val;
                     break;
                 default:
                     return base.Ctrl(function, ref data);

@@ -40,7 +40,7 @@ namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
                     return GlobalControl.CRFSSerial8;
                 case GlobalControl.GetShadowVal:
                     val = this.Shadow.u8;
-                    data = (object)val;
+                    data = val;
                     break;
                 default:
                     return base.Ctrl(function, ref data);

@@ -40,7 +40,7 @@ namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
                 case GlobalControl.GetShadowVal:
                     ulong val;
                     this.Shadow.GetShadow<UInt64>(out val);
-                    data = (object) val;
+                    data = val;
                     break;
                 default:
                     return base.Ctrl(function, ref data);

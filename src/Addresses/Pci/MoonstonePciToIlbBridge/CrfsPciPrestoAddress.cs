@@ -40,7 +40,7 @@ namespace HwMgr.Addresses.Pci.MoonstonePciToIlbBridge
 					// this is Presto-16...  for raw unrolled part of Telluride
 						ushort val;
 						this.Shadow.GetShadow<UInt16>(out val);
-					data = (object) val;
+					data = val;
                     break;
                 default:
                     return base.Ctrl(function, ref data);
