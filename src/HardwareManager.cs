@@ -1795,14 +1795,14 @@ namespace HwMgr
                                 CanConvertFrom(simprop.PropertyValue.GetType()))
                             {
                                 object converted = TypeDescriptor.GetConverter(methodInfo.GetParameters()[0].ParameterType).
-                                    ConvertFrom(((SimulationPropertySet)simprop).PropertyValue);
+                                    ConvertFrom(simprop.PropertyValue);
                                 methodInfo.Invoke(simaddr, new object[] { converted });
                             }
                             else if (TypeDescriptor.GetConverter(simprop.PropertyValue.GetType()).
                                 CanConvertTo(methodInfo.GetParameters()[0].ParameterType))
                                 {
                                     object converted = TypeDescriptor.GetConverter(simprop.PropertyValue.GetType()).
-                                    ConvertTo(((SimulationPropertySet)simprop).PropertyValue, 
+                                    ConvertTo(simprop.PropertyValue, 
                                                methodInfo.GetParameters()[0].ParameterType);
                                     methodInfo.Invoke(simaddr, new object[]{converted});
                             }
@@ -1937,7 +1937,7 @@ namespace HwMgr
                             switch (addr.Size)
                             {
                                 case 1:
-                                    handle = new MaskedAddressHandle<byte>((IAddress)addr,
+                                    handle = new MaskedAddressHandle<byte>(addr,
                                         UInt32.Parse(latchElement.Element("start").Value),
                                         UInt32.Parse(latchElement.Element("width").Value));
                                     break;
@@ -1970,7 +1970,7 @@ namespace HwMgr
                         switch (addr.Size)
                         {
                             case 1:
-                                handle = new MaskedAddressHandle<byte>((IAddress)addr, (byte)mask);
+                                handle = new MaskedAddressHandle<byte>(addr, (byte)mask);
                                 break;
                             case 2:
                                 handle = new MaskedAddressHandle<UInt16>(addr, (UInt16)mask);
@@ -2018,7 +2018,7 @@ namespace HwMgr
                         switch (addr.Size)
                         {
                             case 1:
-                                handle = new PassThruAddressHandle<byte>((IAddress)addr);
+                                handle = new PassThruAddressHandle<byte>(addr);
                                 break;
                             case 2:
                                 handle = new PassThruAddressHandle<UInt16>(addr);
@@ -2145,7 +2145,7 @@ namespace HwMgr
                                     latchInfo.Set((UInt32)setval);
                                     break;
                                 case 8:
-                                    latchInfo.Set((UInt64)setval);
+                                    latchInfo.Set(setval);
                                     break;
                                 default:
                                     if (addr is IJumboAddress)
@@ -2175,7 +2175,7 @@ namespace HwMgr
                                             }
                                             else
                                             {
-                                                latchInfo.Set((ulong)setval);
+                                                latchInfo.Set(setval);
                                             }
                                         }
                                         else
@@ -2192,7 +2192,7 @@ namespace HwMgr
                                                     latchInfo.Set((UInt32)setval);
                                                     break;
                                                 case 8:
-                                                    latchInfo.Set((UInt64)setval);
+                                                    latchInfo.Set(setval);
                                                     break;
                                                 default:
                                                     m_ErrorList.Add(String.Format("ERROR: {0} Illegal address size: {1}",

@@ -96,7 +96,7 @@ namespace HwMgr.Devices
     {
       // Compares only the full string; a null operand equals only null.
       if ((object)ImpliedObject == null || (object)other == null)
-        return (object)ImpliedObject == (object)other;
+        return ImpliedObject == (object)other;
       return (ImpliedObject.m_String.CompareTo(other.m_String) == 0);
     }
     public static bool operator !=(DeviceString ImpliedObject, DeviceString other)

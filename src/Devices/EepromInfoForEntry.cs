@@ -122,7 +122,7 @@ namespace HwMgr.Devices
     public static bool operator ==(EeHeaderAccessInfo src, EeHeaderAccessInfo assy)
     {
       // If both are null, or both are same instance, return true.
-      if ((object)src == (object)assy) return true;
+      if (src == (object)assy) return true;
 
       // If one is null, but not both, return false.
       if (((object)src == null) || ((object)assy == null)) return false;

@@ -1545,7 +1545,7 @@ namespace HwMgr.Devices
                 if (!DeviceIoControl(channel.Fd,
                                     ioctl,
                                     pin.Ptr,
-                                    (UInt32)inBufSize,
+                                    inBufSize,
                                     pout.Ptr,
                                     outBufSize,
                                     out bytesReturned,
@@ -1561,7 +1561,7 @@ namespace HwMgr.Devices
                     {
                         // Wait until device-control completes, aborts, or times out
                         WaitHandle[] waitHandles = waitHandlesList.ToArray();
-                        retVal = WaitHandle.WaitAny(waitHandles, (int)timeOut);
+                        retVal = WaitHandle.WaitAny(waitHandles, timeOut);
                         if (retVal == 1)        // The abort handle has been signaled;
                         {
                             if (m_AbortDelay != 0)

@@ -93,7 +93,7 @@ namespace HwMgr.Devices
                 SecurityQualityOfService = IntPtr.Zero;
 
                 // Measured after all fields are set, because SizeOf needs a fully assigned struct.
-                Length = (int)Marshal.SizeOf(this);
+                Length = Marshal.SizeOf(this);
             }
 
             public OBJECT_ATTRIBUTES(string name, uint attrs)
@@ -394,8 +394,8 @@ namespace HwMgr.Devices
                     // The 256-char string is only the target buffer; MaximumLength of 128 bytes
                     // caps the returned target at 64 chars.
                     UNICODE_STRING retName = new UNICODE_STRING(new string('\0',256));
-                    retName.Length = (ushort)0;
-                    retName.MaximumLength = (ushort)128;
+                    retName.Length = 0;
+                    retName.MaximumLength = 128;
                     uint retLen;
                     m_QuerySymbolicLinkDelegate(linkHandle, ref retName, out retLen);
                     addrInfo = LookupAddressForDevice(retName.Buffer);
@@ -446,7 +446,7 @@ namespace HwMgr.Devices
                 {
                     // Get Bus Number
                     if (HardwareDevice.SetupDiGetDeviceRegistryProperty(classHandle, ref deviceInfoData,
-                        HardwareDevice.SPDRP_BUSNUMBER, out datatype, acquirePinBusNumber.Ptr, (UInt32)4, out reqd))
+                        HardwareDevice.SPDRP_BUSNUMBER, out datatype, acquirePinBusNumber.Ptr, 4, out reqd))
                     {
                         addrInfo.BusNumber = (UInt16)busNumber[0];
                     }
@@ -456,7 +456,7 @@ namespace HwMgr.Devices
                 {
                     // Get Bus Dev and Func Numbers
                     if (HardwareDevice.SetupDiGetDeviceRegistryProperty(classHandle, ref deviceInfoData,
-                        HardwareDevice.SPDRP_ADDRESS, out datatype, acquirePinDevFuncNumber.Ptr, (UInt32)2 * (UInt32)devFuncNumber.Length, out reqd))
+                        HardwareDevice.SPDRP_ADDRESS, out datatype, acquirePinDevFuncNumber.Ptr, 2 * (UInt32)devFuncNumber.Length, out reqd))
                     {
                         // SPDRP_ADDRESS packs function in the low word and device in the high
                         // word; on little-endian x86 the low word lands in index 0, so 0x00030001
@@ -538,7 +538,7 @@ namespace HwMgr.Devices
                             {
                                 // Get Bus Number
                                 if (HardwareDevice.SetupDiGetDeviceRegistryProperty(classHandle, ref deviceInfoData,
-                                    HardwareDevice.SPDRP_BUSNUMBER, out datatype, acquirePinBusNumber.Ptr, (UInt32)4, out reqd))
+                                    HardwareDevice.SPDRP_BUSNUMBER, out datatype, acquirePinBusNumber.Ptr, 4, out reqd))
                                 {
                                     addrInfo.BusNumber = (UInt16)busNumber[0];
                                 }
@@ -549,7 +549,7 @@ namespace HwMgr.Devices
                             {
                                 // Get Bus Dev and Func Numbers
                                 if (HardwareDevice.SetupDiGetDeviceRegistryProperty(classHandle, ref deviceInfoData,
-                                    HardwareDevice.SPDRP_ADDRESS, out datatype, acquirePinDevFuncNumber.Ptr, (UInt32)2 * (UInt32)devFuncNumber.Length, out reqd))
+                                    HardwareDevice.SPDRP_ADDRESS, out datatype, acquirePinDevFuncNumber.Ptr, 2 * (UInt32)devFuncNumber.Length, out reqd))
                                 {
                                     addrInfo.DeviceNumber = devFuncNumber[1];
                                     addrInfo.FunctionNumber = devFuncNumber[0];

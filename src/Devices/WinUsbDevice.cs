@@ -325,7 +325,7 @@ namespace HwMgr.Devices
     {
       // The overlap and overlapEvents arguments are not forwarded, so this overload always uses
       // the device's own overlapped structure and default wait handles.
-      return Send((object) Encoding.ASCII.GetBytes(TxBuffer), TxBufferLen, writePipe, abortHandle);
+      return Send(Encoding.ASCII.GetBytes(TxBuffer), TxBufferLen, writePipe, abortHandle);
     }
 
     //          BEWARE: Ensure supplied buffer is large enough (dev criteria)

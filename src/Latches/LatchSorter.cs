@@ -21,8 +21,8 @@ namespace HwMgr.Latches
 
       public int Compare(LatchBase obj1, LatchBase obj2)
       {
-         LatchBase xName = obj1 as LatchBase;
-         LatchBase yName = obj2 as LatchBase;
+         LatchBase xName = obj1;
+         LatchBase yName = obj2;
          // A null latch throws here, because its Name is read without a check.
          return string.Compare(xName.Name, yName.Name);
       }
