@@ -969,7 +969,7 @@ namespace HwMgr.Devices
 
             // The handle is opened for overlapped I/O, which every read, write and control call on
             // the channel depends on.
-            fd = CreateFile(m_PathName, FileAccess.ReadWrite, FileShare.ReadWrite, new IntPtr(0), FileMode.Open, 0x40000000u /* FILE_FLAG_OVERLAPPED */, new IntPtr(0));
+            fd = CreateFile(m_PathName, FileAccess.ReadWrite, FileShare.ReadWrite, new IntPtr(0), FileMode.Open, Win32ApiConstants.FILE_FLAG_OVERLAPPED, new IntPtr(0));
 
             if (!fd.IsInvalid)
             {
@@ -1076,7 +1076,7 @@ namespace HwMgr.Devices
                     if (!ReadFile(channel.Fd, p.Ptr, length, out bytes_xferd, channel.OverlapBuffer))
                     {
                         int retVal = Marshal.GetLastWin32Error();
-                        if (retVal != 997) // ERROR_IO_PENDING
+                        if (retVal != Win32ApiConstants.Error_Io_Pending)
                         {
                             throw new NonTransparentBridgeDeviceException("NonTransparentBridgeDevice:readFromDevice: ReadFile");
                         }
@@ -1104,9 +1104,9 @@ namespace HwMgr.Devices
                                     if (!GetOverlappedResult(channel.Fd, channel.OverlapBuffer, out bytes_xferd, false))
                                     {
                                         retVal = Marshal.GetLastWin32Error();
-                                        if (retVal != 996) // ERROR_IO_INCOMPLETE
+                                        if (retVal != Win32ApiConstants.Error_Io_Incomplete)
                                         {
-                                            if (retVal == 995) // ERROR_OPERATION_ABORTED
+                                            if (retVal == Win32ApiConstants.Error_Operation_Aborted)
                                                 return false;
                                             throw new NonTransparentBridgeDeviceException("readFromDevice: GetOverlappedResults");
                                         }
@@ -1162,7 +1162,7 @@ namespace HwMgr.Devices
                 if (!ReadFile(channel.Fd, IntPtr.Add(buffer, offset), length, out bytes_xferd, channel.OverlapBuffer))
                 {
                     int retVal = Marshal.GetLastWin32Error();
-                    if (retVal != 997) // ERROR_IO_PENDING
+                    if (retVal != Win32ApiConstants.Error_Io_Pending)
                     {
                         throw new NonTransparentBridgeDeviceException("readFromDevice: ReadFile");
                     }
@@ -1187,9 +1187,9 @@ namespace HwMgr.Devices
                                 if (!GetOverlappedResult(channel.Fd, channel.OverlapBuffer, out bytes_xferd, false))
                                 {
                                     retVal = Marshal.GetLastWin32Error();
-                                    if (retVal != 996) // ERROR_IO_INCOMPLETE
+                                    if (retVal != Win32ApiConstants.Error_Io_Incomplete)
                                     {
-                                        if (retVal == 995) // ERROR_OPERATION_ABORTED
+                                        if (retVal == Win32ApiConstants.Error_Operation_Aborted)
                                             return false;
                                         throw new NonTransparentBridgeDeviceException("readFromDevice: GetOverlappedResults");
                                     }
@@ -1248,7 +1248,7 @@ namespace HwMgr.Devices
                     if (!ReadFile(channel.Fd, IntPtr.Add(p.Ptr, offset), length, out bytes_xferd, channel.OverlapBuffer))
                     {
                         int retVal = Marshal.GetLastWin32Error();
-                        if (retVal != 997) // ERROR_IO_PENDING
+                        if (retVal != Win32ApiConstants.Error_Io_Pending)
                         {
                             throw new NonTransparentBridgeDeviceException("readFromDevice: ReadFile");
                         }
@@ -1275,9 +1275,9 @@ namespace HwMgr.Devices
                                     if (!GetOverlappedResult(channel.Fd, channel.OverlapBuffer, out bytes_xferd, false))
                                     {
                                         retVal = Marshal.GetLastWin32Error();
-                                        if (retVal != 996) // ERROR_IO_INCOMPLETE
+                                        if (retVal != Win32ApiConstants.Error_Io_Incomplete)
                                         {
-                                            if (retVal == 995) // ERROR_OPERATION_ABORTED
+                                            if (retVal == Win32ApiConstants.Error_Operation_Aborted)
                                                 return false;
                                             throw new NonTransparentBridgeDeviceException("readFromDevice: GetOverlappedResults");
                                         }
@@ -1346,7 +1346,7 @@ namespace HwMgr.Devices
                     if (!WriteFile(channel.Fd, p.Ptr, (uint)length, out bytes_xferd, channel.OverlapBuffer))
                     {
                         int retVal = Marshal.GetLastWin32Error();
-                        if (retVal != 997) // ERROR_IO_PENDING
+                        if (retVal != Win32ApiConstants.Error_Io_Pending)
                         {
                             throw new NonTransparentBridgeDeviceException("writeToDevice: WriteFile");
                         }
@@ -1370,9 +1370,9 @@ namespace HwMgr.Devices
                                     if (!GetOverlappedResult(channel.Fd, channel.OverlapBuffer, out bytes_xferd, false))
                                     {
                                         retVal = Marshal.GetLastWin32Error();
-                                        if (retVal != 996) // ERROR_IO_INCOMPLETE
+                                        if (retVal != Win32ApiConstants.Error_Io_Incomplete)
                                         {
-                                            if (retVal == 995) // ERROR_OPERATION_ABORTED
+                                            if (retVal == Win32ApiConstants.Error_Operation_Aborted)
                                                 return false;
                                             throw new NonTransparentBridgeDeviceException("writeToDevice: GetOverlappedResults");
                                         }
@@ -1451,7 +1451,7 @@ namespace HwMgr.Devices
                     if (!WriteFile(channel.Fd, p.Ptr, (uint)length, out bytes_xferd, channel.OverlapBuffer))
                     {
                         int retVal = Marshal.GetLastWin32Error();
-                        if (retVal != 997) // ERROR_IO_PENDING
+                        if (retVal != Win32ApiConstants.Error_Io_Pending)
                         {
                             throw new NonTransparentBridgeDeviceException("writeToDevice: WriteFile");
                         }
@@ -1475,9 +1475,9 @@ namespace HwMgr.Devices
                                     if (!GetOverlappedResult(channel.Fd, channel.OverlapBuffer, out bytes_xferd, false))
                                     {
                                         retVal = Marshal.GetLastWin32Error();
-                                        if (retVal != 996) // ERROR_IO_INCOMPLETE
+                                        if (retVal != Win32ApiConstants.Error_Io_Incomplete)
                                         {
-                                            if (retVal == 995) // ERROR_OPERATION_ABORTED
+                                            if (retVal == Win32ApiConstants.Error_Operation_Aborted)
                                                 return false;
                                             throw new NonTransparentBridgeDeviceException("writeToDevice: GetOverlappedResults %d");
                                         }
@@ -1551,7 +1551,7 @@ namespace HwMgr.Devices
                                     out bytesReturned,
                                     channel.OverlapBuffer))
                 {
-                    if ((retVal = Marshal.GetLastWin32Error()) != 997) // ERROR_IO_PENDING
+                    if ((retVal = Marshal.GetLastWin32Error()) != Win32ApiConstants.Error_Io_Pending)
                     {
                         throw new NonTransparentBridgeDeviceException("deviceControl: DeviceIoControl 0x%x");
                     }
@@ -1586,9 +1586,9 @@ namespace HwMgr.Devices
                                 // ERROR_IO_INCOMPLETE keeps the loop waiting, so a transfer that
                                 // has not yet finished after a cancel is waited on again with the
                                 // same timeout.
-                                if (retVal != 996) // ERROR_IO_INCOMPLETE
+                                if (retVal != Win32ApiConstants.Error_Io_Incomplete)
                                 {
-                                    if (retVal == 995) // ERROR_OPERATION_ABORTED
+                                    if (retVal == Win32ApiConstants.Error_Operation_Aborted)
                                         return false;
                                     throw new NonTransparentBridgeDeviceException("deviceControl: DeviceIoControl");
                                 }

@@ -339,7 +339,7 @@ namespace HwMgr.Addresses.Usb
                     // Pending I/O, a disconnected device and general failures cancel outstanding
                     // I/O and return the error code to the caller instead of throwing, so an abort
                     // or an unplugged device ends the wait.
-                    case 997: // I/O pending
+                    case Win32ApiConstants.Error_Io_Pending:
                     case 1167: // The device is not connected.
                     case 22: // GEN_FAILURE - This error typically happens when the device is physically removed from system.
                     case 31: // GEN_FAILURE
