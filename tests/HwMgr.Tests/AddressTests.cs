@@ -12,9 +12,7 @@ namespace HwMgr.Tests
     {
         private static HardwareManager Build()
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path("Device_File.xml"), new string[0], true, null, 0);
-            return manager;
+            return TestData.Build("Device_File.xml");
         }
 
         [Fact]

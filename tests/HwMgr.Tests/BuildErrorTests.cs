@@ -11,9 +11,7 @@ namespace HwMgr.Tests
     {
         private static HardwareManager Build(string fileName)
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path("Latches/" + fileName), new string[0], true, null, 0);
-            return manager;
+            return TestData.Build("Latches/" + fileName);
         }
 
         [Fact]

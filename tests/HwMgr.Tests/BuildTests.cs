@@ -8,8 +8,7 @@ namespace HwMgr.Tests
         [Fact]
         public void SimulatedBuildGivesLatchesOfPciCardAndProbedSerialBoard()
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path("Device_File.xml"), new string[0], true, null, 0);
+            HardwareManager manager = TestData.Build("Device_File.xml");
 
             Assert.Empty(manager.ErrorList);
 
@@ -31,8 +30,7 @@ namespace HwMgr.Tests
         [Fact]
         public void SwapEndianAddressReachesTheSimulatedPciRegion()
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path("Device_File.xml"), new string[0], true, null, 0);
+            HardwareManager manager = TestData.Build("Device_File.xml");
 
             // <setvalue> 0x11223344 was written through the region during Build, bytes swapped.
             uint value = 0;
@@ -44,8 +42,7 @@ namespace HwMgr.Tests
         [Fact]
         public void SwapEndianAddressKeepsItsValueOnASimulatedCardWithoutRegion()
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path("Inventory/Device_File.xml"), new string[0], true, null, 0);
+            HardwareManager manager = TestData.Build("Inventory/Device_File.xml");
 
             Latch swapped = manager.GetLatch("SWAPPED_1");
             Assert.True(swapped.Set(0xA1B2C3D4u));

@@ -22,9 +22,7 @@ namespace HwMgr.Tests
         /// </summary>
         private static HardwareManager Build(string fileName = "Example/Device_File.xml")
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path(fileName), new string[0], true, null, 0);
-            return manager;
+            return TestData.Build(fileName);
         }
 
         [Fact]
@@ -158,8 +156,7 @@ namespace HwMgr.Tests
         [Fact]
         public void HeaderListsAreEmptyWithoutHeaderLatches()
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path("Inventory/Device_File.xml"), new string[0], true, null, 0);
+            HardwareManager manager = TestData.Build("Inventory/Device_File.xml");
 
             // Not even the serial board or the IVI instrument is listed then.
             Assert.Null(manager.GetEepromHeaders());

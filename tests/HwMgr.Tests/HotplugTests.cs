@@ -12,9 +12,7 @@ namespace HwMgr.Tests
 
         private static HardwareManager Build()
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path("Hotplug/Device_File.xml"), new string[0], true, null, 0);
-            return manager;
+            return TestData.Build("Hotplug/Device_File.xml");
         }
 
         [Fact]
@@ -46,8 +44,7 @@ namespace HwMgr.Tests
         [Fact]
         public void AddingABridgeThatNoHotplugBridgeClaimsIsReported()
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path("Device_File.xml"), new string[0], true, null, 0);
+            HardwareManager manager = TestData.Build("Device_File.xml");
             Assert.Equal(new[] { "Unable to map Pci-Ntb Device: " + HotBridge }, manager.AddDynamicDevice(HotBridge));
         }
 

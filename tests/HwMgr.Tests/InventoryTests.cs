@@ -11,9 +11,7 @@ namespace HwMgr.Tests
     {
         private static HardwareManager Build()
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path("Inventory/Device_File.xml"), new string[0], true, null, 0);
-            return manager;
+            return TestData.Build("Inventory/Device_File.xml");
         }
 
         [Fact]

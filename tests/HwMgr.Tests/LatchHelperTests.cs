@@ -18,9 +18,7 @@ namespace HwMgr.Tests
     {
         private static HardwareManager Build()
         {
-            HardwareManager manager = HardwareManager.Instance;
-            manager.Build(TestData.Path("Latches/Device_File.xml"), new string[0], true, null, 0);
-            return manager;
+            return TestData.Build("Latches/Device_File.xml");
         }
 
         [Fact]
