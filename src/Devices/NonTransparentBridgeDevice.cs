@@ -342,19 +342,15 @@ namespace HwMgr.Devices
                 {
                     retval = false;
                 }
-
-                if (ctrlChannel != null)
-                {
-                    ctrlChannel.Dispose();
-                }
             }
             else
             {
                 retval = false;
-                if (ctrlChannel != null)
-                {
-                    ctrlChannel.Dispose();
-                }
+            }
+
+            if (ctrlChannel != null)
+            {
+                ctrlChannel.Dispose();
             }
 
             return retval;
@@ -419,21 +415,17 @@ namespace HwMgr.Devices
                 {
                     retval = false;
                 }
-
-                if (ctrlChannel != null)
-                {
-                    ctrlChannel.Dispose();
-                }
             }
             else
             {
                 // A simulated bridge has no control channel and claims the device, as
                 // HotplugDevicePresent counts it present.
                 retval = m_InSimulation;
-                if (ctrlChannel != null)
-                {
-                    ctrlChannel.Dispose();
-                }
+            }
+
+            if (ctrlChannel != null)
+            {
+                ctrlChannel.Dispose();
             }
 
             // The PCI identity is kept only when this device claimed it.
