@@ -127,10 +127,13 @@ namespace HwMgr.Addresses.Eeprom
 
         protected override void WriteData(int byteCount, byte[] srcPtr, int startOffset)
         {
-            // Every data write erases the whole chip first, so data outside the written range is
-            // lost.
+            // Every data write erases the whole chip first, so the chip is read before the erase
+            // and written back whole, with the new data in its range.
+            byte[] image = new byte[m_Part.MaxByteAdrs + 1];
+            read(image.Length, image, 0);
+            Buffer.BlockCopy(srcPtr, 0, image, startOffset, byteCount);
             BulkErase();
-            base.WriteData(byteCount, srcPtr, startOffset);
+            base.WriteData(image.Length, image, 0);
         }
 
         protected override void WaitForWriteDone()
