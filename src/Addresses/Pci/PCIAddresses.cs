@@ -130,8 +130,11 @@ namespace HwMgr.Addresses.Pci
             if (m_PciDevice!=null)
             {
                 // Every read width sends the same control code and the same fourth argument; only
-                // the last argument, the byte count (1, 2, 4 or 8), changes.
-                m_PciDevice.DeviceIoControl(0x22600C, m_Offset.Value, 0x00000004, rtrn, 0x00000001);
+                // the last argument, the byte count (1, 2, 4 or 8), changes. The driver fills a
+                // boxed copy, which is then unboxed into the result.
+                object value = rtrn;
+                m_PciDevice.DeviceIoControl(0x22600C, m_Offset.Value, 0x00000004, value, 0x00000001);
+                rtrn = (System.Byte)value;
             }
         }
         protected override void vread(out System.UInt16 rtrn)
@@ -139,7 +142,9 @@ namespace HwMgr.Addresses.Pci
             rtrn = 0x00;
             if (m_PciDevice!=null)
             {
-                m_PciDevice.DeviceIoControl(0x22600C, m_Offset.Value, 0x00000004, rtrn, 0x00000002);        
+                object value = rtrn;
+                m_PciDevice.DeviceIoControl(0x22600C, m_Offset.Value, 0x00000004, value, 0x00000002);        
+                rtrn = (System.UInt16)value;
             }
         }
         protected override void vread(out System.UInt32 rtrn)
@@ -147,7 +152,9 @@ namespace HwMgr.Addresses.Pci
             rtrn = 0x00;
             if (m_PciDevice != null)
             {
-                m_PciDevice.DeviceIoControl(0x22600C, m_Offset.Value, 0x00000004, rtrn, 0x00000004);
+                object value = rtrn;
+                m_PciDevice.DeviceIoControl(0x22600C, m_Offset.Value, 0x00000004, value, 0x00000004);
+                rtrn = (System.UInt32)value;
             }
         }
         protected override void vread(out System.UInt64 rtrn)
@@ -155,7 +162,9 @@ namespace HwMgr.Addresses.Pci
             rtrn = 0x00;
             if (m_PciDevice != null)
             {
-                m_PciDevice.DeviceIoControl(0x22600C, m_Offset.Value, 0x000000004, rtrn, 0x000000008);
+                object value = rtrn;
+                m_PciDevice.DeviceIoControl(0x22600C, m_Offset.Value, 0x000000004, value, 0x000000008);
+                rtrn = (System.UInt64)value;
             }
         }
 
@@ -274,8 +283,9 @@ namespace HwMgr.Addresses.Pci
             if (m_PciDevice != null)
             {
                 WriteCharValue wc = new WriteCharValue(m_Offset.Value, value);
-                // The request object itself is passed, along with the size from Marshal.SizeOf.
-                m_PciDevice.DeviceIoControl(0x22A010, wc, WriteCharValue.Size);
+                // The packed bytes of the request are passed, since the class has no marshalled
+                // layout and Marshal.SizeOf throws for it.
+                m_PciDevice.DeviceIoControl(0x22A010, wc.Array, (UInt32)wc.Array.Length);
             }            
         }
         protected override void vwrite(System.UInt16 value)
@@ -283,7 +293,7 @@ namespace HwMgr.Addresses.Pci
             if (m_PciDevice != null)
             {
                 WriteShortValue wc = new WriteShortValue(m_Offset.Value, value);
-                m_PciDevice.DeviceIoControl(0x22A010, wc, WriteShortValue.Size);
+                m_PciDevice.DeviceIoControl(0x22A010, wc.Array, (UInt32)wc.Array.Length);
             }            
         }
         protected override void vwrite(System.UInt32 value)
@@ -291,7 +301,7 @@ namespace HwMgr.Addresses.Pci
             if (m_PciDevice != null)
             {
                 WriteLongValue wc = new WriteLongValue(m_Offset.Value, value);
-                m_PciDevice.DeviceIoControl(0x22A010, wc, WriteLongValue.Size);
+                m_PciDevice.DeviceIoControl(0x22A010, wc.Array, (UInt32)wc.Array.Length);
             }            
         }
         protected override void vwrite(System.UInt64 value)
@@ -299,7 +309,7 @@ namespace HwMgr.Addresses.Pci
             if (m_PciDevice != null)
             {
                 WriteLongLongValue wc = new WriteLongLongValue(m_Offset.Value, value);
-                m_PciDevice.DeviceIoControl(0x22A010, wc, WriteLongLongValue.Size);
+                m_PciDevice.DeviceIoControl(0x22A010, wc.Array, (UInt32)wc.Array.Length);
             }            
         }
     }
