@@ -54,6 +54,11 @@ namespace HwMgr.Tests
             Assert.True(manager.EeHeaderRead(5, 0, out header));
             Assert.Equal(revised, header);
 
+            // A name with a comma gives ten fields: the write is refused and the header stays.
+            Assert.False(manager.EeHeaderWrite(5, 0, "20,2,E2000-60020,US00005678,A0002,C,Filter, Low,0,1"));
+            Assert.True(manager.EeHeaderRead(5, 0, out header));
+            Assert.Equal(revised, header);
+
             EeHeaderAccessInfo info = HardwareManager.ParseEeHeader(manager.GetEepromLatch("EEHEAD_0050"));
             Assert.Equal(new object[] { "Serial", 0, 5, 0, "0020.02", "E2000-60020", revised },
                          new object[] { info.BusType, info.Bus, info.Slot, info.Subaddress, info.HardwareIdRev,

@@ -350,8 +350,8 @@ namespace HwMgr.Addresses.Eeprom {
 
             /// <summary>
             /// Parses the nine-field text produced by HeaderToString. A wrong field count or
-            /// too-short field leaves the buffer all zero with no checksum; parse errors of other
-            /// types propagate to the caller.
+            /// too-short field is reported and rethrown, like parse errors of other types, so no
+            /// header is made from it.
             /// </summary>
             public EeHeader( string headerString ) {
                 m_Buffer = new byte[HEADER_SIZE];
@@ -380,8 +380,7 @@ namespace HwMgr.Addresses.Eeprom {
                     extra = (ushort)System.Net.IPAddress.HostToNetworkOrder( (short)UInt16.Parse( headerStringSplit[8]) );
                 } catch ( IndexOutOfRangeException ) {
                     HardwareManager.ReportError( "EeHeader from string: Format Error" );
-                    // leave values untouched...  They should be = 0 as initialized originally
-                    return;
+                    throw;
                 }
 
                 // Computed last, after every field is set, because it sums the whole buffer up to
