@@ -720,11 +720,11 @@ namespace HwMgr.Devices
 
             try
             {
+				DataTypeSize = Marshal.SizeOf(typeof(DataType));
                 if ((length > 0x100) || (channel != 0))
                 {
-					DataTypeSize = Marshal.SizeOf(typeof(DataType));
-                    // The buffer size uses the element type's size, while the packet path below
-                    // always reads length times four bytes.
+                    // Both paths read length elements of the element type's size; the packet
+                    // path asks the device for those bytes as 32-bit words.
                     if (!DeviceControl(m_FileChannel, 0x226832u /* read channel */, channel, 4, dataBuffer, (uint)(length* DataTypeSize), out bytesReturned, timeout, abortHandle))
                         return false;
                 }
@@ -734,7 +734,7 @@ namespace HwMgr.Devices
 
                     xferInfo[0] = 4; // read data
                     xferInfo[1] = 4;
-                    Buffer.BlockCopy(BitConverter.GetBytes(length), 0, xferInfo, 2, 4);
+                    Buffer.BlockCopy(BitConverter.GetBytes(length * DataTypeSize / sizeof(Int32)), 0, xferInfo, 2, 4);
 
                     if (!WriteToDevice(m_FileChannel, xferInfo, 6, timeout, abortHandle))
                     {
@@ -742,7 +742,7 @@ namespace HwMgr.Devices
                         return false;
                     }
 
-                    if (!ReadFromDevice(m_FileChannel, dataBuffer, length * sizeof(Int32), timeout, abortHandle))
+                    if (!ReadFromDevice(m_FileChannel, dataBuffer, length * DataTypeSize, timeout, abortHandle))
                     {
                         m_ResyncNeeded = true;
                         return false;
