@@ -285,7 +285,8 @@ namespace HwMgr.Addresses.Pci
                 WriteCharValue wc = new WriteCharValue(m_Offset.Value, value);
                 // The packed bytes of the request are passed, since the class has no marshalled
                 // layout and Marshal.SizeOf throws for it.
-                m_PciDevice.DeviceIoControl(0x22A010, wc.Array, (UInt32)wc.Array.Length);
+                byte[] request = wc.Array;
+                m_PciDevice.DeviceIoControl(0x22A010, request, (UInt32)request.Length);
             }            
         }
         protected override void vwrite(System.UInt16 value)
@@ -293,7 +294,8 @@ namespace HwMgr.Addresses.Pci
             if (m_PciDevice != null)
             {
                 WriteShortValue wc = new WriteShortValue(m_Offset.Value, value);
-                m_PciDevice.DeviceIoControl(0x22A010, wc.Array, (UInt32)wc.Array.Length);
+                byte[] request = wc.Array;
+                m_PciDevice.DeviceIoControl(0x22A010, request, (UInt32)request.Length);
             }            
         }
         protected override void vwrite(System.UInt32 value)
@@ -301,7 +303,8 @@ namespace HwMgr.Addresses.Pci
             if (m_PciDevice != null)
             {
                 WriteLongValue wc = new WriteLongValue(m_Offset.Value, value);
-                m_PciDevice.DeviceIoControl(0x22A010, wc.Array, (UInt32)wc.Array.Length);
+                byte[] request = wc.Array;
+                m_PciDevice.DeviceIoControl(0x22A010, request, (UInt32)request.Length);
             }            
         }
         protected override void vwrite(System.UInt64 value)
@@ -309,7 +312,8 @@ namespace HwMgr.Addresses.Pci
             if (m_PciDevice != null)
             {
                 WriteLongLongValue wc = new WriteLongLongValue(m_Offset.Value, value);
-                m_PciDevice.DeviceIoControl(0x22A010, wc.Array, (UInt32)wc.Array.Length);
+                byte[] request = wc.Array;
+                m_PciDevice.DeviceIoControl(0x22A010, request, (UInt32)request.Length);
             }            
         }
     }
